@@ -1,0 +1,91 @@
+using FireRender.Types.Maths;
+using System;
+
+namespace FireRender.Types.Data
+{
+	public class LightData : IEquatable<LightData>
+	{
+		public float Intensity { get; set; }
+		public Vector3 Position { get; set; }
+		public Color Color { get; set; }
+		public float Angle { get; set; }
+		public Vector3 Direction { get; set; }
+		public LightTypes Type { get; set; }
+		public string Name { get; set; }
+
+		public bool IsViewIndependent { get; set; }
+
+		public bool IsAmbient => Type == LightTypes.Ambient;
+
+		public LightData()
+		{ }
+
+		/// <summary>
+		/// Anything that is not a LightData falls back to reference equality, so it never equals
+		/// this light.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			if(obj is LightData)
+				return Equals((LightData)obj);
+			return base.Equals(obj);
+		}
+
+		/// <summary>
+		/// Casting to object compares references and avoids recursing into this operator; two nulls
+		/// are equal.
+		/// </summary>
+		public static bool operator==(LightData first, LightData second)
+		{
+			if((object) first == null)
+				return (object) second == null;
+			return first.Equals(second);
+		}
+
+		public static bool operator!=(LightData first, LightData second)
+		{
+			return !(first == second);
+		}
+
+		/// <summary>
+		/// Position, direction, angle and intensity match within 0.00001, colour through
+		/// Color.NearlyEquals, and Type must match exactly.
+		/// </summary>
+		public bool Equals(LightData other)
+		{
+			if(other is null)
+				return false;
+
+			//check whether they are the same object
+			if(ReferenceEquals(this, other))
+				return true;
+
+			//check remaining properties
+			return Type == other.Type && Color.NearlyEquals(Color, other.Color) && Vector3.NearlyEquals(Position, other.Position, epsilon: 0.00001f) && Vector3.NearlyEquals(Direction, other.Direction, epsilon: 0.00001f) && Compare.IsEqual(Angle, other.Angle, 0.00001f) && Compare.IsEqual(Intensity, other.Intensity, 0.00001f);
+		}
+
+		public override int GetHashCode()
+		{
+			unchecked
+			{
+				int hash = 47;
+				hash = hash * 53 ^ Intensity.GetHashCode();
+				hash = hash * 53 ^ Position.GetHashCode();
+				hash = hash * 53 ^ Color.GetHashCode();
+				hash = hash * 53 ^ Angle.GetHashCode();
+				hash = hash * 53 ^ Direction.GetHashCode();
+				hash = hash * 53 ^ Type.GetHashCode();
+				// A null Name skips this step instead of mixing in a fixed value.
+				if(Name != null)
+					hash = hash * 53 ^ Name.GetHashCode();
+				hash = hash * 53 ^ IsViewIndependent.GetHashCode();
+				return hash;
+			}
+		}
+
+		public override string ToString()
+		{
+			return string.Format($"{Type}, '{Name}' Intensity={Intensity} Position={Position} Color={Color} Angle={Angle} Direction={Direction} - IsViewIndependant={IsViewIndependent}");
+		}
+	}
+}
