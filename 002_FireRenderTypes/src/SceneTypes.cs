@@ -1,0 +1,25 @@
+namespace FireRender.Types
+{
+    public enum LightTypes
+    {
+        Ambient,
+        Environment,
+        Point,
+        Spot
+    }
+
+    public enum EnvironmentType
+    {
+        Sky,
+        DynamicSky
+    }
+
+    public enum BackgroundTypes
+    {
+        None,
+        Color,
+        Gradient,
+        Image,
+        WhiteFurnace
+    }
+}
