@@ -9,7 +9,7 @@ using System.Linq.Expressions;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
-using Rpr = RadeonProRender.Rpr;
+using Rpr = FireRender.LANLETRA.RenderEngine.Core.Rpr;
 
 namespace FireRender.LANLETRA.RenderEngine.Core
 {

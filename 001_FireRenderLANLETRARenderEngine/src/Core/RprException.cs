@@ -1,5 +1,5 @@
 using System;
-using Rpr = RadeonProRender.Rpr;
+using Rpr = FireRender.LANLETRA.RenderEngine.Core.Rpr;
 
 namespace FireRender.LANLETRA.RenderEngine.Core
 {

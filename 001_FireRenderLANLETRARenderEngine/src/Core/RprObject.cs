@@ -1,6 +1,5 @@
 using System;
-using FireRender.Types.Extensions;
-using Rpr = RadeonProRender.Rpr;
+using Rpr = FireRender.LANLETRA.RenderEngine.Core.Rpr;
 
 namespace FireRender.LANLETRA.RenderEngine.Core
 {

@@ -5,7 +5,6 @@ using FireRender.LANLETRA.RenderEngine.FrameBuffers;
 using FireRender.Types.Common;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
-using FireRender.Types.Extensions;
 
 namespace FireRender.LANLETRA.RenderEngine.Core
 {
@@ -187,13 +186,13 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 		public void SetIterationLimit(int limit)
 		{
-			_renderCompletionData.Behavior = CompletionType.IterationLimit;
+			_renderCompletionData.Behavior = CompletionType.PassLimit;
 			_renderCompletionData.PassLimit.LimitCount = (uint)limit;
 		}
 
 		public void SetTimeLimit(int seconds)
 		{
-			_renderCompletionData.Behavior = CompletionType.Time;
+			_renderCompletionData.Behavior = CompletionType.TimeLimit;
 			_renderCompletionData.TimeLimit.TimeSpan = new TimeSpan(0, 0, seconds);
 		}
 
@@ -289,9 +288,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 			// not finished but autosave condition may be met
 			TimeSpan timeSpan = DateTime.Now - _lastAutoSaveTime;
 
-			// Minutes is only the minutes component of the interval, not its total length in
-			// minutes.
-			if (autoSaveData.Enabled && timeSpan.Minutes >= autoSaveData.MinuteCycle)
+			if (autoSaveData.Enabled && timeSpan.TotalMinutes >= autoSaveData.MinuteCycle)
 			{
 				ResetAutosaveTime();
 				Events.Publish(new RenderAutoSave(autoSaveData));
@@ -304,7 +301,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 		{
 			switch (_renderCompletionData.Behavior)
 			{
-				case CompletionType.Time:
+				case CompletionType.TimeLimit:
 
 					// Time mode needs at least one pass to estimate the average pass time.
 					if (_iteration <= 0)
@@ -320,7 +317,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 					return renderTime >= _renderCompletionData.TimeLimit.TimeSpan;
 
-				case CompletionType.IterationLimit:
+				case CompletionType.PassLimit:
 					return _iteration >= _renderCompletionData.PassLimit.LimitCount;
 			}
 
@@ -412,14 +409,14 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 			switch (_renderCompletionData.Behavior)
 			{
-				case CompletionType.Time:
+				case CompletionType.TimeLimit:
 					TimeSpan renderTime = DateTime.Now - _renderStartTime;
 					double timeLimit = _renderCompletionData.TimeLimit.TimeSpan.TotalMilliseconds;
 					// A time limit of zero or less reports the render as complete.
 					progress = timeLimit <= 0 ? 1 : (float)(renderTime.TotalMilliseconds / timeLimit);
 					break;
 
-				case CompletionType.IterationLimit:
+				case CompletionType.PassLimit:
 					uint sampleLimit = _renderCompletionData.PassLimit.LimitCount;
 					// With a limit of 0 this becomes infinity or NaN.
 					progress = _iteration / (float)sampleLimit;

@@ -209,7 +209,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 
             var format = new ImageFormat();
             format.NumComponents = 4;
-            format.Type = ComponentType.FLOAT32;
+            format.Type = (uint)ComponentType.FLOAT32;
             
             ContextCreateFrameBuffer(Context.Ptr, format, ref desc, out _ptr);
           

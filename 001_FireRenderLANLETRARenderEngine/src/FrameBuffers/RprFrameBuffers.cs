@@ -217,7 +217,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 
                 // A size change requires a full refresh; a change to levels or aspect only resets
                 // the pixels.
-                return requiresClear ? RefreshFlags.TotalRefresh : RefreshFlags.PixelReset;
+                return requiresClear ? RefreshFlags.RestartRender : RefreshFlags.ResolveFrameBuffer;
             }
         }
         

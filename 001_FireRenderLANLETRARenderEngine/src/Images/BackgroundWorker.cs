@@ -167,7 +167,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 Rpr.ImageFormat format = new Rpr.ImageFormat
                 {
                     NumComponents = NumComponents,
-                    Type = Rpr.ComponentType.ComponentTypeUint8
+                    Type = (uint)Rpr.ComponentType.UINT8
                 };
 
                 Rpr.ImageDesc desc = new Rpr.ImageDesc
@@ -250,7 +250,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 Rpr.ImageFormat format = new Rpr.ImageFormat
                 {
                     NumComponents = numComponents,
-                    Type = Rpr.ComponentType.ComponentTypeFloat32
+                    Type = (uint)Rpr.ComponentType.FLOAT32
 
                 };
                 Rpr.ImageDesc desc = new Rpr.ImageDesc
@@ -281,7 +281,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         {
             // The setting stays on the shared reader and applies to later loads too.
             ImageReader.PixelOperation = isInvertByY ?
-                TypeOfPixelOperation.PO_INVERTED_BY_Y:
+                TypeOfPixelOperation.PO_INVERT_BY_Y:
                 TypeOfPixelOperation.PO_DEFAULT;
         }
         /// <summary>
@@ -330,7 +330,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                     // Both loaded images are tracked in imageList so they are freed with it.
                     imageList.Add(image);
                     // Envs images need to invert too, but not invert channels, only brithgness level
-                    backgroundImage = ImageReader.GetImage(context, fileName, false, invertImage: true, useLog:false);
+                    backgroundImage = ImageReader.GetImage(context, fileName, isInverse: true);
                     imageList.Add(backgroundImage);
                 }
 
@@ -404,7 +404,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 // Create image and light with image
                 if (image == IntPtr.Zero)
                 {
-                    image = ImageReader.GetImage(context, fileName, false, invertImage:true);
+                    image = ImageReader.GetImage(context, fileName, isInverse: true);
                     imageList.Add(image);
                 }
 

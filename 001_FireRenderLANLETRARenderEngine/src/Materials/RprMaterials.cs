@@ -282,7 +282,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         {
             // While interactive, every Apply restarts the one-second timer, so the preview lasts
             // until edits pause for that long.
-            var result = _newInteractiveMode ? RefreshFlags.Interactive : RefreshFlags.None;
+            var result = _newInteractiveMode ? RefreshFlags.InteractiveMode : RefreshFlags.None;
             if (_newInteractiveMode)
             {
                 // Stop then Start restarts the full interval rather than keeping the remaining
