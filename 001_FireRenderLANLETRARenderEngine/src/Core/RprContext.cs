@@ -173,6 +173,8 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 						value = Rpr.ContextGetStringParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.VALUE);
 						break;
 				}
+
+				Log.Info(name + " = " + value);
 			}
 		}
 

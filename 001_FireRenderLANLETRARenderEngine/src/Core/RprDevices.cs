@@ -337,12 +337,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 					reportString.AppendLine().AppendLine("You can override this behavior in the Radeon ProRender Properties Page.");
 
-					MessageBox.Show(
-						reportString.ToString(),
-						"Radeon ProRender",
-						MessageBoxButton.OK,
-						MessageBoxImage.Warning
-					);
+					ShowWarning(reportString.ToString());
 
 					// SingleGPU is present among certified devices only when some GPU is
 					// certified, so this chooses between all GPUs and the CPU.
@@ -365,6 +360,19 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 				// Failures are only logged so that a device check can never stop startup.
 				Log.Error("Failed to run device check", exc, true);
 			}
+		}
+
+		/// <summary>
+		/// The WPF message box is called apart, so RunDeviceCheck also runs where WPF is missing.
+		/// </summary>
+		private static void ShowWarning(string text)
+		{
+			MessageBox.Show(
+				text,
+				"Radeon ProRender",
+				MessageBoxButton.OK,
+				MessageBoxImage.Warning
+			);
 		}
 	}
 }

@@ -109,10 +109,9 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 
 			if (_requestedAspectRatio < 0.0f)
 			{
-				// Unlike RequestResolutionChange, this path does not clamp to the minimum. A
-				// requested width of 0 would pass through and make the ratio divide by zero.
-				_calculatedWidth = _requestedWidth;
-				_calculatedHeight = _requestedHeight;
+				// Clamped to the minimum as in RequestResolutionChange.
+				_calculatedWidth = Math.Max(_requestedWidth, MinimumWidth);
+				_calculatedHeight = Math.Max(_requestedHeight, MinimumHeight);
 
 				_calculatedAspectRatio = (float)_calculatedWidth / (float)_calculatedHeight;
 			}

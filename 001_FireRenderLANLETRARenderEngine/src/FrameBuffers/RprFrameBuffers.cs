@@ -172,9 +172,8 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         {
             if (interactive)
             {
-                // Assumes the calculated width is larger than 400. A smaller width gives a scale
-                // above 1, which enlarges the buffers.
-                var scale = (float) (InteractiveWidth / _spec.CalculatedWidth);
+                // A width of 400 or less keeps its size.
+                var scale = (float) Math.Min(1, InteractiveWidth / _spec.CalculatedWidth);
                 SetScale(scale);
             }
             else

@@ -69,8 +69,8 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// </summary>
         public static Dictionary<string, int> MatCounters = new Dictionary<string, int>();
         /// <summary>
-        /// Resolved image paths, keyed by shader name plus option value, so a template image is
-        /// looked up only once per material.
+        /// Resolved image paths, keyed by shader name plus the path asked for (the material data's,
+        /// else the option's value), so a template image is looked up only once per material.
         /// </summary>
         public static Dictionary<string, string> ImagePaths = new Dictionary<string, string>();
 
@@ -329,10 +329,10 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                         string img_name = null;
                         // The null result of an unresolved path is cached as well, so resolution
                         // is not attempted again for that material and value.
-                        if (!ImagePaths.TryGetValue(_data.ShaderName + value, out img_name)) {
+                        if (!ImagePaths.TryGetValue(_data.ShaderName + (matXmlParam?.Value ?? value), out img_name)) {
                             var filePathMaterial = new XMLMaterialSolidworksFilePathOptionValue(materialName, value, matXmlParam?.Value, _data.FileName, option);
                             img_name = filePathMaterial.Value;
-                            ImagePaths.Add(_data.ShaderName + value, img_name);
+                            ImagePaths.Add(_data.ShaderName + (matXmlParam?.Value ?? value), img_name);
                         }
                         if (img_name != null)
                         {

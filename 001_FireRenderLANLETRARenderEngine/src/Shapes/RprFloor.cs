@@ -96,6 +96,10 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 					FreeMeshes();
 					_createMeshesCallback();
 					_createMeshesCallback = null;
+					// New planes start untransformed, so visible; outside interactive mode they
+					// then follow the hide flag.
+					_isVisible = true;
+					_visibilityChanged = !_interactive;
 					refreshFlags = RefreshFlags.RestartRender;
 				}
 
@@ -187,8 +191,6 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 
 		private void SetFloorVisible(bool visible)
 		{
-			// _isVisible starts false while the planes start untransformed, so the first request
-			// to show does nothing.
 			if (_isVisible == visible)
 				return;
 

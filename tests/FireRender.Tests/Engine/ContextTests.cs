@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Linq;
+using FireRender.LANLETRA.RenderEngine.Core;
+using FireRender.Types.Data;
+using FireRender.Types.Events;
+using Xunit;
+using static FireRender.Tests.Engine.RenderSettingsTests;
+
+namespace FireRender.Tests.Engine
+{
+    /// <summary>
+    /// Job 14: tracing, the shader cache path, PrintParameterInfo and the ray cast epsilon.
+    /// </summary>
+    public class ContextTests
+    {
+        [Fact]
+        public void TracingFollowsTheRendererFromTheContextCreatedOnItsShaderCache()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "FireRenderTrace" + Guid.NewGuid().ToString("N"));
+            var trace = Path.Combine(folder, "trace.txt");
+            try
+            {
+                RprContext.SetTracePath(folder);
+                Assert.Equal(folder, RprContext.GetTracePath());
+                using (var harness = new RendererHarness())
+                {
+                    harness.RenderPasses(1);
+                    var cache = RprContext.GetShaderCachePath(SettingsData.LoadFromRegistry());
+                    Assert.Equal(Path.Combine(new SettingsData().CachePath, "API_10027500"), cache);
+                    Assert.True(Directory.Exists(cache));
+                    var lines = File.ReadAllLines(trace);
+                    Assert.Contains(lines, l => l.StartsWith("CreateContext(268596480,") && l.EndsWith(", " + cache + ")"));
+                    Assert.Contains(lines, l => l.StartsWith("ContextRender("));
+
+                    RprContext.SetTracePath(null);
+                    Assert.Null(RprContext.GetTracePath());
+                    var length = new FileInfo(trace).Length;
+                    harness.Renderer.Restart();
+                    Assert.True(harness.WaitFor<RenderComplete>(c => harness.Received<RenderComplete>().Count == 2));
+                    Assert.Equal(length, new FileInfo(trace).Length);
+                }
+            }
+            finally
+            {
+                RprContext.SetTracePath(null);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void PrintParameterInfoPrintsEachParameterOfTheContextWithItsValue()
+        {
+            using (var harness = new RendererHarness())
+            {
+                harness.RenderPasses(1);
+                var context = harness.Renderer.Context;
+                Rpr.ContextSetParameterString(context.Ptr, "textparameter", "some text");
+
+                var output = new StringWriter();
+                var console = Console.Out;
+                Console.SetOut(output);
+                try
+                {
+                    context.PrintParameterInfo();
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+
+                var printed = output.ToString();
+                Assert.Contains("aasamples = 1", printed);
+                Assert.Contains("imagefilter.mitchell.radius = 1.5", printed);
+                Assert.Contains("textparameter = some text", printed);
+            }
+        }
+
+        [Fact]
+        public void RayCastEpsilonGrowsWithCameraDistanceWithinItsBoundsAndResets()
+        {
+            using (var harness = new RendererHarness())
+            {
+                var context = harness.Renderer.Context;
+                float Epsilon(float? distance)
+                {
+                    if (distance.HasValue)
+                    {
+                        context.UpdateRayCastEpsilon(distance.Value);
+                    }
+                    else
+                    {
+                        context.ResetRayCastEpsilon();
+                    }
+                    return (float)Parameters(context.Ptr, "raycastepsilon").Single();
+                }
+
+                Assert.Equal(0.0050005f, Epsilon(5000), 1e-7f);
+                Assert.Equal(0.000001f, Epsilon(-100), 1e-9f);
+                Assert.Equal(0.01f, Epsilon(20000), 1e-7f);
+                Assert.Equal(0.0001f, Epsilon(null), 1e-8f);
+            }
+        }
+    }
+}

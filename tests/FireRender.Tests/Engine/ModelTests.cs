@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using FireRender.LANLETRA.RenderEngine.Core;
+using FireRender.Types.Data;
+using FireRender.Types.Events;
+using FireRender.Types.Maths;
+using FireRender.Types.Patterns;
+using Xunit;
+
+namespace FireRender.Tests.Engine
+{
+    /// <summary>
+    /// Job 7: RprModel.AddMeshData with triangle lists and strips, DeleteShapeGroup and
+    /// ModelChanges (visibility, material, transform).
+    /// </summary>
+    public class ModelTests
+    {
+        private static readonly MaterialData Red = new MaterialData("1", "red", "red plastic", "plastic.p2m", new ColorData(1, 0, 0));
+        private static readonly MaterialData Blue = new MaterialData("2", "blue", "blue plastic", "plastic.p2m", new ColorData(0, 0, 1));
+
+        [Fact]
+        public void AddMeshDataBuildsListsAndStripsAndDeleteShapeGroupRemovesThem()
+        {
+            using (var harness = new RendererHarness())
+            using (var trace = new EngineProbe.Trace())
+            {
+                var model = harness.Systems.Model;
+                var strip = new float[21];
+                harness.Renderer.AddAovFrameBuffer(Rpr.Aov.OPACITY, true);
+                EngineProbe.Render(harness);
+                EngineProbe.Render(harness, () =>
+                {
+                    model.AddMeshData(Mesh.Triangles(1, "list", "list", 2, Red, rprId: 4));
+                    // Strips of 4 and 3 vertices give 2 + 1 triangles, with and without UVs.
+                    model.AddMeshData(new MeshData(1, groupId: "strip", name: "strip", material: Red,
+                        triStripInfo: new SWTriStripInfo(strip, strip, new float[14], new[] { 4, 3 })));
+                    model.AddMeshData(new MeshData(2, groupId: "strip", name: "strip-nouv", material: Red,
+                        triStripInfo: new SWTriStripInfo(strip, strip, null, new[] { 4, 3 })));
+                    model.AddMeshData(Mesh.Triangles(1, "lamp_area_light", "lamp", 1,
+                        new MaterialData("3", "lamp", "lamp", "lamp.p2m", new ColorData(1, 1, 1), emission: 1)));
+                });
+                Assert.Equal(1, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
+
+                var graph = new NodeGraph(trace);
+                Assert.Equal(new[] { "[6 6 0 2]", "[7 7 7 3]", "[7 7 0 3]", "[3 3 0 1]" },
+                    graph.Args("ContextCreateMesh", 2).Select(a => a[1]));
+                var list = graph.Named("list");
+                var lamp = graph.Named("lamp");
+                Assert.Equal("4", graph.Last("ShapeSetObjectGroupID", list));
+                Assert.All(new[] { list, graph.Named("strip"), graph.Named("strip-nouv"), lamp },
+                    shape => Assert.Equal("BLEND", graph.Type(graph.Last("ShapeSetMaterial", shape))));
+                // An emissive area light shows to primary rays only and casts no shadow.
+                Assert.Equal("False", graph.Last("ShapeSetVisibility", lamp));
+                Assert.Equal("True", graph.Last("ShapeSetVisibilityPrimaryOnly", lamp));
+                Assert.Equal("False", graph.Last("ShapeSetShadow", lamp));
+                Assert.Null(graph.Last("ShapeSetShadow", list));
+
+                EngineProbe.Render(harness, () =>
+                {
+                    foreach (var group in new[] { "list", "strip", "lamp_area_light", "unknown" })
+                    {
+                        harness.Publish(new DeleteShapeGroup(group));
+                    }
+                });
+                Assert.Equal(0, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
+                graph = new NodeGraph(trace);
+                Assert.Equal(4, graph.Args("SceneDetachShape", 2).Count());
+
+                // A deleted group's id takes new meshes again.
+                EngineProbe.Render(harness, () => model.AddMeshData(Mesh.Triangles(1, "list", "again", 1, null)));
+                Assert.Equal(1, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
+                Assert.Empty(harness.Received<RenderError>());
+            }
+        }
+
+        [Fact]
+        public void ModelChangesApplyVisibilityMaterialAndTransform()
+        {
+            using (var harness = new RendererHarness())
+            using (var trace = new EngineProbe.Trace())
+            {
+                harness.Renderer.AddAovFrameBuffer(Rpr.Aov.OPACITY, true);
+                EngineProbe.Render(harness);
+                EngineProbe.Render(harness, () => harness.Systems.Model.AddMeshData(Mesh.Triangles(1, "g", "shape", 1, Red)));
+                var graph = new NodeGraph(trace);
+                var shape = graph.Named("shape");
+                var red = graph.Last("ShapeSetMaterial", shape);
+
+                // Unmodified change sets are ignored.
+                EngineProbe.Render(harness, () => harness.Publish(Changes(false, new VisibilityChange("g", false))));
+                Assert.Equal(1, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
+
+                // A hidden shape keeps its new material pending until it is shown again.
+                EngineProbe.Render(harness, () => harness.Publish(Changes(true, new VisibilityChange("g", false),
+                    new MaterialChange("g", 1, Blue), new MaterialChange("g", 7, Red), new VisibilityChange("other", true))));
+                Assert.Equal(0, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
+                graph = new NodeGraph(trace);
+                Assert.Equal(red, graph.Last("ShapeSetMaterial", shape));
+                var blue = graph.Named("blue plastic_", prefix: true);
+
+                EngineProbe.Render(harness, () => harness.Publish(Changes(true, new VisibilityChange("g", true),
+                    new TransformChange("g", Matrix.Translation(1, 2, 3)), new TransformChange("other", Matrix.Identity))));
+                Assert.Equal(1, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
+                graph = new NodeGraph(trace);
+                Assert.Equal(blue, graph.Last("ShapeSetMaterial", shape));
+                Assert.Equal(new float[] { 1, 0, 0, 1, 0, 1, 0, 2, 0, 0, 1, 3, 0, 0, 0, 1 },
+                    trace.Calls("ShapeSetTransform").Last(c => c.Key == shape).Value);
+                Assert.Empty(harness.Received<RenderError>());
+            }
+        }
+
+        private static ModelChanges Changes(bool modified, params object[] changes)
+        {
+            var set = new ModelChanges { Modified = modified };
+            set.VisibilityChanges.AddRange(changes.OfType<VisibilityChange>());
+            set.MaterialChanges.AddRange(changes.OfType<MaterialChange>());
+            set.TransformChanges.AddRange(changes.OfType<TransformChange>());
+            return set;
+        }
+    }
+
+    /// <summary>
+    /// Meshes and images for the model, material and decal tests.
+    /// </summary>
+    internal static class Mesh
+    {
+        /// <summary>
+        /// An unindexed list of triangles in the z = 0 plane, facing +z.
+        /// </summary>
+        public static MeshData Triangles(int id, string group, string name, int count, MaterialData? material, Matrix transform = null, uint rprId = 0)
+        {
+            var vertices = Enumerable.Range(0, count * 9).Select(i => i % 3 == 2 ? 0f : i % 9 == 3 || i % 9 == 7 ? 1f : 0f).ToArray();
+            var normals = Enumerable.Range(0, count * 9).Select(i => i % 3 == 2 ? 1f : 0f).ToArray();
+            return new MeshData(id, rprId, group, name: name, vertices: vertices, normals: normals, material: material, transform: transform);
+        }
+
+        /// <summary>
+        /// Writes a one-colour PNG of the given size and returns its path.
+        /// </summary>
+        public static string Png(string folder, int width, System.Drawing.Color color)
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            var path = System.IO.Path.Combine(folder, $"image{width}.png");
+            using (var bitmap = new System.Drawing.Bitmap(width, 1))
+            {
+                for (var x = 0; x < width; x++)
+                {
+                    bitmap.SetPixel(x, 0, color);
+                }
+                bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return path;
+        }
+    }
+
+    /// <summary>
+    /// What the renderer received, read from its trace: node types (the trace lists node creations
+    /// and the engine's Shaders list their handles, both in creation order), node inputs, object
+    /// names and the last value of any call on an object.
+    /// </summary>
+    internal sealed class NodeGraph
+    {
+        private readonly string[] _lines;
+        private readonly Dictionary<string, string> _types = new Dictionary<string, string>();
+
+        public NodeGraph(EngineProbe.Trace trace)
+        {
+            _lines = trace.Lines();
+            var types = Args("MaterialSystemCreateNode(", 2).Select(a => a[1]).ToList();
+            var handles = Singleton<FireRender.LANLETRA.RenderEngine.Engine>.Instance.Shaders.Select(h => h.ToInt64()).OrderBy(h => h).ToList();
+            handles = handles.Skip(handles.Count - types.Count).ToList();
+            for (var i = 0; i < types.Count; i++)
+            {
+                _types[handles[i].ToString(CultureInfo.InvariantCulture)] = types[i];
+            }
+        }
+
+        /// <summary>
+        /// The arguments of each traced call whose name starts with prefix, split into count parts.
+        /// </summary>
+        public IEnumerable<string[]> Args(string prefix, int count)
+        {
+            return _lines.Where(l => l.StartsWith(prefix)).Select(l =>
+            {
+                var open = l.IndexOf('(') + 1;
+                return l.Substring(open, l.Length - open - 1).Split(new[] { ", " }, count, StringSplitOptions.None);
+            });
+        }
+
+        /// <summary>
+        /// The last value passed to a call on an object, or null.
+        /// </summary>
+        public string Last(string call, string handle) => Args(call + "(", 2).LastOrDefault(a => a[0] == handle)?[1];
+
+        public string Type(string node) => node != null && _types.TryGetValue(node, out var type) ? type : null;
+
+        public IEnumerable<string> Nodes(string type) => _types.Where(t => t.Value == type).Select(t => t.Key);
+
+        /// <summary>
+        /// The last value set on a node input: a handle, a number, an op or a [x y z w] list.
+        /// </summary>
+        public string Input(string node, string input)
+        {
+            return Args("MaterialNodeSetInput", 3).LastOrDefault(a => a[0] == node && a[1] == input)?[2];
+        }
+
+        /// <summary>
+        /// Follows node inputs one after another.
+        /// </summary>
+        public string Follow(string node, params string[] inputs) => inputs.Aggregate(node, Input);
+
+        public float[] Floats(string node, string input)
+        {
+            return Input(node, input).Trim('[', ']').Split(' ').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        /// <summary>
+        /// The object last given that name (or a name starting with it).
+        /// </summary>
+        public string Named(string name, bool prefix = false)
+        {
+            return Args("ObjectSetName(", 2).LastOrDefault(a => prefix ? a[1].StartsWith(name) : a[1] == name)?[0];
+        }
+
+        public string NameOf(string handle) => Last("ObjectSetName", handle);
+    }
+}
