@@ -313,7 +313,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         /// <returns>Environment light</returns>
         public static EnvironmentLight ApplyBackgroundImage(IntPtr context, IntPtr scene, IntPtr image, RPRLoadedImages imageList, BackgroundData background, string fileName, float brightness = 1.0f)
         {
-            // The returned value is always empty: a plain background adds no environment light.
+            // The returned light, lit by the inverted copy, overrides refraction and transparency.
             var result = new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
 
             try
@@ -344,8 +344,12 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                     imageList.DestroyRemove(backgroundImage_);
                 }
 
-                // The scene uses the brightness-adjusted image; the inverted copy is only tracked.
+                // The scene uses the brightness-adjusted image; the inverted copy lights the overrides.
                 Rpr.SceneSetBackgroundImage(scene, image);
+                Rpr.ContextCreateEnvironmentLight(context, out result.Light);
+                Rpr.EnvironmentLightSetImage(result.Light, backgroundImage);
+                Rpr.SceneSetEnvironmentOverride(scene, Rpr.Scene.ENVIRONMENT_OVERRIDE_REFRACTION, result.Light);
+                Rpr.SceneSetEnvironmentOverride(scene, Rpr.Scene.ENVIRONMENT_OVERRIDE_TRANSPARENCY, result.Light);
             }
             catch (Exception ex)
             {

@@ -6,6 +6,7 @@ using FireRender.LANLETRA.RenderEngine.Images;
 using FireRender.Types;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
+using FireRender.Types.Maths;
 using Xunit;
 using Drawing = System.Drawing;
 
@@ -113,9 +114,31 @@ namespace FireRender.Tests.Engine
             }
         }
 
-        private static void Background(RendererHarness harness, BackgroundData data, SceneSettingsData settings = null)
+        [Fact]
+        public void ImageBackgroundOverridesRefractionWithALightThatFollowsTheCamera()
         {
-            EngineProbe.Render(harness, () => harness.Publish(new BackgroundDataChanged(data)), settings);
+            using (var trace = new EngineProbe.Trace())
+            using (var harness = new RendererHarness())
+            {
+                // The view raised by 5: the override light gets its inverse, moved 5 down.
+                Background(harness, new BackgroundData { Type = BackgroundTypes.Image, BackgroundImage = _image },
+                    change: () => harness.Systems.Cameras.ViewCamera.SetData(LightTests.View(Matrix.Translation(0, 5, 0), 5)));
+                var light = trace.Lines().Last(l => l.StartsWith("SceneSetEnvironmentOverride") && l.Contains("REFRACTION")).Split(',')[2].Trim(' ', ')');
+                Assert.NotEqual("0", light);
+                Assert.Contains(trace.Lines(), l => l.StartsWith("SceneSetEnvironmentOverride") && l.Contains("TRANSPARENCY") && l.EndsWith(light + ")"));
+                var transform = trace.Calls("LightSetTransform").Last(c => c.Key == light).Value;
+                Assert.Equal(-5, transform[7], 3);
+
+                // No background clears the overrides and deletes the light.
+                Background(harness, new BackgroundData { Type = BackgroundTypes.None });
+                Assert.Contains(trace.Lines(), l => l.StartsWith("SceneSetEnvironmentOverride") && l.Contains("REFRACTION") && l.EndsWith(", 0)"));
+                Assert.Contains(trace.Lines(), l => l.StartsWith("ObjectDelete(" + light));
+            }
+        }
+
+        private static void Background(RendererHarness harness, BackgroundData data, SceneSettingsData settings = null, Action change = null)
+        {
+            EngineProbe.Render(harness, () => { change?.Invoke(); harness.Publish(new BackgroundDataChanged(data)); }, settings);
         }
 
         private static SceneSettingsData Multiplier(double multiplier)
