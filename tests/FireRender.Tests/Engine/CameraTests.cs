@@ -1,6 +1,5 @@
 using System.Linq;
 using FireRender.LANLETRA.RenderEngine.Cameras;
-using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types.Data;
 using FireRender.Types.Maths;
 using Xunit;
@@ -50,16 +49,16 @@ namespace FireRender.Tests.Engine
             {
                 var camera = harness.Systems.Cameras.ActiveCamera;
                 EngineProbe.Render(harness);
-                Assert.Equal(800, ColorWidth(harness));
+                Assert.Equal(800, EngineProbe.ColorSize(harness).Item1);
 
                 // Interactive buffers are 400 pixels wide.
                 EngineProbe.Render(harness, () => camera.Moving = true);
                 Assert.Same(camera, harness.Received<RprCameraChanged>().Single().Camera);
-                Assert.Equal(400, ColorWidth(harness));
+                Assert.Equal(400, EngineProbe.ColorSize(harness).Item1);
                 Assert.NotEmpty(harness.Received<FireRender.Types.Events.IterationComplete>());
 
                 EngineProbe.Render(harness, () => camera.Moving = false);
-                Assert.Equal(800, ColorWidth(harness));
+                Assert.Equal(800, EngineProbe.ColorSize(harness).Item1);
             }
         }
 
@@ -68,13 +67,6 @@ namespace FireRender.Tests.Engine
             Assert.Equal($"{camera.Ptr})", trace.Lines().Last(l => l.StartsWith("SceneSetCamera(")).Split(' ').Last());
             var lookAt = trace.Calls("CameraLookAt").Last(c => c.Key == camera.Ptr.ToString()).Value;
             Assert.Equal(positionAndTarget, lookAt.Take(6), new EngineProbe.Near());
-        }
-
-        private static int ColorWidth(RendererHarness harness)
-        {
-            var width = 0;
-            harness.Systems.FrameBuffers.Acquire(a => width = a.GetAovData128(Rpr.Aov.COLOR).Width);
-            return width;
         }
     }
 }

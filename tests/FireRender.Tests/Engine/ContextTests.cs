@@ -5,7 +5,7 @@ using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
 using Xunit;
-using static FireRender.Tests.Engine.RenderSettingsTests;
+using static FireRender.Tests.Engine.EngineProbe;
 
 namespace FireRender.Tests.Engine
 {
@@ -17,34 +17,26 @@ namespace FireRender.Tests.Engine
         [Fact]
         public void TracingFollowsTheRendererFromTheContextCreatedOnItsShaderCache()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "FireRenderTrace" + Guid.NewGuid().ToString("N"));
-            var trace = Path.Combine(folder, "trace.txt");
-            try
+            using (var trace = new EngineProbe.Trace())
             {
-                RprContext.SetTracePath(folder);
-                Assert.Equal(folder, RprContext.GetTracePath());
+                Assert.Equal(trace.Folder, RprContext.GetTracePath());
                 using (var harness = new RendererHarness())
                 {
                     harness.RenderPasses(1);
                     var cache = RprContext.GetShaderCachePath(SettingsData.LoadFromRegistry());
                     Assert.Equal(Path.Combine(new SettingsData().CachePath, "API_10027500"), cache);
                     Assert.True(Directory.Exists(cache));
-                    var lines = File.ReadAllLines(trace);
+                    var lines = trace.Lines();
                     Assert.Contains(lines, l => l.StartsWith("CreateContext(268596480,") && l.EndsWith(", " + cache + ")"));
                     Assert.Contains(lines, l => l.StartsWith("ContextRender("));
 
                     RprContext.SetTracePath(null);
                     Assert.Null(RprContext.GetTracePath());
-                    var length = new FileInfo(trace).Length;
+                    var length = new FileInfo(trace.FilePath).Length;
                     harness.Renderer.Restart();
                     Assert.True(harness.WaitFor<RenderComplete>(c => harness.Received<RenderComplete>().Count == 2));
-                    Assert.Equal(length, new FileInfo(trace).Length);
+                    Assert.Equal(length, new FileInfo(trace.FilePath).Length);
                 }
-            }
-            finally
-            {
-                RprContext.SetTracePath(null);
-                Directory.Delete(folder, true);
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.LANLETRA.RenderEngine.FrameBuffers;
@@ -24,7 +23,6 @@ namespace FireRender.Tests.Engine
         [Fact]
         public void OutputCompositeIsColourOverBackgroundByOpacity()
         {
-            var trace = Path.Combine(Path.GetTempPath(), "fb-trace-" + Guid.NewGuid());
             var colour = new Color();
             using (var harness = new RendererHarness())
             {
@@ -37,22 +35,17 @@ namespace FireRender.Tests.Engine
 
                 // A colour background, packed 0x00BBGGRR; it brings a sky, which lights COLOR.
                 harness.Publish(new BackgroundDataChanged(new BackgroundData { Type = BackgroundTypes.Color, TopGradientColor = 0xCC6633 }));
-                RprContext.SetTracePath(trace);
-                try
+                using (var trace = new EngineProbe.Trace())
                 {
                     var settings = RendererHarness.PassLimit(3);
                     settings.Floor.ShadowIntensity = 0.25;
                     harness.Publish(new SceneSettingsChanged(settings));
                     harness.Renderer.Start();
                     Assert.True(harness.WaitFor<RenderComplete>());
-                }
-                finally
-                {
-                    RprContext.SetTracePath(null);
-                }
 
-                // The floor passes its shadow intensity to the composite's intensity constant.
-                Assert.Contains(File.ReadAllLines(Path.Combine(trace, "trace.txt")), l => l.StartsWith("CompositeSetInput4f(") && l.EndsWith(", constant.input, [0.25 0.25 0.25 1])"));
+                    // The floor passes its shadow intensity to the composite's intensity constant.
+                    Assert.Contains(trace.Lines(), l => l.StartsWith("CompositeSetInput4f(") && l.EndsWith(", constant.input, [0.25 0.25 0.25 1])"));
+                }
 
                 // No shape: opacity 0, so the output is the background.
                 harness.Systems.FrameBuffers.Acquire(access =>
@@ -88,7 +81,6 @@ namespace FireRender.Tests.Engine
                     AssertColor(new Color(1, 1, 1, 1), access.GetAovData128(Rpr.Aov.OPACITY).GetColor(0, 0));
                 });
             }
-            Directory.Delete(trace, true);
         }
 
         /// <summary>

@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types;
@@ -116,104 +113,6 @@ namespace FireRender.Tests.Engine
         private static void AssertVector(float x, float y, float z, float[] matrix, int i, int j, int k)
         {
             Assert.Equal(new[] { x, y, z }, new[] { matrix[i], matrix[j], matrix[k] }, new EngineProbe.Near());
-        }
-    }
-
-    /// <summary>
-    /// What the engine hands the renderer, read the way a caller reads it: pixels through
-    /// Acquire and calls through the renderer's trace.
-    /// </summary>
-    internal static class EngineProbe
-    {
-        /// <summary>
-        /// Stops the finished render, makes the change, then renders two fresh passes.
-        /// </summary>
-        public static void Render(RendererHarness harness, Action change = null, SceneSettingsData settings = null)
-        {
-            harness.Renderer.Stop();
-            harness.ClearReceived();
-            change?.Invoke();
-            settings = settings ?? new SceneSettingsData();
-            settings.RenderCompletion.Behavior = CompletionType.PassLimit;
-            settings.RenderCompletion.PassLimit.LimitCount = 2;
-            harness.Publish(new SceneSettingsChanged(settings));
-            harness.Renderer.Restart();
-            harness.Renderer.Start();
-            Assert.True(harness.WaitFor<RenderComplete>(), "no RenderComplete");
-        }
-
-        public static Color Pixel(RendererHarness harness, Rpr.Aov aov)
-        {
-            var color = default(Color);
-            harness.Systems.FrameBuffers.Acquire(a =>
-            {
-                using (var data = a.GetAovData128(aov))
-                {
-                    color = data.GetColor(0, 0);
-                }
-            });
-            return color;
-        }
-
-        public static void AssertRgb(float r, float g, float b, Color actual, float tolerance = 1e-4f)
-        {
-            Assert.Equal(new[] { r, g, b }, new[] { actual.R, actual.G, actual.B }, new Near(tolerance));
-        }
-
-        /// <summary>
-        /// Turns the renderer's tracing on into a fresh folder, and off again when disposed.
-        /// </summary>
-        public sealed class Trace : IDisposable
-        {
-            private readonly string _folder = Path.Combine(Path.GetTempPath(), "trace-" + Guid.NewGuid().ToString("N"));
-
-            public Trace()
-            {
-                RprContext.SetTracePath(_folder);
-            }
-
-            public string[] Lines()
-            {
-                var file = Path.Combine(_folder, "trace.txt");
-                return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
-            }
-
-            /// <summary>
-            /// Each traced call of that name: its first argument (a handle) and the numbers of its
-            /// last bracketed list, or else its last number.
-            /// </summary>
-            public List<KeyValuePair<string, float[]>> Calls(string name)
-            {
-                return Lines().Where(l => l.StartsWith(name + "(")).Select(l =>
-                {
-                    var args = l.Substring(name.Length + 1);
-                    var open = args.LastIndexOf('[');
-                    var list = open < 0 ? args.Substring(args.LastIndexOf(' ') + 1).TrimEnd(')') : args.Substring(open + 1, args.IndexOf(']', open) - open - 1);
-                    var numbers = list.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                    return new KeyValuePair<string, float[]>(args.Split(',')[0], numbers);
-                }).ToList();
-            }
-
-            public void Dispose()
-            {
-                RprContext.SetTracePath(null);
-                Directory.Delete(_folder, true);
-            }
-        }
-
-        public class Near : IEqualityComparer<float>
-        {
-            private readonly float _tolerance;
-
-            public Near(float tolerance = 1e-4f)
-            {
-                _tolerance = tolerance;
-            }
-
-            public bool Equals(float a, float b) => Math.Abs(a - b) <= _tolerance;
-
-            public int GetHashCode(float value) => 0;
         }
     }
 }

@@ -1,12 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
 using FireRender.Types.Maths;
-using FireRender.Types.Patterns;
 using Xunit;
 
 namespace FireRender.Tests.Engine
@@ -119,111 +115,5 @@ namespace FireRender.Tests.Engine
             set.TransformChanges.AddRange(changes.OfType<TransformChange>());
             return set;
         }
-    }
-
-    /// <summary>
-    /// Meshes and images for the model, material and decal tests.
-    /// </summary>
-    internal static class Mesh
-    {
-        /// <summary>
-        /// An unindexed list of triangles in the z = 0 plane, facing +z.
-        /// </summary>
-        public static MeshData Triangles(int id, string group, string name, int count, MaterialData? material, Matrix transform = null, uint rprId = 0)
-        {
-            var vertices = Enumerable.Range(0, count * 9).Select(i => i % 3 == 2 ? 0f : i % 9 == 3 || i % 9 == 7 ? 1f : 0f).ToArray();
-            var normals = Enumerable.Range(0, count * 9).Select(i => i % 3 == 2 ? 1f : 0f).ToArray();
-            return new MeshData(id, rprId, group, name: name, vertices: vertices, normals: normals, material: material, transform: transform);
-        }
-
-        /// <summary>
-        /// Writes a one-colour PNG of the given size and returns its path.
-        /// </summary>
-        public static string Png(string folder, int width, System.Drawing.Color color)
-        {
-            System.IO.Directory.CreateDirectory(folder);
-            var path = System.IO.Path.Combine(folder, $"image{width}.png");
-            using (var bitmap = new System.Drawing.Bitmap(width, 1))
-            {
-                for (var x = 0; x < width; x++)
-                {
-                    bitmap.SetPixel(x, 0, color);
-                }
-                bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-            }
-            return path;
-        }
-    }
-
-    /// <summary>
-    /// What the renderer received, read from its trace: node types (the trace lists node creations
-    /// and the engine's Shaders list their handles, both in creation order), node inputs, object
-    /// names and the last value of any call on an object.
-    /// </summary>
-    internal sealed class NodeGraph
-    {
-        private readonly string[] _lines;
-        private readonly Dictionary<string, string> _types = new Dictionary<string, string>();
-
-        public NodeGraph(EngineProbe.Trace trace)
-        {
-            _lines = trace.Lines();
-            var types = Args("MaterialSystemCreateNode(", 2).Select(a => a[1]).ToList();
-            var handles = Singleton<FireRender.LANLETRA.RenderEngine.Engine>.Instance.Shaders.Select(h => h.ToInt64()).OrderBy(h => h).ToList();
-            handles = handles.Skip(handles.Count - types.Count).ToList();
-            for (var i = 0; i < types.Count; i++)
-            {
-                _types[handles[i].ToString(CultureInfo.InvariantCulture)] = types[i];
-            }
-        }
-
-        /// <summary>
-        /// The arguments of each traced call whose name starts with prefix, split into count parts.
-        /// </summary>
-        public IEnumerable<string[]> Args(string prefix, int count)
-        {
-            return _lines.Where(l => l.StartsWith(prefix)).Select(l =>
-            {
-                var open = l.IndexOf('(') + 1;
-                return l.Substring(open, l.Length - open - 1).Split(new[] { ", " }, count, StringSplitOptions.None);
-            });
-        }
-
-        /// <summary>
-        /// The last value passed to a call on an object, or null.
-        /// </summary>
-        public string Last(string call, string handle) => Args(call + "(", 2).LastOrDefault(a => a[0] == handle)?[1];
-
-        public string Type(string node) => node != null && _types.TryGetValue(node, out var type) ? type : null;
-
-        public IEnumerable<string> Nodes(string type) => _types.Where(t => t.Value == type).Select(t => t.Key);
-
-        /// <summary>
-        /// The last value set on a node input: a handle, a number, an op or a [x y z w] list.
-        /// </summary>
-        public string Input(string node, string input)
-        {
-            return Args("MaterialNodeSetInput", 3).LastOrDefault(a => a[0] == node && a[1] == input)?[2];
-        }
-
-        /// <summary>
-        /// Follows node inputs one after another.
-        /// </summary>
-        public string Follow(string node, params string[] inputs) => inputs.Aggregate(node, Input);
-
-        public float[] Floats(string node, string input)
-        {
-            return Input(node, input).Trim('[', ']').Split(' ').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-        }
-
-        /// <summary>
-        /// The object last given that name (or a name starting with it).
-        /// </summary>
-        public string Named(string name, bool prefix = false)
-        {
-            return Args("ObjectSetName(", 2).LastOrDefault(a => prefix ? a[1].StartsWith(name) : a[1] == name)?[0];
-        }
-
-        public string NameOf(string handle) => Last("ObjectSetName", handle);
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types;
@@ -24,10 +23,8 @@ namespace FireRender.Tests.Engine
         [Fact]
         public void EffectsFollowThePostProcessData()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "post-trace-" + Guid.NewGuid());
-            var harness = new RendererHarness();
-            RprContext.SetTracePath(folder);
-            try
+            using (var harness = new RendererHarness())
+            using (var trace = new EngineProbe.Trace())
             {
                 var settings = RendererHarness.PassLimit(1);
                 var post = settings.PostProcess;
@@ -40,7 +37,6 @@ namespace FireRender.Tests.Engine
                 harness.Publish(new SceneSettingsChanged(settings));
                 harness.Renderer.Start();
                 Assert.True(harness.WaitFor<RenderComplete>());
-                var trace = Trace(folder);
                 Assert.Equal(new[] { "NORMALIZATION", "TONE_MAP", "WHITE_BALANCE", "GAMMA_CORRECTION" }, Attached(trace));
                 Assert.Equal("2", Last(trace, "tonemapping.type"));
                 Assert.Equal("5", Last(trace, "tonemapping.reinhard02.burn"));
@@ -53,7 +49,6 @@ namespace FireRender.Tests.Engine
                 settings.PostProcess.ToneMapping.Type = ToneMappingType.Simple;
                 settings.PostProcess.ToneMapping.Simple.Exposure = 0.5;
                 Apply(harness, settings);
-                trace = Trace(folder);
                 Assert.Equal(new[] { "NORMALIZATION", "SIMPLE_TONEMAP", "GAMMA_CORRECTION" }, Attached(trace));
                 Assert.Equal("0", Last(trace, "tonemapping.type"));
                 Assert.Equal("0.5", Last(trace, "exposure"));
@@ -63,20 +58,13 @@ namespace FireRender.Tests.Engine
                 settings.PostProcess.ToneMapping.Type = ToneMappingType.Photolinear;
                 settings.PostProcess.ToneMapping.Photolinear.FStop = 4;
                 Apply(harness, settings);
-                trace = Trace(folder);
                 Assert.Equal(new[] { "NORMALIZATION", "TONE_MAP", "GAMMA_CORRECTION" }, Attached(trace));
                 Assert.Equal("1", Last(trace, "tonemapping.type"));
                 Assert.Equal("4", Last(trace, "tonemapping.photolinear.fstop"));
 
                 // Disposing the renderer detaches everything.
                 harness.Dispose();
-                Assert.Empty(Attached(Trace(folder)));
-            }
-            finally
-            {
-                RprContext.SetTracePath(null);
-                harness.Dispose();
-                Directory.Delete(folder, true);
+                Assert.Empty(Attached(trace));
             }
         }
 
@@ -136,14 +124,12 @@ namespace FireRender.Tests.Engine
             return new Color((float)Math.Round(color.R, 4), (float)Math.Round(color.G, 4), (float)Math.Round(color.B, 4), color.A);
         }
 
-        private static string[] Trace(string folder) => File.ReadAllLines(Path.Combine(folder, "trace.txt"));
-
         /// <summary>
         /// The value last given to a named parameter: "Call(handle, name, value)".
         /// </summary>
-        private static string Last(string[] trace, string name)
+        private static string Last(EngineProbe.Trace trace, string name)
         {
-            return trace.Select(l => l.Split(new[] { ", " }, StringSplitOptions.None))
+            return trace.Lines().Select(l => l.Split(new[] { ", " }, StringSplitOptions.None))
                 .Last(a => a.Length == 3 && a[1] == name)[2].TrimEnd(')');
         }
 
@@ -151,12 +137,12 @@ namespace FireRender.Tests.Engine
         /// The types of the post effects attached now, in attach order. A created effect's handle is
         /// learnt from the attach that follows its creation.
         /// </summary>
-        private static string[] Attached(string[] trace)
+        private static string[] Attached(EngineProbe.Trace trace)
         {
             var types = new Dictionary<string, string>();
             var attached = new List<string>();
             string created = null;
-            foreach (var line in trace)
+            foreach (var line in trace.Lines())
             {
                 var call = line.Substring(0, line.IndexOf('('));
                 var last = line.Substring(line.LastIndexOf(", ") + 2).TrimEnd(')');

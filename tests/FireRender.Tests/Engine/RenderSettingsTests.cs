@@ -1,10 +1,9 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Threading;
-using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
 using Xunit;
+using static FireRender.Tests.Engine.EngineProbe;
 
 namespace FireRender.Tests.Engine
 {
@@ -105,21 +104,6 @@ namespace FireRender.Tests.Engine
             Assert.Equal((width, height), (size.Item1, size.Item2));
         }
 
-        /// <summary>
-        /// Width and height of the COLOR buffer and the number of floats read from it (0 before a
-        /// resolve).
-        /// </summary>
-        private static (int, int, int) ColorSize(RendererHarness harness)
-        {
-            var size = (0, 0, 0);
-            harness.Systems.FrameBuffers.Acquire(a =>
-            {
-                var data = a.GetAovData128(Rpr.Aov.COLOR);
-                size = (data.Width, data.Height, data.Pixels?.Length ?? 0);
-            });
-            return size;
-        }
-
         internal static bool Until(Func<bool> condition)
         {
             var until = DateTime.Now.AddSeconds(10);
@@ -132,35 +116,6 @@ namespace FireRender.Tests.Engine
                 Thread.Sleep(10);
             }
             return true;
-        }
-
-        /// <summary>
-        /// The values the renderer holds for the named context parameters (null when not set).
-        /// </summary>
-        internal static object[] Parameters(IntPtr context, params string[] names)
-        {
-            var count = Marshal.AllocHGlobal(8);
-            try
-            {
-                Rpr.ContextGetInfo(context, Rpr.ContextInfo.PARAMETER_COUNT, 8, count, IntPtr.Zero);
-                var values = new object[names.Length];
-                for (var i = 0; i < Marshal.ReadInt64(count); i++)
-                {
-                    var index = Array.IndexOf(names, Rpr.ContextGetStringParameterInfo(context, i, Rpr.ParameterInfo.NAME_STRING));
-                    if (index >= 0)
-                    {
-                        var type = (Rpr.ParameterType)Rpr.ContextGetUintParameterInfo(context, i, Rpr.ParameterInfo.TYPE);
-                        values[index] = type == Rpr.ParameterType.FLOAT ? Rpr.ContextGetFloatParameterInfo(context, i, Rpr.ParameterInfo.VALUE)
-                            : type == Rpr.ParameterType.UINT ? (object)Rpr.ContextGetUintParameterInfo(context, i, Rpr.ParameterInfo.VALUE)
-                            : Rpr.ContextGetStringParameterInfo(context, i, Rpr.ParameterInfo.VALUE);
-                    }
-                }
-                return values;
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(count);
-            }
         }
     }
 }
