@@ -614,13 +614,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 		public static Status CameraSetOrthoWidth(IntPtr camera, float width) => Set(camera, "orthowidth", width);
 
-		public static Status CameraSetOrthoHeight(IntPtr camera, float height) => Set(camera, "orthoheight", height);
-
-		public static Status CameraSetFocalLength(IntPtr camera, float focalLength) => Set(camera, "focallength", focalLength);
-
 		public static Status CameraSetFocusDistance(IntPtr camera, float distance) => Set(camera, "focusdistance", distance);
-
-		public static Status CameraSetFStop(IntPtr camera, float fstop) => Set(camera, "fstop", fstop);
 
 		#endregion
 
