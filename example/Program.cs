@@ -109,7 +109,7 @@ namespace FireRender.Example
 			events.Publish(new LightsChanged(new[]
 			{
 				new LightData { Type = LightTypes.Point, Name = "key", Intensity = 100, Color = new Color(1, 0.9f, 0.8f, 1), Position = new Vector3(2, 3, 2) },
-				new LightData { Type = LightTypes.Environment, Name = "fill", Intensity = 0.05f, Color = new Color(0.8f, 0.9f, 1, 1), Direction = new Vector3(-1, -1, -1), IsViewIndependent = true },
+				new LightData { Type = LightTypes.Environment, Name = "fill", Intensity = 0.05f, Color = new Color(0.8f, 0.9f, 1, 1), Direction = new Vector3(-1, -1, -1).Normalized, IsViewIndependent = true },
 			}));
 
 			var eye = new Vector3(0, 1.5, 4);
@@ -119,7 +119,8 @@ namespace FireRender.Example
 				Position = eye,
 				Direction = direction,
 				UpDirection = Vector3.YAxis,
-				Orientation = new Matrix(Matrix.LookAt(-direction, eye)),
+				// World to view: the inverse of the camera's own placement.
+				Orientation = new Matrix(Matrix.LookAt(-direction, eye)).Inverse(),
 				IsPerspective = true,
 				SensorSizeWidth = 36,
 				SensorSizeHeight = 24,

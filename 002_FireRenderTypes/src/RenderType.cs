@@ -2,15 +2,15 @@ namespace FireRender.Types
 {
     /// <summary>
     /// Device choice for rendering, stored by name in the user settings. GPU0 to GPU7 pick one
-    /// device; SingleGPU uses all GPUs and HybridGPU all GPUs plus the CPU.
+    /// device; SingleGPU, also named GPU, uses all GPUs and HybridGPU all GPUs plus the CPU.
     /// </summary>
     public enum RenderType
     {
-        GPU,
         CPU,
         CpuSinglePrecision,
         CpuDoublePrecision,
         SingleGPU,
+        GPU = SingleGPU,
         HybridGPU,
         GPU0,
         GPU1,

@@ -11,7 +11,8 @@ namespace FireRender.Types
     public enum EnvironmentType
     {
         Sky,
-        DynamicSky
+        DynamicSky,
+        Image
     }
 
     public enum BackgroundTypes

@@ -360,12 +360,13 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 
 			unsafe
 			{
-				fixed (float* verticesPtr = &vertices[0], normalsPtr = &normals[0])
+				fixed (float* verticesPtr = &vertices[0], normalsPtr = &normals[0], uvPtr = uv)
 				{
+					// Two-float UVs, stride 8; a mesh without them pins null.
 					Rpr.ContextCreateMesh(context.Ptr,
 						verticesPtr, vertexCount, 12,
 						normalsPtr, vertexCount, 12,
-						null, 0, 0,
+						uvPtr, vertexCount, 8,
 						vertexIndices, 4, vertexIndices, 4,
 						vertexIndices, 4,
 						numFaceVertices, triCount,

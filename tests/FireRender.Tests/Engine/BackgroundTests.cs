@@ -64,19 +64,26 @@ namespace FireRender.Tests.Engine
         }
 
         [Fact]
-        public void EnvironmentImageScalesWithTheMultiplierAndWithoutAFileIsBlack()
+        public void EnvironmentImageTurnsByItsRotationOrTheSunAndScalesWithTheMultiplier()
         {
+            using (var trace = new EngineProbe.Trace())
             using (var harness = new RendererHarness())
             {
-                var environment = new BackgroundData { EnvType = EnvironmentType.DynamicSky, EnvImage = _image };
+                var environment = new BackgroundData { EnvType = EnvironmentType.Image, EnvImage = _image, EnvRotation = 90 };
                 Background(harness, environment);
                 EngineProbe.AssertRgb(0, 0.2f, 1, EngineProbe.Pixel(harness, Rpr.Aov.COLOR), 0.01f);
+                Assert.Equal((float[])Matrix.RotationByYGenerate(90), EnvironmentTransform(trace), new EngineProbe.Near());
 
                 EngineProbe.Render(harness, settings: Multiplier(2));
                 EngineProbe.AssertRgb(0, 0.4f, 2, EngineProbe.Pixel(harness, Rpr.Aov.COLOR), 0.01f);
 
+                // A dynamic sky turns with the sun instead of its rotation.
+                Background(harness, new BackgroundData { EnvType = EnvironmentType.DynamicSky, EnvImage = _image, EnvRotation = 90 });
+                var sun = (float)-Maths.ToDegrees(RprHelper.getSunAzimuth());
+                Assert.Equal((float[])Matrix.RotationByYGenerate(sun), EnvironmentTransform(trace), new EngineProbe.Near());
+
                 // Without a file the environment is a colour light, which the engine makes black.
-                Background(harness, new BackgroundData { EnvType = EnvironmentType.DynamicSky, EnvImage = _image + ".missing" }, Multiplier(2));
+                Background(harness, new BackgroundData { EnvType = EnvironmentType.Image, EnvImage = _image + ".missing" }, Multiplier(2));
                 EngineProbe.AssertRgb(0, 0, 0, EngineProbe.Pixel(harness, Rpr.Aov.COLOR));
             }
         }
@@ -109,7 +116,7 @@ namespace FireRender.Tests.Engine
                 Assert.StartsWith("SceneDetachLight", trace.Lines().Last(l => l.StartsWith("Scene") && l.EndsWith($", {sun.Key})")));
 
                 // An image environment replaces the sky and drops the sun.
-                Background(harness, new BackgroundData { EnvType = EnvironmentType.DynamicSky, EnvImage = _image }, Multiplier(2));
+                Background(harness, new BackgroundData { EnvType = EnvironmentType.Image, EnvImage = _image }, Multiplier(2));
                 EngineProbe.AssertRgb(0, 0.4f, 2, EngineProbe.Pixel(harness, Rpr.Aov.COLOR), 0.01f);
             }
         }
@@ -139,6 +146,12 @@ namespace FireRender.Tests.Engine
         private static void Background(RendererHarness harness, BackgroundData data, SceneSettingsData settings = null, Action change = null)
         {
             EngineProbe.Render(harness, () => { change?.Invoke(); harness.Publish(new BackgroundDataChanged(data)); }, settings);
+        }
+
+        private static float[] EnvironmentTransform(EngineProbe.Trace trace)
+        {
+            var light = trace.Calls("EnvironmentLightSetImage").Last().Key;
+            return trace.Calls("LightSetTransform").Last(c => c.Key == light).Value;
         }
 
         private static SceneSettingsData Multiplier(double multiplier)

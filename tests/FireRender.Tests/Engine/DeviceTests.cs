@@ -22,11 +22,12 @@ namespace FireRender.Tests.Engine
         {
             Probe(new[] { "Test Pro W1", "Generic GPU" }, probe =>
             {
-                Assert.Equal(new[] { $"All GPUs|SingleGPU|{Gpu0 | Gpu1}|True", $"Test Pro W1|GPU0|{Gpu0}|True",
+                Assert.Equal(new[] { $"All GPUs|{RenderType.SingleGPU}|{Gpu0 | Gpu1}|True", $"Test Pro W1|GPU0|{Gpu0}|True",
                     $"Generic GPU|GPU1|{Gpu1}|False", $"CPU|CPU|{Cpu}|True" }, probe.Devices(true));
                 Assert.Equal(new[] { "All GPUs", "Test Pro W1", "CPU" }, probe.Devices(false).Select(d => d.Split('|')[0]));
 
-                Assert.Equal($"{Gpu0 | Gpu1}|SingleGPU|SingleGPU", probe.CreationFlag(RenderType.SingleGPU));
+                // the default choice is all GPUs
+                Assert.Equal($"{Gpu0 | Gpu1}|{RenderType.SingleGPU}|{RenderType.SingleGPU}", probe.CreationFlag(new SettingsData().RenderingType));
                 Assert.Equal($"{Gpu1}|GPU1|GPU1", probe.CreationFlag(RenderType.GPU1));
                 Assert.Equal($"{Cpu}|CPU|CPU", probe.CreationFlag(RenderType.CPU));
                 // a device that is gone: the choice turns to the CPU, in the settings and in the registry
@@ -39,7 +40,7 @@ namespace FireRender.Tests.Engine
         {
             Probe(new[] { "Generic GPU", null, "No Device Found", "Other GPU" }, probe =>
             {
-                Assert.Equal(new[] { $"All GPUs|SingleGPU|{Gpu0 | (uint)Rpr.CreationFlags.ENABLE_GPU3}|False",
+                Assert.Equal(new[] { $"All GPUs|{RenderType.SingleGPU}|{Gpu0 | (uint)Rpr.CreationFlags.ENABLE_GPU3}|False",
                     $"Generic GPU|GPU0|{Gpu0}|False", $"Other GPU|GPU3|{(uint)Rpr.CreationFlags.ENABLE_GPU3}|False",
                     $"CPU|CPU|{Cpu}|True" }, probe.Devices(true));
                 Assert.Equal(new[] { $"CPU|CPU|{Cpu}|True" }, probe.Devices(false));
@@ -52,13 +53,13 @@ namespace FireRender.Tests.Engine
             Probe(new string[0], probe =>
             {
                 Assert.Equal(new[] { $"CPU|CPU|{Cpu}|True" }, probe.Devices(true));
-                // the default choice names no device
+                // without a GPU the default choice falls back to the CPU
                 Assert.Equal($"{Cpu}|CPU|CPU", probe.CreationFlag(new SettingsData().RenderingType));
             });
 
             Probe(new[] { "Test RX 1", null, "Test Pro W2" }, probe =>
             {
-                Assert.Equal($"{Gpu0 | Gpu2}|SingleGPU|SingleGPU", probe.CreationFlag(RenderType.SingleGPU));
+                Assert.Equal($"{Gpu0 | Gpu2}|{RenderType.SingleGPU}|{RenderType.SingleGPU}", probe.CreationFlag(RenderType.SingleGPU));
                 // every device certified: the check changes nothing
                 Assert.Equal("GPU2|True", probe.DeviceCheck(RenderType.GPU2, report: true));
             });

@@ -161,11 +161,11 @@ namespace FireRender.Tests.Engine
         /// <summary>
         /// An unindexed list of triangles in the z = 0 plane, facing +z.
         /// </summary>
-        public static MeshData Triangles(int id, string group, string name, int count, MaterialData? material, Matrix transform = null, uint rprId = 0)
+        public static MeshData Triangles(int id, string group, string name, int count, MaterialData? material, Matrix transform = null, uint rprId = 0, float[] uv = null)
         {
             var vertices = Enumerable.Range(0, count * 9).Select(i => i % 3 == 2 ? 0f : i % 9 == 3 || i % 9 == 7 ? 1f : 0f).ToArray();
             var normals = Enumerable.Range(0, count * 9).Select(i => i % 3 == 2 ? 1f : 0f).ToArray();
-            return new MeshData(id, rprId, group, name: name, vertices: vertices, normals: normals, material: material, transform: transform);
+            return new MeshData(id, rprId, group, name: name, vertices: vertices, normals: normals, uV: uv, material: material, transform: transform);
         }
 
         /// <summary>

@@ -28,8 +28,8 @@ namespace FireRender.Tests.Engine
                 EngineProbe.Render(harness);
                 EngineProbe.Render(harness, () =>
                 {
-                    model.AddMeshData(Mesh.Triangles(1, "list", "list", 2, Red, rprId: 4));
-                    // Strips of 4 and 3 vertices give 2 + 1 triangles, with and without UVs.
+                    // Lists and strips, with and without UVs: strips of 4 and 3 vertices give 2 + 1 triangles.
+                    model.AddMeshData(Mesh.Triangles(1, "list", "list", 2, Red, rprId: 4, uv: new float[12]));
                     model.AddMeshData(new MeshData(1, groupId: "strip", name: "strip", material: Red,
                         triStripInfo: new SWTriStripInfo(strip, strip, new float[14], new[] { 4, 3 })));
                     model.AddMeshData(new MeshData(2, groupId: "strip", name: "strip-nouv", material: Red,
@@ -40,7 +40,7 @@ namespace FireRender.Tests.Engine
                 Assert.Equal(1, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
 
                 var graph = new NodeGraph(trace);
-                Assert.Equal(new[] { "[6 6 0 2]", "[7 7 7 3]", "[7 7 0 3]", "[3 3 0 1]" },
+                Assert.Equal(new[] { "[6 6 6 2]", "[7 7 7 3]", "[7 7 0 3]", "[3 3 0 1]" },
                     graph.Args("ContextCreateMesh", 2).Select(a => a[1]));
                 var list = graph.Named("list");
                 var lamp = graph.Named("lamp");
