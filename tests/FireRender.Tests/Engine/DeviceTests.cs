@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types;
 using FireRender.Types.Data;
@@ -9,13 +11,14 @@ namespace FireRender.Tests.Engine
 {
     /// <summary>
     /// Job 13: render devices read from the renderer's GPU slots, the creation flag of the saved
-    /// choice and the fallback to the CPU. The device list is kept once per process, so each case
-    /// probes in an application domain of its own with the GPU names it sets.
+    /// choice and the fallback to the CPU. The device list is kept once per process, so each probe
+    /// sets its GPU names and clears RprDevices' cached list and flags first.
     /// </summary>
     public class DeviceTests
     {
         private const uint Gpu0 = (uint)Rpr.CreationFlags.ENABLE_GPU0, Gpu1 = (uint)Rpr.CreationFlags.ENABLE_GPU1;
         private const uint Gpu2 = (uint)Rpr.CreationFlags.ENABLE_GPU2, Cpu = (uint)Rpr.CreationFlags.ENABLE_CPU;
+        private const BindingFlags NonPublic = BindingFlags.NonPublic | BindingFlags.Static;
 
         [Fact]
         public void DevicesListAllGpusFirstAndCpuLastAndAMissingChoiceFallsBackToCpu()
@@ -66,42 +69,54 @@ namespace FireRender.Tests.Engine
         }
 
         /// <summary>
-        /// Runs the checks against RprDevices in a new application domain whose renderer reports
-        /// the given GPU names; the registry settings are put back afterwards.
+        /// Runs the checks against RprDevices with a fresh device list from a renderer that reports
+        /// the given GPU names; the registry settings and the GPU names are put back afterwards.
         /// </summary>
         private static void Probe(string[] gpuNames, Action<DeviceProbe> checks)
         {
-            var domain = AppDomain.CreateDomain("devices", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            var probe = new DeviceProbe();
+            probe.Start(gpuNames);
             try
             {
-                var probe = (DeviceProbe)domain.CreateInstanceAndUnwrap(typeof(DeviceProbe).Assembly.FullName, typeof(DeviceProbe).FullName);
-                probe.Start(gpuNames);
-                try
-                {
-                    checks(probe);
-                }
-                finally
-                {
-                    probe.RestoreSettings();
-                }
+                checks(probe);
             }
             finally
             {
-                AppDomain.Unload(domain);
+                probe.RestoreSettings();
             }
         }
 
-        public class DeviceProbe : MarshalByRefObject
+        public class DeviceProbe
         {
             private SettingsData _saved;
+            private string[] _savedGpuNames;
 
             public void Start(string[] gpuNames)
             {
                 _saved = SettingsData.LoadFromRegistry();
-                Rpr.GpuNames = gpuNames;
+                _savedGpuNames = Rpr.GpuNames;
+                UseGpus(gpuNames);
             }
 
-            public void RestoreSettings() => SettingsData.WriteToRegistry(_saved);
+            public void RestoreSettings()
+            {
+                SettingsData.WriteToRegistry(_saved);
+                UseGpus(_savedGpuNames);
+            }
+
+            /// <summary>
+            /// Sets the renderer's GPU names and clears RprDevices' cached list and flags, so they are read again.
+            /// </summary>
+            private static void UseGpus(string[] gpuNames)
+            {
+                Rpr.GpuNames = gpuNames;
+                var devices = typeof(RprDevices);
+                var read = (Func<IEnumerable<RprRenderDevice>>)Delegate.CreateDelegate(typeof(Func<IEnumerable<RprRenderDevice>>),
+                    devices.GetMethod("ReadRenderDevices", NonPublic));
+                devices.GetField("renderDevices", NonPublic).SetValue(null, new Lazy<IEnumerable<RprRenderDevice>>(read));
+                devices.GetField("allGPUsFlag", NonPublic).SetValue(null, null);
+                devices.GetField("allGPUsPlusCPUFlag", NonPublic).SetValue(null, null);
+            }
 
             public string[] Devices(bool allowUncertified) => RprDevices.GetRenderDevices(allowUncertified)
                 .Select(d => $"{d.Name}|{d.RenderType}|{d.Flag}|{d.IsWhiteListed}").ToArray();
