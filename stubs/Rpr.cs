@@ -939,7 +939,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 			int[] texcoordIndices, int texcoordIndexStride,
 			int[] numFaceVertices, long numFaces, out IntPtr mesh)
 		{
-			var counts = new[] { numVertices, numNormals, texcoords == null ? 0 : numTexcoords, numFaces };
+			var counts = new[] { numVertices, normals == null ? 0 : numNormals, texcoords == null ? 0 : numTexcoords, numFaces };
 			return Create(context, new Entity { Values = { ["counts"] = counts } }, out mesh, counts);
 		}
 

@@ -99,14 +99,19 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 			var apiNames = new[] { "SolidWorks" };
 			var apiValues = new[] { 1 };
 			// Four bytes hold the single int value passed as a custom export parameter. The buffer
-			// is freed after the export call returns.
+			// is freed after the export call returns or throws.
 			var ptrToApiValues = Marshal.AllocHGlobal(4);
-			Marshal.Copy(apiValues, 0, ptrToApiValues, 1);
+			try
+			{
+				Marshal.Copy(apiValues, 0, ptrToApiValues, 1);
 
-			// The count 1 must match the lengths of both apiNames and apiValues.
-			RprLoadStore.Export(path, Ptr, Scene.Ptr, 1, apiNames, ptrToApiValues);
-
-			Marshal.FreeHGlobal(ptrToApiValues);
+				// The count 1 must match the lengths of both apiNames and apiValues.
+				RprLoadStore.Export(path, Ptr, Scene.Ptr, 1, apiNames, ptrToApiValues);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(ptrToApiValues);
+			}
 		}
 
 		/// <summary>
@@ -181,11 +186,12 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 		private void Initialize()
 		{
 			var settings = SettingsData.LoadFromRegistry();
-			// Both CPU precision modes count as CPU rendering.
-			IsUsingCpu = settings.RenderingType == RenderType.CpuDoublePrecision || settings.RenderingType == RenderType.CpuSinglePrecision;
 			_interactiveAASamples = settings.InteractiveAASamples;
 
 			var creationFlags = RprDevices.GetCreationFlag(settings);
+			// Read after GetCreationFlag, which may fall back to the CPU. The CPU and both CPU
+			// precision modes count as CPU rendering.
+			IsUsingCpu = settings.RenderingType == RenderType.CPU || settings.RenderingType == RenderType.CpuDoublePrecision || settings.RenderingType == RenderType.CpuSinglePrecision;
 			var pluginPath = Path.Combine(IoUtils.GetExecutingDirectory(), "Tahoe64.dll");
 
 			var plugin = Rpr.RegisterPlugin(pluginPath);

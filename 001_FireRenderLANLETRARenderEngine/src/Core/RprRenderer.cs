@@ -48,7 +48,9 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 		}
 
 		/// <summary>
-		/// Does nothing unless Initialize has completed, so calling it twice is harmless.
+		/// Does nothing unless Initialize has completed, so calling it twice is harmless. The render
+		/// thread is stopped first (given five seconds to end its pass), so it no longer uses the
+		/// context and systems disposed here.
 		/// </summary>
 		public void Dispose()
 		{
@@ -57,6 +59,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 				return;
 			}
 
+			Terminate(5000);
 			IsInitialized = false;
 
 			TerminatingEvent?.Invoke(this);
@@ -140,11 +143,13 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 		public void Stop()
 		{
-			if (!IsStarted)
+			// A start still pending on the render thread is cancelled as well.
+			if (!IsStarted && !_starting)
 			{
 				return;
 			}
 
+			_starting = false;
 			IsStarted = false;
 			ResetRenderCompletion();
 			ResetAutosaveTime();

@@ -228,7 +228,9 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
             ObjectDelete(ref _ptr);
             ObjectDelete(ref _resolvedPtr);
 
+            // The cache is rebuilt on the next read.
             _pixels = null;
+            _pixelsInvalid = true;
         }
 
         private void UpdatePixels128()

@@ -52,9 +52,9 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         /// </summary>
         public Color GetColorN(double nx, double ny)
         {
-            // A coordinate of exactly 1.0 maps to Width or Height, which is one past the last
-            // pixel and indexes out of range.
-            return GetColor((int) (nx * Width), (int)(ny * Height));
+            // A coordinate of exactly 1.0 maps to Width or Height, one past the last pixel, so it
+            // is held to the last pixel.
+            return GetColor(Math.Min((int) (nx * Width), Width - 1), Math.Min((int)(ny * Height), Height - 1));
         }
         
         /// <summary>
@@ -71,7 +71,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         /// </summary>
         public Vector3 GetValueN(double nx, double ny)
         {
-            return GetValue((int) (nx * Width), (int) (ny * Height));
+            return GetValue(Math.Min((int) (nx * Width), Width - 1), Math.Min((int) (ny * Height), Height - 1));
         }
         
         /// <summary>
@@ -81,9 +81,10 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         {
             var v = GetValue(x, y);
             // Normals are stored in the 0..1 range, so 0.5 is subtracted from each channel to
-            // centre them on zero before normalizing. A zero or invalid vector is returned
-            // unchanged, which avoids dividing by zero.
-            return (v.IsValid && v.Length > 0) ? (v - new Vector3(0.5f, 0.5f, 0.5f)).Normalized : v;
+            // centre them on zero before normalizing. An invalid vector, or one that centres on
+            // zero, is returned unchanged, which avoids dividing by zero.
+            var centred = v - new Vector3(0.5f, 0.5f, 0.5f);
+            return (v.IsValid && centred.Length > 0) ? centred.Normalized : v;
         }
         
         /// <summary>
@@ -91,7 +92,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         /// </summary>
         public Vector3 GetNormalN(double nx, double ny)
         {
-            return GetNormal((int) (nx * Width), (int) (ny * Height));
+            return GetNormal(Math.Min((int) (nx * Width), Width - 1), Math.Min((int) (ny * Height), Height - 1));
         }
 
         /// <summary>
@@ -110,7 +111,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         
         public uint GetUintN(double nx, double ny)
         {
-            return GetUint((int) (nx * Width), (int) (ny * Height));
+            return GetUint(Math.Min((int) (nx * Width), Width - 1), Math.Min((int) (ny * Height), Height - 1));
         }
     }
 }

@@ -315,6 +315,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         {
             // The returned light, lit by the inverted copy, overrides refraction and transparency.
             var result = new EnvironmentLight(IntPtr.Zero, IntPtr.Zero);
+            var pixelOperation = ImageReader.PixelOperation;
 
             try
             {
@@ -323,7 +324,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 // applied, once inverted.
                 if (image == IntPtr.Zero)
                 {
-                    // Reader settings persist on the shared reader after this call.
+                    // The shared reader's operation is put back afterwards, so later loads keep it.
                     ImageReader.PixelOperation = TypeOfPixelOperation.PO_SET_BRIGHTNESS;
                     ImageReader.ImageBrightness = brightness;
                     image = ImageReader.GetImage(context, fileName, false);
@@ -354,6 +355,10 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             catch (Exception ex)
             {
                 Log.Error("Unable to apply background image", ex, true);
+            }
+            finally
+            {
+                ImageReader.PixelOperation = pixelOperation;
             }
 
             return result;
@@ -434,9 +439,8 @@ namespace FireRender.LANLETRA.RenderEngine.Images
 
                 if (result.Image != IntPtr.Zero)
                 {
-                    // The image is deleted here even if the caller passed it in and it is also
-                    // held in imageList.
-                    Rpr.ObjectDelete(ref result.Image);
+                    // Removed from imageList as well, so freeing the list does not delete it again.
+                    imageList.DestroyRemove(result.Image);
                 }
 
                 // On failure an empty result is returned, with both handles zero.

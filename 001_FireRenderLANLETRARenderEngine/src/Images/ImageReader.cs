@@ -34,10 +34,10 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         /// </summary>
         public float ImageBrightness { get; set; }
         /// <summary>
-        /// Keyed by the hash code of the file name, not the name itself. Entries are only added
-        /// here, never removed.
+        /// Keyed by the file name with the inversion and mirroring it was loaded with. Entries are
+        /// only added here, never removed.
         /// </summary>
-        private Dictionary<int, IntPtr> imagesCache = new Dictionary<int, IntPtr>();
+        private Dictionary<string, IntPtr> imagesCache = new Dictionary<string, IntPtr>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="T:FireRender.LANLETRA.RenderEngine.Images.ImageReader"/> class.
@@ -278,10 +278,10 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             // A null or whitespace name returns IntPtr.Zero and leaves the cache untouched.
             if (!string.IsNullOrWhiteSpace(fileName))
             {
-                int fileNameHash = fileName.GetHashCode();
-                if (useCache && imagesCache.ContainsKey(fileNameHash)) 
+                string cacheKey = fileName + "|" + isInverse + "|" + isMirror;
+                if (useCache && imagesCache.ContainsKey(cacheKey)) 
                 {
-                    iblimg = imagesCache[fileNameHash];
+                    iblimg = imagesCache[cacheKey];
                 }
                 else 
                 {
@@ -324,7 +324,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                     }
                     // Only the fully processed, non-zero handle is stored.
                     if (iblimg != IntPtr.Zero & useCache) {
-                        imagesCache[fileNameHash] = iblimg;
+                        imagesCache[cacheKey] = iblimg;
                     }
                 }
             }

@@ -104,6 +104,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
 
         public override void Dispose()
         {
+            Renderer.Systems.Cameras.ChangedEvent -= OnCamerasChanged;
             CleanUpResources();
             base.Dispose();
         }
@@ -120,18 +121,21 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 return RefreshFlags.None;
 
             BackgroundData backgroundData;
+            bool recreateBackground;
 
             lock (Lock)
             {
                 // Cloned under the lock so handlers can replace _backgroundData while this runs.
                 // CreateBackground writes EnvColor and TopGradientColor into the clone, not the
-                // stored data.
+                // stored data. The rebuild request is taken with it, so a later one stays pending.
                 backgroundData = (BackgroundData)_backgroundData.Clone();
+                recreateBackground = _recreateBackground;
+                _recreateBackground = false;
             }
 
             // A full rebuild replaces the lights. Otherwise only brightness, transform and sun
             // colour are pushed to the existing ones.
-            if (_recreateBackground)
+            if (recreateBackground)
             {
                 CreateBackground(backgroundData);
             }
@@ -195,7 +199,10 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 if (_resolutionHeight != resolution.Height)
                 {
                     _resolutionHeight = resolution.Height;
-                    _recreateBackground = true;
+                    lock (Lock)
+                    {
+                        _recreateBackground = true;
+                    }
                     changed = true;
                 }
             }
@@ -226,8 +233,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
 
         void CreateBackground(BackgroundData bk)
         {
-            // Cleared before the null check, so a null background still consumes the request.
-            _recreateBackground = false;
+            // Apply has already taken the request, so a null background still consumes it.
             if (bk == null)
                 return;
 

@@ -53,6 +53,7 @@ namespace FireRender.LANLETRA.RenderEngine.Lights
         /// </summary>
         public override void Dispose()
         {
+            Renderer.Systems.Cameras.ChangedEvent -= OnCamerasChanged;
             // Lights are disposed, which detaches them from the scene, but the list is not
             // cleared.
             foreach (var rprLight in _lights)

@@ -22,7 +22,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// <param name="index"></param>
         public DecalShaders GetDecalShaders(int index)
         {
-            if (Decals.Count <= index)
+            while (Decals.Count <= index)
             {
                 Decals.Add(new DecalShaders());
             }

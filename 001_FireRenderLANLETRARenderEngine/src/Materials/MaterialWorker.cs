@@ -396,7 +396,11 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 // relative to the host executable's folder.
                 if (matData.ShaderName.IndexOf("burnished", StringComparison.OrdinalIgnoreCase) >= 0 && String.IsNullOrEmpty(matData.BumpOrNormalTextureFilename))
                 {
-                    var dir = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                    string dir;
+                    using (var process = Process.GetCurrentProcess())
+                    {
+                        dir = System.IO.Path.GetDirectoryName(process.MainModule.FileName);
+                    }
                     matData = MaterialData.SetBumpOrNormalTextureFilename(matData, System.IO.Path.Combine(dir, "data\\Images\\textures\\metal\\brushed\\burnished.jpg"));
                 }
             }
@@ -404,17 +408,15 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             var isGlassy = matData.FileName.IndexOf("Glass", StringComparison.OrdinalIgnoreCase) >= 0;
 
             // Non-glass materials, and glass with an index of refraction below 1, count as valid;
-            // only glass with a usable IOR reaches the branch that may use a refraction node.
+            // glass with a usable IOR is valid too unless it is thick glass, a gemstone or a
+            // liquid, which take a refraction node.
             if (!isGlassy || matData.IndexOfRefraction < 1)
             {
                 valid = true;
             }
             else
             {
-                if (valid)
-                {
-                    valid = matData.ShaderName.IndexOf("thickglass", StringComparison.OrdinalIgnoreCase) < 0;
-                }
+                valid = matData.ShaderName.IndexOf("thickglass", StringComparison.OrdinalIgnoreCase) < 0;
 
                 if (valid)
                 {
@@ -973,9 +975,6 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 // Alternatively we could clear out blends in/out and only Detach/Attach (instead of destroy/create)
                 shaders.Reinitialize(_matsys, _shaders);
             }
-            shaders.Data = data;
-            shaders.Mapping = mapping;
-            shaders.Input = input;
 
             string colorImage = data.FullColorImagePath;
             string maskImage = data.FullMaskImagePath;
@@ -1000,6 +999,11 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             {
                 return input;
             }
+
+            // Recorded only once the decal is built, so a skipped decal is tried again next pass.
+            shaders.Data = data;
+            shaders.Mapping = mapping;
+            shaders.Input = input;
 
             shaders.Initialize(_matsys, _shaders); // Initialize shaders if not initialized
 

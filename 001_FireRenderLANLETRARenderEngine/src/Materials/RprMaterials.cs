@@ -186,20 +186,23 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 }
             }
 
-            // Equals is called on the new object, so a null _childDecalsData on the first message
-            // simply counts as a change.
-            if (childDecalsData.Equals(_childDecalsData))
+            lock (Lock)
             {
-                // Unchanged child decals skip the merge and restart.
-                return; // Its equal
-            }
+                // Equals is called on the new object, so a null _childDecalsData on the first
+                // message simply counts as a change.
+                if (childDecalsData.Equals(_childDecalsData))
+                {
+                    // Unchanged child decals skip the merge and restart.
+                    return; // Its equal
+                }
 
-            _childDecalsData = childDecalsData;
-            MergeChildDecals();
-            // Child updates are not user edits, so they cancel any pending interactive request
-            // instead of starting one.
-            DecalsChanged(interactive: false);
-            Changed();
+                _childDecalsData = childDecalsData;
+                MergeChildDecals();
+                // Child updates are not user edits, so they cancel any pending interactive
+                // request instead of starting one.
+                DecalsChanged(interactive: false);
+                Changed();
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using FireRender.Types.Data;
 
 namespace FireRender.LANLETRA.RenderEngine.Materials
@@ -29,7 +30,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
 
                 for (var i = 0; i < rgb.Length; i++)
                 {
-                    rgb[i] = double.Parse(valueStrings[i]);
+                    rgb[i] = double.Parse(valueStrings[i], CultureInfo.InvariantCulture);
                 }
 
                 Color = new ColorData(rgb);

@@ -51,9 +51,11 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 {
                     // Try to look for a bitmap that contains as many words as are in the sldmat location
                     var searchPath = split[0] + "data\\Images\\textures\\" + split[1];
-                    // The file names are matched without their folders, so an image found in a
-                    // subfolder is later joined straight onto searchPath.
-                    var allImages = Directory.EnumerateFiles(searchPath, "*", SearchOption.AllDirectories).Select(f => Path.GetFileName(f));
+                    // Paths are kept relative to searchPath, so an image found in a subfolder keeps
+                    // its folder when joined back onto searchPath. A missing folder has no images.
+                    var allImages = Directory.Exists(searchPath)
+                        ? Directory.EnumerateFiles(searchPath, "*", SearchOption.AllDirectories).Select(f => f.Substring(searchPath.Length + 1))
+                        : Enumerable.Empty<string>();
 
                     var swComponents = swMaterialName.Split(' ');
                     var bestOptionNumMatches = 0;

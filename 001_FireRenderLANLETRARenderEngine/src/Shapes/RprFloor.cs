@@ -47,6 +47,7 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 
 		public override void Dispose()
 		{
+			Renderer.Systems.Settings.Floor.ChangedEvent -= OnFloorSettingsChanged;
 			base.Dispose();
 
 			_shapes.ForEach(s => s.Dispose());
@@ -155,33 +156,36 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 			if (_floorData == null)
 				return;
 
-			var hideChanged = false;
-			// Compares only Y, which fits a horizontal floor through NormalOrigin.
-			if (message.Camera.Position.Y < _floorData.NormalOrigin.Y)
+			lock (Lock)
 			{
-				// camera under the floor
-				if (!_hide)
+				var hideChanged = false;
+				// Compares only Y, which fits a horizontal floor through NormalOrigin.
+				if (message.Camera.Position.Y < _floorData.NormalOrigin.Y)
 				{
-					_hide = true;
-					hideChanged = true;
+					// camera under the floor
+					if (!_hide)
+					{
+						_hide = true;
+						hideChanged = true;
+					}
 				}
-			}
-			else
-			{
-				// camera is over the floor
-				if (_hide)
+				else
 				{
-					_hide = false;
-					hideChanged = true;
+					// camera is over the floor
+					if (_hide)
+					{
+						_hide = false;
+						hideChanged = true;
+					}
 				}
-			}
 
-			// In interactive mode the floor stays visible, so a hide change is only recorded for
-			// later.
-			if (hideChanged && !_interactive)
-			{
-				_visibilityChanged = true;
-				Changed();
+				// In interactive mode the floor stays visible, so a hide change is only recorded
+				// for later.
+				if (hideChanged && !_interactive)
+				{
+					_visibilityChanged = true;
+					Changed();
+				}
 			}
 		}
 

@@ -155,10 +155,10 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 				_changes.VisibilityChanges.ForEach(c => ApplyChange(c));
 				_changes.MaterialChanges.ForEach(c => ApplyChange(c));
 				_changes.TransformChanges.ForEach(c => ApplyChange(c));
-			}
 
-			// Cleared outside the lock; a change set stored during the gap is dropped.
-			_changes = null;
+				// Cleared under the lock, so a change set stored meanwhile waits for the next pass.
+				_changes = null;
+			}
 		}
 
 		private void ApplyChange(VisibilityChange change)
@@ -317,22 +317,22 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 			var triCount = (int) tri.trianglesInIndexBuffer;
 			var numFaceVertices = Enumerable.ToArray(Enumerable.Repeat(3, triCount));
 
-			// All three streams start at the first strip's vertex offset; normals are pinned
-			// without a null check.
+			// All three streams start at the first strip's vertex offset; a mesh without normals
+			// passes null for them, as for UVs.
 			var srcVertex = tri.vertexStripVertexDataOffsets[0];
 
 			unsafe
 			{
-				fixed (float* vertPtr = &vertices[srcVertex], normalPtr = &normals[srcVertex],
+				fixed (float* vertPtr = &vertices[srcVertex], normalPtr = normals,
 					uvPtr = &uvs[0])
 				{
 					// Strides are 12 bytes for three-float positions and normals and 8 for
 					// two-float UVs; the index buffer is shared by all streams.
 					Rpr.ContextCreateMesh(context.Ptr,
 						vertPtr, numVertices, 12,
-						normalPtr, numVertices, 12,
+						normals == null ? null : &normalPtr[srcVertex], numVertices, 12,
 						uvs == dummyUvs ? null : &uvPtr[srcVertex], numVertices, 8,
-						buffer.BaseIntArray, 4, buffer.BaseIntArray, 4,
+						buffer.BaseIntArray, 4, normals == null ? null : buffer.BaseIntArray, 4,
 						uvs == dummyUvs ? null : buffer.BaseIntArray, 4, numFaceVertices, triCount,
 						out _ptr);
 
@@ -360,9 +360,9 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 
 			unsafe
 			{
-				fixed (float* verticesPtr = &vertices[0], normalsPtr = &normals[0], uvPtr = uv)
+				fixed (float* verticesPtr = &vertices[0], normalsPtr = normals, uvPtr = uv)
 				{
-					// Two-float UVs, stride 8; a mesh without them pins null.
+					// Two-float UVs, stride 8; a mesh without them, or without normals, pins null.
 					Rpr.ContextCreateMesh(context.Ptr,
 						verticesPtr, vertexCount, 12,
 						normalsPtr, vertexCount, 12,

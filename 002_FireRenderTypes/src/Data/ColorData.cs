@@ -212,7 +212,7 @@ namespace FireRender.Types.Data
 
         public Maths.Color ToColor()
         {
-            return new Maths.Color((float)R, (float)G, (float)B, (float)A);
+            return new Maths.Color(r, g, b, a);
         }
 
         public static ColorData White = new ColorData(1f, 1f, 1f);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FireRender.Types.Common;
 using FireRender.Types.Maths;
 
@@ -43,9 +44,10 @@ namespace FireRender.Types.Data {
         public override int GetHashCode() {
             unchecked {
                 var result = 47;
-                // Null members are skipped rather than hashed.
+                // Null members are skipped rather than hashed. The meshes are hashed one by one,
+                // as Equals compares them.
                 if (EnvironmentMeshes != null)
-                    result = (result * 53) ^ EnvironmentMeshes.GetHashCode();
+                    result = (result * 53) ^ EnvironmentMeshes.Aggregate(47, (hash, mesh) => hash * 53 ^ mesh.GetHashCode());
                 if (FloorData != null)
                     result = (result * 53) ^ FloorData.GetHashCode();
                 return result;

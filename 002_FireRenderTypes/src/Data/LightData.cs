@@ -68,24 +68,18 @@ namespace FireRender.Types.Data
 		{
 			unchecked
 			{
+				// Only Type is compared exactly by Equals; the other values match within a
+				// tolerance and Name and IsViewIndependent are not compared, so none of them
+				// can be hashed.
 				int hash = 47;
-				hash = hash * 53 ^ Intensity.GetHashCode();
-				hash = hash * 53 ^ Position.GetHashCode();
-				hash = hash * 53 ^ Color.GetHashCode();
-				hash = hash * 53 ^ Angle.GetHashCode();
-				hash = hash * 53 ^ Direction.GetHashCode();
 				hash = hash * 53 ^ Type.GetHashCode();
-				// A null Name skips this step instead of mixing in a fixed value.
-				if(Name != null)
-					hash = hash * 53 ^ Name.GetHashCode();
-				hash = hash * 53 ^ IsViewIndependent.GetHashCode();
 				return hash;
 			}
 		}
 
 		public override string ToString()
 		{
-			return string.Format($"{Type}, '{Name}' Intensity={Intensity} Position={Position} Color={Color} Angle={Angle} Direction={Direction} - IsViewIndependant={IsViewIndependent}");
+			return $"{Type}, '{Name}' Intensity={Intensity} Position={Position} Color={Color} Angle={Angle} Direction={Direction} - IsViewIndependant={IsViewIndependent}";
 		}
 	}
 }

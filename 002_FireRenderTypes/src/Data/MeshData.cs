@@ -1,5 +1,6 @@
 using NLog;
 using System;
+using System.Linq;
 using FireRender.Types.Common;
 using FireRender.Types.Maths;
 
@@ -86,17 +87,17 @@ namespace FireRender.Types.Data
         /// <summary>
         /// Null references are skipped instead of being mixed in as zero. An empty Material
         /// contributes 0, because an empty nullable hashes to 0. Overflow from the repeated
-        /// multiply wraps in the default unchecked context.
+        /// multiply wraps in the default unchecked context. Id is left out and the arrays are
+        /// hashed by their values, as Equals compares them.
         /// </summary>
         public override int GetHashCode()
         {
             int hashCode = 47;
 
-            hashCode = hashCode * 53 ^ Id.GetHashCode();
-            if (Vertices != null) { hashCode = hashCode * 53 ^ Vertices.GetHashCode(); }
-            if (Normals != null) { hashCode = hashCode * 53 ^ Normals.GetHashCode(); }
+            if (Vertices != null) { hashCode = hashCode * 53 ^ Vertices.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode()); }
+            if (Normals != null) { hashCode = hashCode * 53 ^ Normals.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode()); }
             if (TriStripInfo != null) { hashCode = hashCode * 53 ^ TriStripInfo.GetHashCode(); }
-            if (UV != null) { hashCode = hashCode * 53 ^ UV.GetHashCode(); }
+            if (UV != null) { hashCode = hashCode * 53 ^ UV.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode()); }
             if (Transform != null) { hashCode = hashCode * 53 ^ Transform.GetHashCode(); }
             hashCode = hashCode * 53 ^ Material.GetHashCode();
             if (Name != null) { hashCode = hashCode * 53 ^ Name.GetHashCode(); }

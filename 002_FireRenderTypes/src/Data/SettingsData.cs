@@ -73,6 +73,7 @@ namespace FireRender.Types.Data
                 RenderingType = this.RenderingType,
                 AllowUncertifiedDevices = this.AllowUncertifiedDevices,
                 ReportUncertifiedDevices = this.ReportUncertifiedDevices,
+                FirstPromptAllowingUncertifiedDevices = this.FirstPromptAllowingUncertifiedDevices,
                 TraceOutputPath = this.TraceOutputPath,
                 NotifyOnRenderCompletion = this.NotifyOnRenderCompletion,
                 AutoSynchronize = this.AutoSynchronize,

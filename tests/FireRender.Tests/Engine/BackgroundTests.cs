@@ -143,6 +143,44 @@ namespace FireRender.Tests.Engine
             }
         }
 
+        [Fact]
+        public void AnImageBackgroundLeavesTheEnvironmentImageMirrored()
+        {
+            var environment = _image + ".environment.png";
+            using (var bitmap = new Drawing.Bitmap(2, 1))
+            {
+                bitmap.SetPixel(0, 0, Drawing.Color.FromArgb(255, 0, 0));
+                bitmap.SetPixel(1, 0, Drawing.Color.FromArgb(0, 0, 255));
+                bitmap.Save(environment, Drawing.Imaging.ImageFormat.Png);
+            }
+            using (var trace = new EngineProbe.Trace())
+            using (var harness = new RendererHarness())
+            {
+                Background(harness, new BackgroundData { Type = BackgroundTypes.Image, BackgroundImage = _image, EnvType = EnvironmentType.Image, EnvImage = environment });
+                var image = trace.Lines().Last(l => l.StartsWith("EnvironmentLightSetImage(")).Split(',')[1].Trim(' ', ')');
+                Assert.Equal(new byte[] { 0, 0, 255, 255, 255, 0, 0, 255 }, ImageTests.Data(new IntPtr(long.Parse(image))));
+            }
+            File.Delete(environment);
+        }
+
+        [Fact]
+        public void AFailedEnvironmentImageIsFreedOnce()
+        {
+            using (var harness = new RendererHarness())
+            {
+                var context = harness.Renderer.Context.Ptr;
+                var images = new RPRLoadedImages();
+                var image = BackgroundWorker.GenerateColorImage(context, ColorData.White);
+                images.Add(image);
+
+                // Without a scene the light can't be attached.
+                BackgroundWorker.BackgroundSetter = Rpr.SceneAttachLight;
+                var light = BackgroundWorker.ApplyEnvironmentImage(context, IntPtr.Zero, image, images, new BackgroundData(), "", 1);
+                Assert.Equal(IntPtr.Zero, light.Light);
+                images.DestroyAll();
+            }
+        }
+
         private static void Background(RendererHarness harness, BackgroundData data, SceneSettingsData settings = null, Action change = null)
         {
             EngineProbe.Render(harness, () => { change?.Invoke(); harness.Publish(new BackgroundDataChanged(data)); }, settings);

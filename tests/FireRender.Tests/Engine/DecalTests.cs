@@ -98,6 +98,33 @@ namespace FireRender.Tests.Engine
             }
         }
 
+        [Fact]
+        public void ADecalWithoutItsImageIsSkippedOnEveryPass()
+        {
+            var image = Mesh.Png(_folder, 2, System.Drawing.Color.White);
+            var plastic = new MaterialData("p", "plastic", "plastic", "plastic.p2m", new ColorData(0.5f, 0.5f, 0.5f));
+            using (var harness = new RendererHarness())
+            using (var trace = new EngineProbe.Trace())
+            {
+                EngineProbe.Render(harness);
+                EngineProbe.Render(harness, () => harness.Systems.Model.AddMeshData(Mesh.Triangles(1, "body", "face1", 1, plastic)));
+                var graph = new NodeGraph(trace);
+                var plain = graph.Last("ShapeSetMaterial", graph.Named("face1"));
+
+                // The decal whose image is missing passes the plain material on to the next one.
+                var settings = new SceneSettingsData();
+                settings.Decals.Decals.Add(Decal("missing", Path.Combine(_folder, "missing.png"), "body", 1));
+                settings.Decals.Decals.Add(Decal("logo", image, "body", 1));
+                EngineProbe.Render(harness, settings: settings);
+                graph = new NodeGraph(trace);
+                Assert.Equal(plain, graph.Input(graph.Last("ShapeSetMaterial", graph.Named("face1")), "color0"));
+            }
+
+            // Containers are added up to the index asked for.
+            var sequence = new DecalSequence("g", new System.Collections.Generic.List<int>());
+            Assert.Same(sequence.GetDecalShaders(2), sequence.Decals[2]);
+        }
+
         private static DecalData Decal(string name, string image, string body, params int[] faces)
         {
             var decal = new DecalData(image, AssetLocation.Absolute)

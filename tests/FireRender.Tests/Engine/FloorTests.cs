@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FireRender.LANLETRA.RenderEngine.Core;
+using FireRender.Types;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
 using FireRender.Types.Maths;
@@ -13,8 +14,36 @@ namespace FireRender.Tests.Engine
     /// Job 11: EnvironmentChanged builds the shadow and reflection planes, floor settings update
     /// them, and they hide while the camera is below the floor.
     /// </summary>
-    public class FloorTests
+    public class FloorTests : IDisposable
     {
+        private readonly DeviceTests.DeviceProbe _devices = new DeviceTests.DeviceProbe();
+
+        /// <summary>
+        /// The shadow plane is built on GPU contexts only, so the tests render on a GPU.
+        /// </summary>
+        public FloorTests()
+        {
+            _devices.Start(new[] { "Test Pro W1" });
+            _devices.CreationFlag(RenderType.SingleGPU);
+        }
+
+        public void Dispose() => _devices.RestoreSettings();
+
+        [Fact]
+        public void ACpuContextBuildsNoShadowPlane()
+        {
+            // A GPU choice whose device is gone falls back to the CPU when the context is created.
+            var settings = SettingsData.LoadFromRegistry();
+            settings.RenderingType = RenderType.GPU5;
+            SettingsData.WriteToRegistry(settings);
+            using (var trace = new EngineProbe.Trace())
+            using (var harness = BuildFloor())
+            {
+                Assert.True(harness.Renderer.IsUsingCpu);
+                Assert.Single(trace.Lines(), l => l.StartsWith("ContextCreateMesh("));
+            }
+        }
+
         [Fact]
         public void EnvironmentChangedBuildsThePlanesAndFloorSettingsUpdateThem()
         {

@@ -112,6 +112,20 @@ namespace FireRender.Tests.Engine
             Assert.False(data.IsValid);
         }
 
+        /// <summary>
+        /// A buffer without resolve reads its new pixels as a bitmap before any resolve.
+        /// </summary>
+        [Fact]
+        public void NewBuffersReadAsBitmapsBeforeAResolve()
+        {
+            using (var harness = new RendererHarness())
+            using (var buffer = new RprFrameBuffer(harness.Renderer.Context, false))
+            {
+                buffer.SetSize(4, 2);
+                Assert.Equal(Enumerable.Repeat(new byte[] { 0, 0, 0, 255 }, 8).SelectMany(p => p), buffer.GetData32(null));
+            }
+        }
+
         private static void AssertBytes(byte[] expected, byte[] actual)
         {
             Assert.True(expected.Select((b, i) => Math.Abs(b - actual[i]) <= 1).All(x => x), $"expected {string.Join(" ", expected)}, got {string.Join(" ", actual.Take(4))}");

@@ -80,7 +80,8 @@ namespace FireRender.Tests.Engine
         /// <summary>
         /// Inverting swaps the rows by default and mirrors the columns with PO_INVERT_BY_Y, as
         /// mirroring does; brightness scales every component by its square root, capped at 255.
-        /// The cache hands back the same image; a missing file gives no image.
+        /// The cache hands back the same image for the same file and flags; a missing file gives no
+        /// image.
         /// </summary>
         [Fact]
         public void ImageReaderInvertsMirrorsAndBrightens()
@@ -101,7 +102,8 @@ namespace FireRender.Tests.Engine
                 Assert.Equal(brighter, Data(reader.GetImage(context, _png, isInverse: true)));
 
                 var cached = reader.GetImage(context, _png, useCache: true);
-                Assert.Equal(cached, reader.GetImage(context, _png, isInverse: true, useCache: true));
+                Assert.Equal(cached, reader.GetImage(context, _png, useCache: true));
+                Assert.NotEqual(cached, reader.GetImage(context, _png, isInverse: true, useCache: true));
                 Assert.Equal(IntPtr.Zero, reader.GetImage(context, Path.Combine(_folder, "none.png")));
             }
         }
@@ -117,7 +119,7 @@ namespace FireRender.Tests.Engine
         /// <summary>
         /// The pixel bytes the renderer holds for an image.
         /// </summary>
-        private static byte[] Data(IntPtr image)
+        internal static byte[] Data(IntPtr image)
         {
             Rpr.ImageGetInfo(image, Rpr.ImageInfo.DATA, 0, IntPtr.Zero, out var size);
             var data = Marshal.AllocHGlobal((int)size);

@@ -1,8 +1,11 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using FireRender.LANLETRA.RenderEngine.Core;
+using FireRender.LANLETRA.RenderEngine.Materials;
 using FireRender.Types.Data;
 using FireRender.Types.Events;
 using Xunit;
@@ -36,7 +39,7 @@ namespace FireRender.Tests.Engine
             {
                 var graph = Build(harness, trace,
                     new MaterialData("m", "metal", "Polished Steel", "metal.p2m", grey, colorSpecular: white, specular: 0.8f, reflection: 0.3f),
-                    new MaterialData("g", "glass", "clear glass", "Glass/clear.p2m", grey, transparency: 0.9f, indexOfRefraction: 1.5f, reflection: 0.5f),
+                    new MaterialData("g", "glass", "thickglass", "Glass/thick.p2m", grey, transparency: 0.9f, indexOfRefraction: 1.5f, reflection: 0.5f),
                     new MaterialData("t", "clear", "clear plastic", "plastic.p2m", grey, colorSpecular: white, transparency: 0.3f),
                     new MaterialData("e", "lamp", "lamp", "lamp.p2m", grey, emission: 2),
                     new MaterialData("x", "textured", "wood", "wood.p2m", grey, textureFilename: texture),
@@ -51,7 +54,7 @@ namespace FireRender.Tests.Engine
                 AssertFloats(new[] { 0.8f, 0.8f, 0.8f, 1 }, graph.Floats(graph.Input(metal, "weight"), "reflectance"));
                 Assert.EndsWith(":True:Polished Steel", graph.NameOf(metal));
 
-                // Glass refracts by its IOR and blends transparency with reflection by an IOR Fresnel.
+                // Thick glass refracts by its IOR and blends transparency with reflection by an IOR Fresnel.
                 var glass = graph.Last("ShapeSetMaterial", graph.Named("glass"));
                 Assert.Equal("REFRACTION", graph.Type(graph.Input(glass, "color0")));
                 AssertFloats(new[] { 1.5f, 1.5f, 1.5f, 1 }, graph.Floats(graph.Input(glass, "color0"), "ior"));
@@ -151,6 +154,22 @@ namespace FireRender.Tests.Engine
 
                 EngineProbe.Render(harness);
                 AssertFloats(new[] { 2f, 2, 2, 1 }, new NodeGraph(trace).Floats(color, "color0"));
+            }
+        }
+
+        [Fact]
+        public void ColourOptionsReadTheSameInEveryLocale()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var color = new XMLMaterialColorOptionValue("0.5;0.25;1").Color.Value;
+                AssertFloats(new[] { 0.5f, 0.25f, 1 }, color.RGB());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

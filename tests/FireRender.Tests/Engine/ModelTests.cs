@@ -34,13 +34,15 @@ namespace FireRender.Tests.Engine
                         triStripInfo: new SWTriStripInfo(strip, strip, new float[14], new[] { 4, 3 })));
                     model.AddMeshData(new MeshData(2, groupId: "strip", name: "strip-nouv", material: Red,
                         triStripInfo: new SWTriStripInfo(strip, strip, null, new[] { 4, 3 })));
+                    model.AddMeshData(new MeshData(3, groupId: "strip", name: "strip-nonormals", material: Red,
+                        triStripInfo: new SWTriStripInfo(strip, null, null, new[] { 4, 3 })));
                     model.AddMeshData(Mesh.Triangles(1, "lamp_area_light", "lamp", 1,
                         new MaterialData("3", "lamp", "lamp", "lamp.p2m", new ColorData(1, 1, 1), emission: 1)));
                 });
                 Assert.Equal(1, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
 
                 var graph = new NodeGraph(trace);
-                Assert.Equal(new[] { "[6 6 6 2]", "[7 7 7 3]", "[7 7 0 3]", "[3 3 0 1]" },
+                Assert.Equal(new[] { "[6 6 6 2]", "[7 7 7 3]", "[7 7 0 3]", "[7 0 0 3]", "[3 3 0 1]" },
                     graph.Args("ContextCreateMesh", 2).Select(a => a[1]));
                 var list = graph.Named("list");
                 var lamp = graph.Named("lamp");
@@ -62,7 +64,7 @@ namespace FireRender.Tests.Engine
                 });
                 Assert.Equal(0, EngineProbe.Pixel(harness, Rpr.Aov.OPACITY).R);
                 graph = new NodeGraph(trace);
-                Assert.Equal(4, graph.Args("SceneDetachShape", 2).Count());
+                Assert.Equal(5, graph.Args("SceneDetachShape", 2).Count());
 
                 // A deleted group's id takes new meshes again.
                 EngineProbe.Render(harness, () => model.AddMeshData(Mesh.Triangles(1, "list", "again", 1, null)));

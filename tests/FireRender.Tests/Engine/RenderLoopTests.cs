@@ -61,6 +61,13 @@ namespace FireRender.Tests.Engine
                 renderer.Start();
                 Assert.True(harness.WaitFor<IterationComplete>(i => i.Iteration == 1));
 
+                // A stop right after a start cancels the start still pending.
+                renderer.Stop();
+                renderer.Start();
+                renderer.Stop();
+                AssertIdle(harness);
+                Assert.False(renderer.IsStarted);
+
                 renderer.Terminate(5000);
                 Assert.False(renderer.IsStarted);
                 renderer.Start();
@@ -73,6 +80,21 @@ namespace FireRender.Tests.Engine
                 renderer.Dispose();
                 Assert.Equal(1, terminating);
                 Assert.Equal(Rpr.Status.ERROR_INVALID_OBJECT, Assert.Throws<RprException>(() => Rpr.ContextRender(context)).Status);
+            }
+        }
+
+        [Fact]
+        public void DisposeWithoutTerminateStopsTheRenderThread()
+        {
+            using (var harness = new RendererHarness())
+            {
+                harness.Publish(new SceneSettingsChanged(new SceneSettingsData()));
+                harness.Renderer.Start();
+                Assert.True(harness.WaitFor<IterationComplete>());
+
+                harness.Renderer.Dispose();
+                AssertIdle(harness);
+                Assert.Empty(harness.Received<RenderError>());
             }
         }
 

@@ -36,6 +36,7 @@ namespace FireRender.Tests.Types
 
             Assert.Equal(settings, loaded);
             Assert.NotEqual(new SettingsData(), loaded);
+            Assert.Equal(settings, settings.Copy());
         }
 
         [Fact]
