@@ -52,9 +52,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         /// </summary>
         public Color GetColorN(double nx, double ny)
         {
-            // A coordinate of exactly 1.0 maps to Width or Height, one past the last pixel, so it
-            // is held to the last pixel.
-            return GetColor(Math.Min((int) (nx * Width), Width - 1), Math.Min((int)(ny * Height), Height - 1));
+            return GetColor(ToPixel(nx, Width), ToPixel(ny, Height));
         }
         
         /// <summary>
@@ -71,7 +69,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         /// </summary>
         public Vector3 GetValueN(double nx, double ny)
         {
-            return GetValue(Math.Min((int) (nx * Width), Width - 1), Math.Min((int) (ny * Height), Height - 1));
+            return GetValue(ToPixel(nx, Width), ToPixel(ny, Height));
         }
         
         /// <summary>
@@ -92,7 +90,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         /// </summary>
         public Vector3 GetNormalN(double nx, double ny)
         {
-            return GetNormal(Math.Min((int) (nx * Width), Width - 1), Math.Min((int) (ny * Height), Height - 1));
+            return GetNormal(ToPixel(nx, Width), ToPixel(ny, Height));
         }
 
         /// <summary>
@@ -111,7 +109,13 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
         
         public uint GetUintN(double nx, double ny)
         {
-            return GetUint(Math.Min((int) (nx * Width), Width - 1), Math.Min((int) (ny * Height), Height - 1));
+            return GetUint(ToPixel(nx, Width), ToPixel(ny, Height));
         }
+
+        /// <summary>
+        /// A coordinate of exactly 1.0 maps to the size, one past the last pixel, so it is held to
+        /// the last pixel.
+        /// </summary>
+        private static int ToPixel(double n, int size) => Math.Min((int) (n * size), size - 1);
     }
 }

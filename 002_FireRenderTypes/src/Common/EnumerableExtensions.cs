@@ -23,5 +23,14 @@ namespace FireRender.Types.Common
             // the default equality comparer.
             return ((first != null && second != null) && first.SequenceEqual(second));
         }
+
+        /// <summary>
+        /// A hash of the items in order, so sequences that IsNullSafeSequenceEqual finds equal
+        /// hash alike.
+        /// </summary>
+        public static int GetSequenceHashCode<T>(this IEnumerable<T> sequence)
+        {
+            return sequence.Aggregate(47, (hash, item) => unchecked(hash * 53 ^ item.GetHashCode()));
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using FireRender.Types.Common;
 using FireRender.Types.Maths;
 
@@ -47,7 +46,7 @@ namespace FireRender.Types.Data {
                 // Null members are skipped rather than hashed. The meshes are hashed one by one,
                 // as Equals compares them.
                 if (EnvironmentMeshes != null)
-                    result = (result * 53) ^ EnvironmentMeshes.Aggregate(47, (hash, mesh) => hash * 53 ^ mesh.GetHashCode());
+                    result = (result * 53) ^ EnvironmentMeshes.GetSequenceHashCode();
                 if (FloorData != null)
                     result = (result * 53) ^ FloorData.GetHashCode();
                 return result;

@@ -1,6 +1,5 @@
 using NLog;
 using System;
-using System.Linq;
 using FireRender.Types.Common;
 using FireRender.Types.Maths;
 
@@ -94,10 +93,10 @@ namespace FireRender.Types.Data
         {
             int hashCode = 47;
 
-            if (Vertices != null) { hashCode = hashCode * 53 ^ Vertices.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode()); }
-            if (Normals != null) { hashCode = hashCode * 53 ^ Normals.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode()); }
+            if (Vertices != null) { hashCode = hashCode * 53 ^ Vertices.GetSequenceHashCode(); }
+            if (Normals != null) { hashCode = hashCode * 53 ^ Normals.GetSequenceHashCode(); }
             if (TriStripInfo != null) { hashCode = hashCode * 53 ^ TriStripInfo.GetHashCode(); }
-            if (UV != null) { hashCode = hashCode * 53 ^ UV.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode()); }
+            if (UV != null) { hashCode = hashCode * 53 ^ UV.GetSequenceHashCode(); }
             if (Transform != null) { hashCode = hashCode * 53 ^ Transform.GetHashCode(); }
             hashCode = hashCode * 53 ^ Material.GetHashCode();
             if (Name != null) { hashCode = hashCode * 53 ^ Name.GetHashCode(); }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using FireRender.Types.Common;
 
 namespace FireRender.Types.Maths
 {
@@ -209,10 +210,7 @@ namespace FireRender.Types.Maths
 
         public override int GetHashCode()
         {
-            unchecked
-            {
-                return _m.Aggregate(47, (hash, v) => hash * 53 ^ v.GetHashCode());
-            }
+            return _m.GetSequenceHashCode();
         }
 
         public override string ToString() => string.Join(", ", _m);

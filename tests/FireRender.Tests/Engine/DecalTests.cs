@@ -15,6 +15,8 @@ namespace FireRender.Tests.Engine
     /// </summary>
     public class DecalTests : IDisposable
     {
+        private static readonly MaterialData Plastic = new MaterialData("p", "plastic", "plastic", "plastic.p2m", new ColorData(0.5f, 0.5f, 0.5f));
+
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "decals-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
@@ -29,7 +31,6 @@ namespace FireRender.Tests.Engine
         public void DecalsChainOnTargetedFacesFollowTheGroupAndExportNamesThem()
         {
             var image = Mesh.Png(_folder, 2, System.Drawing.Color.White);
-            var plastic = new MaterialData("p", "plastic", "plastic", "plastic.p2m", new ColorData(0.5f, 0.5f, 0.5f));
             using (var harness = new RendererHarness())
             using (var trace = new EngineProbe.Trace())
             {
@@ -37,9 +38,9 @@ namespace FireRender.Tests.Engine
                 EngineProbe.Render(harness);
                 EngineProbe.Render(harness, () =>
                 {
-                    model.AddMeshData(Mesh.Triangles(1, "body", "face1", 1, plastic));
-                    model.AddMeshData(Mesh.Triangles(2, "body", "face2", 1, plastic));
-                    model.AddMeshData(Mesh.Triangles(1, "child", "child", 1, plastic));
+                    model.AddMeshData(Mesh.Triangles(1, "body", "face1", 1, Plastic));
+                    model.AddMeshData(Mesh.Triangles(2, "body", "face2", 1, Plastic));
+                    model.AddMeshData(Mesh.Triangles(1, "child", "child", 1, Plastic));
                 });
                 var graph = new NodeGraph(trace);
                 var plain = graph.Last("ShapeSetMaterial", graph.Named("face1"));
@@ -83,7 +84,7 @@ namespace FireRender.Tests.Engine
                 harness.Renderer.Context.ExportScene(file);
                 graph = new NodeGraph(trace);
                 var name = graph.NameOf(logo);
-                Assert.StartsWith(MaterialWorker.ShaderCache[plastic.Id].Description + ":", name);
+                Assert.StartsWith(MaterialWorker.ShaderCache[Plastic.Id].Description + ":", name);
                 var description = JsonConvert.DeserializeObject<DecalDescriptions>(name.Substring(name.IndexOf('{'))).Decals;
                 Assert.Equal("logo", Assert.Single(description).Name);
                 Assert.Equal(5.25f, description[0].OriginX, 4);
@@ -102,12 +103,11 @@ namespace FireRender.Tests.Engine
         public void ADecalWithoutItsImageIsSkippedOnEveryPass()
         {
             var image = Mesh.Png(_folder, 2, System.Drawing.Color.White);
-            var plastic = new MaterialData("p", "plastic", "plastic", "plastic.p2m", new ColorData(0.5f, 0.5f, 0.5f));
             using (var harness = new RendererHarness())
             using (var trace = new EngineProbe.Trace())
             {
                 EngineProbe.Render(harness);
-                EngineProbe.Render(harness, () => harness.Systems.Model.AddMeshData(Mesh.Triangles(1, "body", "face1", 1, plastic)));
+                EngineProbe.Render(harness, () => harness.Systems.Model.AddMeshData(Mesh.Triangles(1, "body", "face1", 1, Plastic)));
                 var graph = new NodeGraph(trace);
                 var plain = graph.Last("ShapeSetMaterial", graph.Named("face1"));
 
