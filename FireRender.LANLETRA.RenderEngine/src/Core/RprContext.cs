@@ -153,13 +153,13 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 		public unsafe void PrintParameterInfo()
 		{
 			// A one-element buffer receives the 8-byte parameter count.
-			long[] bytes = new long[1];
-			fixed (long* bytesPtr = &bytes[0])
+			long[] parameterCount = new long[1];
+			fixed (long* parameterCountPtr = &parameterCount[0])
 			{
-				Rpr.ContextGetInfo(Ptr, Rpr.ContextInfo.PARAMETER_COUNT, (ulong)sizeof(long), new IntPtr(bytesPtr), IntPtr.Zero);
+				Rpr.ContextGetInfo(Ptr, Rpr.ContextInfo.PARAMETER_COUNT, (ulong)sizeof(long), new IntPtr(parameterCountPtr), IntPtr.Zero);
 			}
 
-			for (int parameterIndex = 0; parameterIndex < bytes[0]; ++parameterIndex)
+			for (int parameterIndex = 0; parameterIndex < parameterCount[0]; ++parameterIndex)
 			{
 				string name = Rpr.ContextGetStringParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.NAME_STRING);
 				var paramType = (Rpr.ParameterType)Rpr.ContextGetUintParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.TYPE);
@@ -171,8 +171,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 						value = Rpr.ContextGetFloatParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.VALUE).ToString();
 						break;
 					case Rpr.ParameterType.UINT:
-						uint uintResult = Rpr.ContextGetUintParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.VALUE);
-						value = uintResult.ToString();
+						value = Rpr.ContextGetUintParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.VALUE).ToString();
 						break;
 					case Rpr.ParameterType.STRING:
 						value = Rpr.ContextGetStringParameterInfo(Ptr, parameterIndex, Rpr.ParameterInfo.VALUE);

@@ -131,7 +131,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 		private static IEnumerable<RprRenderDevice> ReadRenderDevices()
 		{
-			var rpp = new List<RprRenderDevice>();
+			var devices = new List<RprRenderDevice>();
 
 			// The plugin is looked up next to the executing assembly; a missing file shows up as a
 			// failed registration below.
@@ -247,7 +247,7 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 
 							Log.Info("Reading render device " + deviceName + ", white listed = " + isWhiteListed, true);
 
-							rpp.Add(new RprRenderDevice(renderDeviceContextInfo.RenderType, deviceName, renderDeviceContextInfo.CreationFlags, isWhiteListed));
+							devices.Add(new RprRenderDevice(renderDeviceContextInfo.RenderType, deviceName, renderDeviceContextInfo.CreationFlags, isWhiteListed));
 						}
 					}
 					finally
@@ -267,20 +267,20 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 			}
 
 			// Example: GPU0 and GPU1 found gives ENABLE_GPU0 | ENABLE_GPU1 as the combined flag.
-			uint allGPUsFlag = rpp.Aggregate(0u, (c, d) => c |= d.Flag);
+			uint combinedGpuFlags = devices.Aggregate(0u, (flags, device) => flags | device.Flag);
 
 			// "All GPUs" goes first and counts as white listed when at least one GPU is certified.
-			if (rpp.Any())
+			if (devices.Any())
 			{
-				bool isWhiteListed = rpp.Any(d => d.IsWhiteListed);
-				rpp.Insert(0, new RprRenderDevice(RenderType.SingleGPU, "All GPUs", allGPUsFlag, isWhiteListed));
+				bool isWhiteListed = devices.Any(d => d.IsWhiteListed);
+				devices.Insert(0, new RprRenderDevice(RenderType.SingleGPU, "All GPUs", combinedGpuFlags, isWhiteListed));
 			}
 
 			// The CPU entry is always last and always present, so the fallback in
 			// CheckSelectedRenderTypeIsAvailable always has a device.
-			rpp.Add(new RprRenderDevice(RenderType.CPU, "CPU", Rpr.CreationFlags.ENABLE_CPU, isWhiteListed: true));
+			devices.Add(new RprRenderDevice(RenderType.CPU, "CPU", Rpr.CreationFlags.ENABLE_CPU, isWhiteListed: true));
 
-			return rpp;
+			return devices;
 		}
 
 		/// <summary>

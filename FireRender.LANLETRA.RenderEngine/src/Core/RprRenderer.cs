@@ -291,9 +291,9 @@ namespace FireRender.LANLETRA.RenderEngine.Core
 			}
 
 			// not finished but autosave condition may be met
-			TimeSpan timeSpan = DateTime.Now - _lastAutoSaveTime;
+			TimeSpan timeSinceAutoSave = DateTime.Now - _lastAutoSaveTime;
 
-			if (autoSaveData.Enabled && timeSpan.TotalMinutes >= autoSaveData.MinuteCycle)
+			if (autoSaveData.Enabled && timeSinceAutoSave.TotalMinutes >= autoSaveData.MinuteCycle)
 			{
 				ResetAutosaveTime();
 				Events.Publish(new RenderAutoSave(autoSaveData));

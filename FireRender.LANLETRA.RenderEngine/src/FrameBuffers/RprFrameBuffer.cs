@@ -316,14 +316,14 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 
             // Maps 0..1 onto black..white and clamps to 0..1. For example, with black 0.1 and
             // white 0.9, a value of 0.5 becomes 0.5*0.8 + 0.1 = 0.5.
-            var d = white - black;
+            var range = white - black;
             var length = pixels.Length;
             
             for (var i = 0; i < length; i += 4)
             {
-                pixels[i] = Math.Max(0, Math.Min(1, pixels[i] * d + black));
-                pixels[i+1] = Math.Max(0, Math.Min(1, pixels[i+1] * d + black));
-                pixels[i+2] = Math.Max(0, Math.Min(1, pixels[i+2] * d + black));
+                pixels[i] = Math.Max(0, Math.Min(1, pixels[i] * range + black));
+                pixels[i+1] = Math.Max(0, Math.Min(1, pixels[i+1] * range + black));
+                pixels[i+2] = Math.Max(0, Math.Min(1, pixels[i+2] * range + black));
             }
         }
 

@@ -39,19 +39,19 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 		private float _calculatedAspectRatio = 1.0f;
 
 		/// <summary>
-		/// The calculated^ frame width.
+		/// The calculated frame width.
 		/// </summary>
 		// ReSharper disable once ConvertToAutoProperty
 		public uint CalculatedWidth => _calculatedWidth;
 
 		/// <summary>
-		/// The calculated^ frame height.
+		/// The calculated frame height.
 		/// </summary>
 		// ReSharper disable once ConvertToAutoProperty
 		public uint CalculatedHeight => _calculatedHeight;
 
 		/// <summary>
-		/// The calculated^ aspect ratio.
+		/// The calculated aspect ratio.
 		/// </summary>
 		// ReSharper disable once ConvertToAutoProperty
 		public float CalculatedAspectRatio => _calculatedAspectRatio;
@@ -85,27 +85,27 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 		/// </summary>
 		/// <param name = "width">Frame buffer width in pixels.</param>
 		/// <param name = "height">Frame buffer height in pixels.</param>
-		/// <param name = "aspecRatio">Frame buffer aspect ratio.</param>
-		public RprFrameBufferSpec(uint width, uint height, float aspecRatio)
+		/// <param name = "aspectRatio">Frame buffer aspect ratio.</param>
+		public RprFrameBufferSpec(uint width, uint height, float aspectRatio)
 		{
 			RequestResolutionChange(width, height);
-			RequestAspectChange(aspecRatio);
+			RequestAspectChange(aspectRatio);
 		}
 
 		/// <summary>
 		/// Analyzes the given requested aspect ratio for changes and applies new calculations.
 		/// </summary>
-		/// <param name = "prequested_aspect_ratio">The Requested aspect ratio (a negative ratio keeps the aspect ratio of the requested resolution).</param>
+		/// <param name = "requestedAspectRatio">The Requested aspect ratio (a negative ratio keeps the aspect ratio of the requested resolution).</param>
 		/// <returns>Returns true if the calculated values have changed.</returns>
-		public bool RequestAspectChange(float prequested_aspect_ratio)
+		public bool RequestAspectChange(float requestedAspectRatio)
 		{
 			// only do work if we actually need to...
-			if (prequested_aspect_ratio == _requestedAspectRatio)
+			if (requestedAspectRatio == _requestedAspectRatio)
 			{
 				return false;
 			}
 
-			_requestedAspectRatio = prequested_aspect_ratio;
+			_requestedAspectRatio = requestedAspectRatio;
 
 			if (_requestedAspectRatio < 0.0f)
 			{
@@ -113,7 +113,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 				_calculatedWidth = Math.Max(_requestedWidth, MinimumWidth);
 				_calculatedHeight = Math.Max(_requestedHeight, MinimumHeight);
 
-				_calculatedAspectRatio = (float)_calculatedWidth / (float)_calculatedHeight;
+				_calculatedAspectRatio = (float)_calculatedWidth / _calculatedHeight;
 			}
 			else
 			{
@@ -126,21 +126,21 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 		/// <summary>
 		/// Analyzes the given requseted width and height for changes and applies new calculations.
 		/// </summary>
-		/// <param name = "prequested_width">The requested frame buffer width in pixels.</param>
-		/// <param name = "prequested_height">The requested frame buffer height in pixels.</param>
+		/// <param name = "requestedWidth">The requested frame buffer width in pixels.</param>
+		/// <param name = "requestedHeight">The requested frame buffer height in pixels.</param>
 		/// <returns>Returns true if the calculated values have changed.</returns>
-		public bool RequestResolutionChange(uint prequested_width, uint prequested_height)
+		public bool RequestResolutionChange(uint requestedWidth, uint requestedHeight)
 		{
 			// only perform calculations if we actually need to...
-			if (prequested_width == _requestedWidth && prequested_height == _requestedHeight)
+			if (requestedWidth == _requestedWidth && requestedHeight == _requestedHeight)
 			{
 				// Requests are compared against the raw requested values, not the calculated ones,
 				// so a repeat of a clamped request also returns false.
 				return false;
 			}
 
-			_requestedWidth = prequested_width;
-			_requestedHeight = prequested_height;
+			_requestedWidth = requestedWidth;
+			_requestedHeight = requestedHeight;
 
 			//some API's will crash if you pass in a width of 0, whether it is 0x199 or 199x0;
 			//so we clamp the value to Max(minimum, requested);
@@ -185,7 +185,7 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 			_calculatedWidth = Math.Max(_requestedWidth, MinimumWidth);
 
 			// the height is the calculated width over the aspect ratio
-			_calculatedHeight = (uint)((float)_calculatedWidth / _requestedAspectRatio);
+			_calculatedHeight = (uint)(_calculatedWidth / _requestedAspectRatio);
 
 			// test the calcuated height against the minimum
 			if (_calculatedHeight < MinimumHeight)
@@ -194,13 +194,13 @@ namespace FireRender.LANLETRA.RenderEngine.FrameBuffers
 				_calculatedHeight = Math.Max(_calculatedHeight, MinimumHeight);
 
 				// and then use the clamped height and the aspect ratio to refigure the width
-				_calculatedWidth = (uint)((float)_calculatedHeight * _requestedAspectRatio);
+				_calculatedWidth = (uint)(_calculatedHeight * _requestedAspectRatio);
 			}
 
 			// The ratio can differ slightly from the requested one because of truncation. For
 			// example, width 100 at ratio 3 gives height 33, which is raised to 100, and width
 			// becomes 300.
-			_calculatedAspectRatio = (float)_calculatedWidth / (float)_calculatedHeight;
+			_calculatedAspectRatio = (float)_calculatedWidth / _calculatedHeight;
 		}
 	}
 }

@@ -41,12 +41,12 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         private const int WhiteColor = 0x00FFFFFF;
 
         /// <summary>
-        /// Deafault image width
+        /// Default image width
         /// </summary>
         private const uint DefImageWidth = 2;
 
         /// <summary>
-        /// Deafault image height
+        /// Default image height
         /// </summary>
         private const uint DefImageHeight = 2;
         #endregion
@@ -115,7 +115,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             Marshal.WriteByte(imageDataUp, position, (byte)color);
             Marshal.WriteByte(imageDataUp, position + 1, (byte)(color >> 8));
             Marshal.WriteByte(imageDataUp, position + 2, (byte)(color >> 16));
-            Marshal.WriteByte(imageDataUp, position + 3, (byte)(255));
+            Marshal.WriteByte(imageDataUp, position + 3, 255);
         }
 
         /// <summary>
@@ -153,14 +153,14 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             var backimg = IntPtr.Zero;
 
             // Get gradient color
-            byte colorFrom = (byte)background.TopGradientColor;
+            byte colorFromR = (byte)background.TopGradientColor;
             byte colorFromG = (byte)(background.TopGradientColor >> 8);
             byte colorFromB = (byte)(background.TopGradientColor >> 16);
 
             // Calculate gradient size delta
-            double deltaGrad = (double)(colorFrom - (byte)background.BottomGradientColor) / (double)Height;
-            double deltaGradG = (double)(colorFromG - (byte)(background.BottomGradientColor >> 8)) / (double)Height;
-            double deltaGradB = (double)(colorFromB - (byte)(background.BottomGradientColor >> 16)) / (double)Height;
+            double deltaGradR = (double)(colorFromR - (byte)background.BottomGradientColor) / Height;
+            double deltaGradG = (double)(colorFromG - (byte)(background.BottomGradientColor >> 8)) / Height;
+            double deltaGradB = (double)(colorFromB - (byte)(background.BottomGradientColor >> 16)) / Height;
 
             try
             {
@@ -186,13 +186,13 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 {
                     // Row 0 is the top colour; the last row stops one step short of the bottom
                     // colour.
-                    byte gradColor = isGradient ? (byte)(colorFrom - deltaGrad * j) : colorFrom;
+                    byte gradColorR = isGradient ? (byte)(colorFromR - deltaGradR * j) : colorFromR;
                     byte gradColorG = isGradient ? (byte)(colorFromG - deltaGradG * j) : colorFromG;
                     byte gradColorB = isGradient ? (byte)(colorFromB - deltaGradB * j) : colorFromB;
 
                     // Brightness scales the channel and is capped at 255; negative products wrap
                     // when cast to byte.
-                    gradColor = (byte)Math.Min(gradColor * brightness, 255);
+                    gradColorR = (byte)Math.Min(gradColorR * brightness, 255);
                     gradColorG = (byte)Math.Min(gradColorG * brightness, 255);
                     gradColorB = (byte)Math.Min(gradColorB * brightness, 255);
 
@@ -200,7 +200,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                     {
                         var index = (j * Width + i) * ImageComponentSize;
 
-                        pixels[index] = gradColor;
+                        pixels[index] = gradColorR;
                         pixels[index + 1] = gradColorG;
                         pixels[index + 2] = gradColorB;
                         pixels[index + 3] = 255;
@@ -291,7 +291,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         /// <param name="color">Color data</param>
         public static IntPtr GenerateColorImage(IntPtr context, ColorData color)
         {
-            BackgroundData backgroundData = new BackgroundData { };
+            BackgroundData backgroundData = new BackgroundData();
             // Sets the shared size before building the image.
             Width = DefImageWidth;
             Height = DefImageHeight;
@@ -319,7 +319,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
 
             try
             {
-                var backgroundImage = image;
+                var environmentImage = image;
                 // Only when no image is given is the file loaded, twice: once with brightness
                 // applied, once inverted.
                 if (image == IntPtr.Zero)
@@ -331,24 +331,24 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                     // Both loaded images are tracked in imageList so they are freed with it.
                     imageList.Add(image);
                     // Envs images need to invert too, but not invert channels, only brithgness level
-                    backgroundImage = ImageReader.GetImage(context, fileName, isInverse: true);
-                    imageList.Add(backgroundImage);
+                    environmentImage = ImageReader.GetImage(context, fileName, isInverse: true);
+                    imageList.Add(environmentImage);
                 }
 
                 // Clear previously loaded background
-                IntPtr backgroundImage_;
+                IntPtr previousBackgroundImage;
                 // The old background is destroyed before replacing it, so images do not pile up
                 // across calls.
-                Rpr.SceneGetBackgroundImage(scene, out backgroundImage_);
-                if (backgroundImage_ != IntPtr.Zero)
+                Rpr.SceneGetBackgroundImage(scene, out previousBackgroundImage);
+                if (previousBackgroundImage != IntPtr.Zero)
                 {
-                    imageList.DestroyRemove(backgroundImage_);
+                    imageList.DestroyRemove(previousBackgroundImage);
                 }
 
                 // The scene uses the brightness-adjusted image; the inverted copy lights the overrides.
                 Rpr.SceneSetBackgroundImage(scene, image);
                 Rpr.ContextCreateEnvironmentLight(context, out result.Light);
-                Rpr.EnvironmentLightSetImage(result.Light, backgroundImage);
+                Rpr.EnvironmentLightSetImage(result.Light, environmentImage);
                 Rpr.SceneSetEnvironmentOverride(scene, Rpr.Scene.ENVIRONMENT_OVERRIDE_REFRACTION, result.Light);
                 Rpr.SceneSetEnvironmentOverride(scene, Rpr.Scene.ENVIRONMENT_OVERRIDE_TRANSPARENCY, result.Light);
             }
@@ -491,7 +491,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             if (background.EnvType == EnvironmentType.DynamicSky)
             {
                 // A dynamic sky ignores EnvRotation and turns with the sun azimuth instead.
-                envRotation = (float)-Maths.ToDegrees(RprHelper.getSunAzimuth());
+                envRotation = -Maths.ToDegrees(RprHelper.getSunAzimuth());
             }
 
             var rotation = Matrix.RotationByYGenerate(envRotation);

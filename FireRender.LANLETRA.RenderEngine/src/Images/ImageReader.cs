@@ -16,7 +16,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         /// Byte size of one component for each component type. A type not listed here makes
         /// SwapImagePixels throw KeyNotFoundException.
         /// </summary>
-        static readonly Dictionary<Rpr.ComponentType, uint> componentSizesArray = new Dictionary<Rpr.ComponentType, uint>
+        static readonly Dictionary<Rpr.ComponentType, uint> componentSizes = new Dictionary<Rpr.ComponentType, uint>
         {
             { Rpr.ComponentType.UINT8, 1 },
             { Rpr.ComponentType.FLOAT16, 2 },
@@ -61,10 +61,10 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         {
             // Positions arrive in component units and become byte offsets here. For example,
             // FLOAT32 RGBA pixel 3 is component 12, which is byte 48.
-            pos1 *= (int)componentSizesArray[(Rpr.ComponentType)componentType];
-            pos2 *= (int)componentSizesArray[(Rpr.ComponentType)componentType];
+            pos1 *= (int)componentSizes[(Rpr.ComponentType)componentType];
+            pos2 *= (int)componentSizes[(Rpr.ComponentType)componentType];
             // Moves size times numComponents bytes, one full pixel, one byte at a time.
-            for (int i = 0; i < componentSizesArray[(Rpr.ComponentType)componentType] * numComponents; i++)
+            for (int i = 0; i < componentSizes[(Rpr.ComponentType)componentType] * numComponents; i++)
             {
                 byte temp = Marshal.ReadByte(imgData, pos1 + i);
                 Marshal.WriteByte(imgData, pos1 + i, Marshal.ReadByte(imgData, pos2 + i));
@@ -267,7 +267,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
         /// Read in image
         /// </summary>
         /// <param name="context">RUR context</param>
-        /// <param name="fileName">Image filler name</param>
+        /// <param name="fileName">Image file name</param>
         /// <param name="isInverse">Applies swap pixels by Y axis</param>
         /// <param name="isMirror">Applies mirror image</param>
         /// <param name="useCache">Load image from cache if it is in there else save a newly loaded image</param>
@@ -294,9 +294,8 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                         Log.Error(e.Message, e);
                         throw;
                     }
-                    // Inversion runs before mirroring. The non-short-circuit & only combines two
-                    // bools.
-                    if (iblimg != IntPtr.Zero & isInverse)
+                    // Inversion runs before mirroring.
+                    if (iblimg != IntPtr.Zero && isInverse)
                     {
                         try
                         {
@@ -310,7 +309,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                             throw;
                         }
                     }
-                    if (iblimg != IntPtr.Zero & isMirror)
+                    if (iblimg != IntPtr.Zero && isMirror)
                     {
                         try
                         {
@@ -323,7 +322,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                         }
                     }
                     // Only the fully processed, non-zero handle is stored.
-                    if (iblimg != IntPtr.Zero & useCache) {
+                    if (iblimg != IntPtr.Zero && useCache) {
                         imagesCache[cacheKey] = iblimg;
                     }
                 }

@@ -249,12 +249,12 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                 case BackgroundTypes.Image:
                     try
                     {
-                        var envLight1 = BackgroundWorker.ApplyBackgroundImage(Context.Ptr, Context.Scene.Ptr,
+                        var imageBackground = BackgroundWorker.ApplyBackgroundImage(Context.Ptr, Context.Scene.Ptr,
                             IntPtr.Zero, Images,
                             bk, bk.BackgroundImage,
                             1);
-                        IblOverrideImage = envLight1.Image;
-                        IblOverrideLight = envLight1.Light;
+                        IblOverrideImage = imageBackground.Image;
+                        IblOverrideLight = imageBackground.Light;
                     }
                     catch (Exception e)
                     {
@@ -268,22 +268,22 @@ namespace FireRender.LANLETRA.RenderEngine.Images
                     CleanUpIblOverrideLight();
                     break;
                 case BackgroundTypes.Color:
-                    var envLight2 = BackgroundWorker.ApplyBackgroundColor(Context.Ptr, Context.Scene.Ptr, bk, Images);
-                    IblOverrideImage = envLight2.Image;
-                    IblOverrideLight = envLight2.Light;
+                    var colorBackground = BackgroundWorker.ApplyBackgroundColor(Context.Ptr, Context.Scene.Ptr, bk, Images);
+                    IblOverrideImage = colorBackground.Image;
+                    IblOverrideLight = colorBackground.Light;
                     break;
                 case BackgroundTypes.Gradient:
                     BackgroundWorker.Height = _resolutionHeight;
-                    var envLight3 = BackgroundWorker.ApplyBackgroundGradient(Context.Ptr, Context.Scene.Ptr, bk, Images);
-                    IblOverrideImage = envLight3.Image;
-                    IblOverrideLight = envLight3.Light;
+                    var gradientBackground = BackgroundWorker.ApplyBackgroundGradient(Context.Ptr, Context.Scene.Ptr, bk, Images);
+                    IblOverrideImage = gradientBackground.Image;
+                    IblOverrideLight = gradientBackground.Light;
                     break;
                 case BackgroundTypes.WhiteFurnace:
                     // The colour path is given a white top gradient colour for this mode.
                     bk.TopGradientColor = 0xffffff;
-                    var envLight4 = BackgroundWorker.ApplyBackgroundColor(Context.Ptr, Context.Scene.Ptr, bk, Images);
-                    IblOverrideImage = envLight4.Image;
-                    IblOverrideLight = envLight4.Light;
+                    var whiteFurnaceBackground = BackgroundWorker.ApplyBackgroundColor(Context.Ptr, Context.Scene.Ptr, bk, Images);
+                    IblOverrideImage = whiteFurnaceBackground.Image;
+                    IblOverrideLight = whiteFurnaceBackground.Light;
                     break;
             }
 
@@ -341,23 +341,23 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             if (_sunLight == null)
                 _sunLight = new RprDirectionalLight(Context);
 
-            var sunAltitude = FireRender.Types.Maths.Maths.ToDegrees(RprHelper.getSunAltitude());
+            var sunAltitude = Maths.ToDegrees(RprHelper.getSunAltitude());
 
             // should rotate around "Z" - but due to lookAt transform - it rotates around "-Y"
-            var sunAzimuth = FireRender.Types.Maths.Maths.ToDegrees(RprHelper.getSunAzimuth()) + 180;
+            var sunAzimuth = Maths.ToDegrees(RprHelper.getSunAzimuth()) + 180;
 
-            var floats = new float[3];
-            RprHelper.getSunLightColor(floats);
+            var sunColorRgb = new float[3];
+            RprHelper.getSunLightColor(sunColorRgb);
 
             // SunDisc 0..100 maps to a fade range of 1..10 degrees below the horizon. At SunDisc
             // 50 the range is 5.5; an altitude of -2.75 gives brightness 0.5, and any altitude at
             // or above 0 gives 1.
-            var intDim = FireRender.Types.Maths.Maths.Lerp(1, 10, skyData.SunDisc / 100f); // interp: 1..10
-            _sunLightBrightness = FireRender.Types.Maths.Maths.Lerp(1, 0, FireRender.Types.Maths.Maths.Clamp(-sunAltitude / intDim, 0.0f, 1.0f));
-            _sunLightColor = new Color(floats);
+            var fadeRange = Maths.Lerp(1, 10, skyData.SunDisc / 100f); // interp: 1..10
+            _sunLightBrightness = Maths.Lerp(1, 0, Maths.Clamp(-sunAltitude / fadeRange, 0.0f, 1.0f));
+            _sunLightColor = new Color(sunColorRgb);
 
             // Turbidity 1..10 maps to softness 0.001..0.125, so turbidity 5.5 gives 0.063.
-            float shadowSoftness = FireRender.Types.Maths.Maths.Lerp(0.001f, 0.125f, (skyData.Turbidity - 1) / 9); // interp. from 0.1% to 12.5%
+            float shadowSoftness = Maths.Lerp(0.001f, 0.125f, (skyData.Turbidity - 1) / 9); // interp. from 0.1% to 12.5%
 
             // A sun below the horizon is placed at the horizon; its dimming comes from
             // _sunLightBrightness.
@@ -375,7 +375,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             var multiplier = _sunLightBrightness * _environmentMultiplier;
             // Colour (1,1,1) with brightness 1 and multiplier 2 gives radiant power 0.2 per
             // channel.
-            var brightness = (_sunLightColor * multiplier) / 10.0f;
+            var radiantPower = (_sunLightColor * multiplier) / 10.0f;
 
             // A zero or negative product detaches the sun but still sets its power.
             if (multiplier > 0.0f)
@@ -383,7 +383,7 @@ namespace FireRender.LANLETRA.RenderEngine.Images
             else
                 Context.Scene.DetachLight(_sunLight);
 
-            _sunLight.SetRadiantPower(brightness);
+            _sunLight.SetRadiantPower(radiantPower);
         }
 
         void CleanUpResources()

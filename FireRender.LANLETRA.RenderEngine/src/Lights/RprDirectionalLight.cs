@@ -34,11 +34,11 @@ namespace FireRender.LANLETRA.RenderEngine.Lights
         {
             // Negated angles turn the light to face along the input direction; yaw comes first in
             // the product, then pitch.
-            float[] xMatrix = Matrix.RotationByYGenerate(-azimuth);
-            float[] yMatrix = Matrix.RotationByXGenerate(-elevation);
+            float[] yawMatrix = Matrix.RotationByYGenerate(-azimuth);
+            float[] pitchMatrix = Matrix.RotationByXGenerate(-elevation);
 
             // Compute product
-            float[] matOut = Matrix.Matrix4x4Multiply(xMatrix, yMatrix);
+            float[] matOut = Matrix.Matrix4x4Multiply(yawMatrix, pitchMatrix);
             Rpr.LightSetTransform(Ptr, true, matOut);
         }
 
@@ -78,10 +78,10 @@ namespace FireRender.LANLETRA.RenderEngine.Lights
         /// Set OSS transform for Props
         /// </summary>
         /// <param name="data"></param>
-        /// <param name="inverseView">Inverse view matrix, RPR directional camera does not effect on rotation</param>
+        /// <param name="inverseView">Inverse view matrix, RPR directional light does not effect on rotation</param>
         protected override void SetTransform(LightData data, Matrix inverseView)
         {
-            // Change in to calculation of elevation and azimuth, because RPR rotation of directional camera has threshold
+            // Change in to calculation of elevation and azimuth, because RPR rotation of directional light has threshold
             var direction = -data.Direction;
             if (data.IsViewIndependent)
             {
@@ -91,9 +91,9 @@ namespace FireRender.LANLETRA.RenderEngine.Lights
             // acos of Y gives the angle from straight up; subtracting 90 turns it into elevation.
             // Example: Y = 1 gives -(0 - 90) = 90. Y outside [-1, 1] yields NaN, so the direction
             // must be normalised.
-            float elevation = -(float)(Maths.ToDegrees(Math.Acos(direction.Y)) - 90);
+            float elevation = -(Maths.ToDegrees(Math.Acos(direction.Y)) - 90);
             // Azimuth is measured around Y from +Z toward +X; Atan2 handles the zero-Z case.
-            float azimuth = -(float)Maths.ToDegrees(Math.Atan2(direction.X, direction.Z));
+            float azimuth = -Maths.ToDegrees(Math.Atan2(direction.X, direction.Z));
             SetCoordinates(elevation, azimuth);
         }
 

@@ -151,8 +151,8 @@ namespace FireRender.LANLETRA.RenderEngine.Lights
             var viewCamera = Renderer.Systems.Cameras.ViewCamera;
             // An inactive camera updates the matrix only if none has been set yet.
             if (viewCamera != null &&
-               (viewCamera.Active || this._inverseView == (Matrix)null) &&
-                viewCamera.Orientation != (Matrix)null)
+               (viewCamera.Active || _inverseView == null) &&
+                viewCamera.Orientation != null)
             {
                 _inverseView = viewCamera.Orientation.Inverse();
             }

@@ -35,11 +35,11 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         public static bool SetShaderInputNameOption(List<ShaderInfo> definedShaders, IntPtr shader, string optionName, XMLMaterialShaderOptionValue referencedNodeName)
         {
             // Find another shader from material that has the name we're searching for
-            IntPtr? findShader = definedShaders.FirstOrDefault(f => f.Name == referencedNodeName.ShaderName)?.Shader;
+            IntPtr? referencedShader = definedShaders.FirstOrDefault(f => f.Name == referencedNodeName.ShaderName)?.Shader;
             // A matching entry with a zero handle counts as not found.
-            if (findShader != null && findShader != IntPtr.Zero)
+            if (referencedShader != null && referencedShader != IntPtr.Zero)
             {
-                Rpr.MaterialNodeSetInputN(shader, optionName, findShader.Value);
+                Rpr.MaterialNodeSetInputN(shader, optionName, referencedShader.Value);
                 return true;
             }
 

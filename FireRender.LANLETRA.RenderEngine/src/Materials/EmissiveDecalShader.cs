@@ -11,8 +11,8 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
     public class EmissiveDecalShader
     {
         public float Emissive { get; private set; }
-        private IntPtr _color { get; }
-        private IntPtr _blend { get; }
+        private readonly IntPtr _color;
+        private readonly IntPtr _blend;
 
         public EmissiveDecalShader(IntPtr color, IntPtr blend, float emissive)
         {
@@ -28,13 +28,13 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// </summary>
         public void Update(float emissive, float multiplier)
         {
-            var emissiveInParameters = emissive * multiplier;
-            var value = Maths.Lerp(0.0f, 0.5f, Maths.Clamp(emissiveInParameters, 0.0f, 1.0f));
+            var brightness = emissive * multiplier;
+            var blendWeight = Maths.Lerp(0.0f, 0.5f, Maths.Clamp(brightness, 0.0f, 1.0f));
 
             // The colour takes the unclamped product, so values above 1 still brighten the glow
             // while the blend weight stays capped.
-            Rpr.MaterialNodeSetInputF(_color, "color1", emissiveInParameters, emissiveInParameters, emissiveInParameters, 1.0f);
-            Rpr.MaterialNodeSetInputF(_blend, "weight", value, 0.0f, 0.0f, 0.0f);
+            Rpr.MaterialNodeSetInputF(_color, "color1", brightness, brightness, brightness, 1.0f);
+            Rpr.MaterialNodeSetInputF(_blend, "weight", blendWeight, 0.0f, 0.0f, 0.0f);
             // Only the raw emissive is stored, not the multiplier, so Update(multiplier) can
             // reapply it with a new factor.
             Emissive = emissive;

@@ -1,4 +1,5 @@
 using static FireRender.LANLETRA.RenderEngine.Core.Rpr;
+using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.LANLETRA.RenderEngine.Images;
 using FireRender.LANLETRA.RenderEngine.Shapes;
 using FireRender.LANLETRA.RenderEngine.XMLParser;
@@ -23,8 +24,8 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// Init and CacheShader, but the decal and emissive update methods iterate it without a
         /// lock.
         /// </summary>
-        public static System.Collections.Generic.IDictionary<string, ShaderInfo> ShaderCache { get; } = new System.Collections.Generic.Dictionary<string, ShaderInfo>();
-        private readonly System.Collections.Generic.List<ShaderInfo> _createdShaders = new System.Collections.Generic.List<ShaderInfo>();
+        public static IDictionary<string, ShaderInfo> ShaderCache { get; } = new Dictionary<string, ShaderInfo>();
+        private readonly List<ShaderInfo> _createdShaders = new List<ShaderInfo>();
 
         private MaterialData _data;
         private static DecalsData _decalsData;
@@ -32,14 +33,14 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// Static emissive state is shared by all workers and survives until Reset;
         /// UpdateEmissiveShaders rescales every entry here when the global multiplier changes.
         /// </summary>
-        private static System.Collections.Generic.List<ShaderInfo> _emissiveShaders = new System.Collections.Generic.List<ShaderInfo>();
+        private static List<ShaderInfo> _emissiveShaders = new List<ShaderInfo>();
         private static float _emissiveMultiplier = 1.0f;
-        private static System.Collections.Generic.Dictionary<IntPtr, EmissiveDecalShader> _emissiveDecalShaders = new System.Collections.Generic.Dictionary<IntPtr, EmissiveDecalShader>();
+        private static Dictionary<IntPtr, EmissiveDecalShader> _emissiveDecalShaders = new Dictionary<IntPtr, EmissiveDecalShader>();
         /// <summary>
         /// Mesh groups are shared across all cached shaders and passed into ShaderInfo.AddMesh, so
         /// a mesh's group is found the same way whichever material it uses.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<RprShape, MeshGroup> _meshGroups = new Dictionary<RprShape, MeshGroup>();
+        private static Dictionary<RprShape, MeshGroup> _meshGroups = new Dictionary<RprShape, MeshGroup>();
         /// <summary>
         /// Matched as case-insensitive substrings of the shader name, so "StainlessSteelPolished"
         /// counts as metal; the first hit stops the search.
@@ -49,14 +50,14 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// Either character may split a multi-value string, so "1;2" and "1,2" are read the same
         /// way.
         /// </summary>
-        public static System.Char[] VALUE_SEPARATORS = new System.Char[] { ';', ',' };
+        public static char[] VALUE_SEPARATORS = new char[] { ';', ',' };
         private readonly IntPtr _context;
         private readonly RprShape _mesh;
         /// <summary>
         /// Static and reassigned by every constructor, so all node handles land in the list passed
         /// to the most recent worker.
         /// </summary>
-        private static System.Collections.Generic.IList<IntPtr> _shaders;
+        private static IList<IntPtr> _shaders;
         private static IntPtr _matsys;
         private static RprImages _images;
         private static bool _modified;
@@ -74,7 +75,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// </summary>
         public static Dictionary<string, string> ImagePaths = new Dictionary<string, string>();
 
-        public MaterialWorker(IntPtr context, RprShape mesh, IntPtr matsys, RprImages images, MaterialData data, System.Collections.Generic.IList<IntPtr> shadersList, XmlInfo xmlInfo, string groupId)
+        public MaterialWorker(IntPtr context, RprShape mesh, IntPtr matsys, RprImages images, MaterialData data, IList<IntPtr> shadersList, XmlInfo xmlInfo, string groupId)
         {
             _context = context;
             _mesh = mesh;
@@ -208,16 +209,16 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 // The root is assigned before decals so the mesh has a valid material even if
                 // decal setup fails; it is then replaced by the decal chain's final shader.
                 _mesh.SetMaterial(mainShader);
-                var info2 = new ShaderInfo
+                var shaderInfo = new ShaderInfo
                 {
                     Id = _data.Id,
                     Shader = mainShader,
                     Data = _data
                 };
-                var group = info2.AddMesh(_mesh, _groupId, _meshGroups);
-                var sequence = GetDecalSequence(info2.Shader, info2, group, _mesh);
+                var group = shaderInfo.AddMesh(_mesh, _groupId, _meshGroups);
+                var sequence = GetDecalSequence(shaderInfo.Shader, shaderInfo, group, _mesh);
                 _mesh.SetMaterial(sequence.Shader);
-                CacheShader(info2);
+                CacheShader(shaderInfo);
                 return true;
             }
 
@@ -228,7 +229,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// Returns the node handle only for the template's Main node, and IntPtr.Zero for every
         /// other node, including node types that fail to parse.
         /// </summary>
-        private IntPtr CreateShader(List<ConnectionOptionInfo> deferredConnectionOptionList, string materialName, XmlShaderNode xmlNode, Dictionary<string, XmlParameter> xmlParams)
+        private IntPtr CreateShader(List<ConnectionOptionInfo> deferredConnectionOptionList, string shaderName, XmlShaderNode xmlNode, Dictionary<string, XmlParameter> xmlParams)
         {
             var ret = IntPtr.Zero;
             MaterialNodeType nodeType;
@@ -239,20 +240,20 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 var shaderInfo = new ShaderInfo();
                 shaderInfo.Name = xmlNode.Name;
                 Log.Debug("SHADER NODE - " + nodeType.ToString());
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, nodeType, out IntPtr shaderPtr);
+                Rpr.MaterialSystemCreateNode(_matsys, nodeType, out IntPtr shaderPtr);
                 // Names the node "material.node" so it can be identified in the render scene.
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(shaderPtr, materialName + "." + shaderInfo.Name);
+                Rpr.ObjectSetName(shaderPtr, shaderName + "." + shaderInfo.Name);
                 _shaders.Add(shaderPtr);
                 foreach (var opt in xmlNode.Options)
                 {
-                    SetOption(deferredConnectionOptionList, shaderPtr, materialName, opt, (uint)nodeType, xmlParams);
+                    SetOption(deferredConnectionOptionList, shaderPtr, shaderName, opt, nodeType, xmlParams);
                 }
                 shaderInfo.Shader = shaderPtr;
                 // Registered before returning so later options and the deferred pass can resolve
                 // connections to this node by name.
                 _createdShaders.Add(shaderInfo);
 
-                if (xmlNode.Main == true)
+                if (xmlNode.Main)
                     ret = shaderPtr;
             }
             return ret;
@@ -261,7 +262,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// <summary>
         /// An unknown option type is only logged, and the node keeps its default for that input.
         /// </summary>
-        private void SetOption(List<ConnectionOptionInfo> deferredConnectionOptionList, IntPtr shader, string materialName, XmlShaderOption option, uint nodeType, Dictionary<string, XmlParameter> xmlParams)
+        private void SetOption(List<ConnectionOptionInfo> deferredConnectionOptionList, IntPtr shader, string shaderName, XmlShaderOption option, MaterialNodeType nodeType, Dictionary<string, XmlParameter> xmlParams)
         {
             XmlOptionType optionType;
             if (Enum.TryParse(option.Type, out optionType))
@@ -279,19 +280,19 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 {
                     case XmlOptionType.CONNECTION:
                     case XmlOptionType.SHADER:
-                        var material = new XMLMaterialShaderOptionValue(value, option.Parameter);
+                        var shaderValue = new XMLMaterialShaderOptionValue(value, option.Parameter);
                         // A connection to a node created later in the template fails here and is
                         // queued for the deferred pass in InitTemplate.
-                        if(ConnectionOptionInfo.SetShaderInputNameOption(_createdShaders, shader, option.Name, material) == false)
+                        if(!ConnectionOptionInfo.SetShaderInputNameOption(_createdShaders, shader, option.Name, shaderValue))
                         {
-                            deferredConnectionOptionList.Add(new ConnectionOptionInfo(shader, option.Name, material));
+                            deferredConnectionOptionList.Add(new ConnectionOptionInfo(shader, option.Name, shaderValue));
                         }
                         break;
                     case XmlOptionType.COLOR:
-                        var material2 = new XMLMaterialColorOptionValue(value, matXmlParam?.Value);
-                        if (material2.Color != null)
+                        var colorValue = new XMLMaterialColorOptionValue(value, matXmlParam?.Value);
+                        if (colorValue.Color != null)
                         {
-                            var color = material2.Color.Value;
+                            var color = colorValue.Color.Value;
                             // If a multiplier is named but missing or not a float, the colour
                             // input is left unset rather than falling back to a multiplier of 1.
                             if (!String.IsNullOrEmpty(option.Multiplier))
@@ -299,47 +300,47 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                                 float mult;
                                 if (xmlParams.ContainsKey(option.Multiplier) && float.TryParse(xmlParams[option.Multiplier].Value, out mult))
                                 {
-                                    SetColor((MaterialNodeType)nodeType, color, shader, mult, option.Name);    
+                                    SetColor(nodeType, color, shader, mult, option.Name);    
                                 }
                             }
                             else
                             {
-                                SetColor((MaterialNodeType)nodeType, color, shader, 1f, option.Name);
+                                SetColor(nodeType, color, shader, 1f, option.Name);
                             }
                         }
                         break;
                     case XmlOptionType.FLOAT1:
                         var float1Material = new XMLMaterialFloat1OptionValue(value, matXmlParam?.Value);
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shader, option.Name, float1Material.Value, 1f, 1f, 1f);
+                        Rpr.MaterialNodeSetInputF(shader, option.Name, float1Material.Value, 1f, 1f, 1f);
                         break;
                     case XmlOptionType.FLOAT4:
                         var float4Material = new XMLMaterialFloat4OptionValue(value, matXmlParam?.Value);
                         if (float4Material.hasValue())
                         {
                             Log.Debug($"{option.Name} <= {float4Material.Value[0]}, {float4Material.Value[1]}, {float4Material.Value[2]}, {float4Material.Value[3]}");
-                            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shader, option.Name, float4Material.Value[0], float4Material.Value[1], float4Material.Value[2], float4Material.Value[3]);
+                            Rpr.MaterialNodeSetInputF(shader, option.Name, float4Material.Value[0], float4Material.Value[1], float4Material.Value[2], float4Material.Value[3]);
                         }
                         break;
                     case XmlOptionType.UINT:
                         var uintMaterial = new XMLMaterialUintOptionValue(value, matXmlParam?.Value);
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputU(shader, option.Name, uintMaterial.Value);
+                        Rpr.MaterialNodeSetInputU(shader, option.Name, uintMaterial.Value);
                         break;
                     case XmlOptionType.IMAGE:
                     case XmlOptionType.FILE_PATH:
-                        string img_name = null;
+                        string imagePath = null;
                         // The null result of an unresolved path is cached as well, so resolution
                         // is not attempted again for that material and value.
-                        if (!ImagePaths.TryGetValue(_data.ShaderName + (matXmlParam?.Value ?? value), out img_name)) {
-                            var filePathMaterial = new XMLMaterialSolidworksFilePathOptionValue(materialName, value, matXmlParam?.Value, _data.FileName, option);
-                            img_name = filePathMaterial.Value;
-                            ImagePaths.Add(_data.ShaderName + (matXmlParam?.Value ?? value), img_name);
+                        if (!ImagePaths.TryGetValue(_data.ShaderName + (matXmlParam?.Value ?? value), out imagePath)) {
+                            var filePathMaterial = new XMLMaterialSolidworksFilePathOptionValue(shaderName, value, matXmlParam?.Value, _data.FileName, option);
+                            imagePath = filePathMaterial.Value;
+                            ImagePaths.Add(_data.ShaderName + (matXmlParam?.Value ?? value), imagePath);
                         }
-                        if (img_name != null)
+                        if (imagePath != null)
                         {
-                            RprImage rprImg = _images.GetImage(img_name, ImageWrapType.REPEAT);
+                            RprImage rprImg = _images.GetImage(imagePath, ImageWrapType.REPEAT);
                             // Images always go to the node's "data" input, whatever name the
                             // option gives.
-                            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputImageData(shader, "data", rprImg.Ptr);
+                            Rpr.MaterialNodeSetInputImageData(shader, "data", rprImg.Ptr);
                         }
                         break;
                 }
@@ -369,7 +370,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             bool isCloth = false;
             IntPtr ret = IntPtr.Zero;
 
-            if (isMetal == false)
+            if (!isMetal)
             {
                 foreach (var hint in MetalHints)
                 {
@@ -381,7 +382,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 }
             }
 
-            if (isMetal == false)
+            if (!isMetal)
             {
                 // The material file name acts as a second hint, so any file path containing
                 // "metal" makes the material metallic.
@@ -462,42 +463,42 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             if (!string.IsNullOrEmpty(matData.TextureFilename))
             {
                 var tex = _images.GetImage(matData.TextureFilename, ImageWrapType.REPEAT);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.IMAGE_TEXTURE, out colorTex);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.IMAGE_TEXTURE, out colorTex);
                 _shaders.Add(colorTex);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputImageData(colorTex, "data", tex.Ptr);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(colorTex, "colorTex");
+                Rpr.MaterialNodeSetInputImageData(colorTex, "data", tex.Ptr);
+                Rpr.ObjectSetName(colorTex, "colorTex");
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.ARITHMETIC, out colorTexArith);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.ARITHMETIC, out colorTexArith);
                 _shaders.Add(colorTexArith);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputU(colorTexArith, "op", (uint)MaterialNodeOp.MUL);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(colorTexArith, "color1", colorTex);
+                Rpr.MaterialNodeSetInputU(colorTexArith, "op", (uint)MaterialNodeOp.MUL);
+                Rpr.MaterialNodeSetInputN(colorTexArith, "color1", colorTex);
                 // The texture is multiplied by the diffuse colour, so a white texture shows the
                 // plain diffuse colour and the colour tints the texture.
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(colorTexArith, "color0", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
+                Rpr.MaterialNodeSetInputF(colorTexArith, "color0", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
             }
 
-            var ns = IntPtr.Zero;
+            var normalNode = IntPtr.Zero;
             var normalTex = IntPtr.Zero;
             if (!string.IsNullOrEmpty(matData.BumpOrNormalTextureFilename))
             {
                 var texNormal = _images.GetImage(matData.BumpOrNormalTextureFilename, ImageWrapType.REPEAT);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.IMAGE_TEXTURE, out normalTex);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputImageData(normalTex, "data", texNormal.Ptr);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.IMAGE_TEXTURE, out normalTex);
+                Rpr.MaterialNodeSetInputImageData(normalTex, "data", texNormal.Ptr);
 
                 if (matData.BumpIsNormalMap)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.NORMAL_MAP, out ns);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.NORMAL_MAP, out normalNode);
                 }
                 else
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BUMP_MAP, out ns);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BUMP_MAP, out normalNode);
                 }
 
                 _shaders.Add(normalTex);
-                _shaders.Add(ns);
+                _shaders.Add(normalNode);
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(ns, "color", normalTex);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(ns, "normalTex");
+                Rpr.MaterialNodeSetInputN(normalNode, "color", normalTex);
+                Rpr.ObjectSetName(normalNode, "normalTex");
             }
 
             var diffuseNode = IntPtr.Zero;
@@ -507,40 +508,40 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             // depending on transparency and validity.
             if (!isGlassy)
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.DIFFUSE, out diffuseNode);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.DIFFUSE, out diffuseNode);
                 _shaders.Add(diffuseNode);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(diffuseNode, "diffuse");
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(diffuseNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
+                Rpr.ObjectSetName(diffuseNode, "diffuse");
+                Rpr.MaterialNodeSetInputF(diffuseNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
 
                 if (colorTexArith != IntPtr.Zero)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(diffuseNode, "color", colorTexArith);
+                    Rpr.MaterialNodeSetInputN(diffuseNode, "color", colorTexArith);
                 }
 
-                if (ns != IntPtr.Zero)
+                if (normalNode != IntPtr.Zero)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(diffuseNode, "normal", ns);
+                    Rpr.MaterialNodeSetInputN(diffuseNode, "normal", normalNode);
                 }
 
                 // The tiny threshold treats float noise as opaque; above it, the diffuse is
                 // blended towards a pure transparent node by the transparency amount, for example
                 // 0.3 giving 30% see-through.
-                if (matData.Transparency > 0.00001f)
+                if (matData.Transparency > Compare.Tolerance)
                 {
                     IntPtr transpNode = IntPtr.Zero;
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out transpNode);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out transpNode);
                     _shaders.Add(transpNode);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(transpNode, "color", 1, 1, 1, 1);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(transpNode, "transparency");
+                    Rpr.MaterialNodeSetInputF(transpNode, "color", 1, 1, 1, 1);
+                    Rpr.ObjectSetName(transpNode, "transparency");
 
-                    var blendSD = IntPtr.Zero;
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out blendSD);
-                    _shaders.Add(blendSD);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blendSD, "color0", diffuseNode);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blendSD, "color1", transpNode);
+                    var transparencyBlend = IntPtr.Zero;
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out transparencyBlend);
+                    _shaders.Add(transparencyBlend);
+                    Rpr.MaterialNodeSetInputN(transparencyBlend, "color0", diffuseNode);
+                    Rpr.MaterialNodeSetInputN(transparencyBlend, "color1", transpNode);
 
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(
-                        blendSD,
+                    Rpr.MaterialNodeSetInputF(
+                        transparencyBlend,
                         "weight",
                         matData.Transparency,
                         matData.Transparency,
@@ -548,47 +549,47 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                         1);
                     // The blend takes the diffuse node's place, so the reflection mix below wraps
                     // the transparent mix.
-                    diffuseNode = blendSD;
+                    diffuseNode = transparencyBlend;
                 }
             }
             else
             {
-                if (matData.Transparency > 0.00001f)
+                if (matData.Transparency > Compare.Tolerance)
                 {
                     if (!valid)
                     {
                         // Refraction uses the material IOR on all channels; isGlass then selects
                         // the IOR-based Fresnel and the transparent-reflection blend further down.
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.REFRACTION, out diffuseNode);
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(diffuseNode, "ior", matData.IndexOfRefraction, matData.IndexOfRefraction, matData.IndexOfRefraction, 1);
+                        Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.REFRACTION, out diffuseNode);
+                        Rpr.MaterialNodeSetInputF(diffuseNode, "ior", matData.IndexOfRefraction, matData.IndexOfRefraction, matData.IndexOfRefraction, 1);
                         isGlass = true;
                     }
                     else
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out diffuseNode);
+                        Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out diffuseNode);
                     }
 
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(diffuseNode, "transparency");
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(diffuseNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
+                    Rpr.ObjectSetName(diffuseNode, "transparency");
+                    Rpr.MaterialNodeSetInputF(diffuseNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
                 }
                 else
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.DIFFUSE, out diffuseNode);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(diffuseNode, "diffuse");
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(diffuseNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.DIFFUSE, out diffuseNode);
+                    Rpr.ObjectSetName(diffuseNode, "diffuse");
+                    Rpr.MaterialNodeSetInputF(diffuseNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
                 }
 
                 _shaders.Add(diffuseNode);
 
                 if (colorTexArith != IntPtr.Zero)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(diffuseNode, "color", colorTexArith);
+                    Rpr.MaterialNodeSetInputN(diffuseNode, "color", colorTexArith);
                 }
 
                 // The normal map is attached only on the refraction branch, when valid is false.
-                if (ns != IntPtr.Zero && !valid)
+                if (normalNode != IntPtr.Zero && !valid)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(diffuseNode, "normal", ns);
+                    Rpr.MaterialNodeSetInputN(diffuseNode, "normal", normalNode);
                 }
             }
 
@@ -615,14 +616,14 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
 
             // Zero roughness uses a perfect mirror node, since a microfacet node with zero
             // roughness adds nothing.
-            if (reflection_roughness < 0.00001f)
+            if (reflection_roughness < Compare.Tolerance)
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.REFLECTION, out reflectionNode);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.REFLECTION, out reflectionNode);
             }
             else
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.MICROFACET, out reflectionNode);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(reflectionNode, "roughness", reflection_roughness, reflection_roughness, reflection_roughness, 1);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.MICROFACET, out reflectionNode);
+                Rpr.MaterialNodeSetInputF(reflectionNode, "roughness", reflection_roughness, reflection_roughness, reflection_roughness, 1);
             }
 
             _shaders.Add(reflectionNode);
@@ -630,45 +631,45 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             // colour.
             if (isMetal)
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(reflectionNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
+                Rpr.MaterialNodeSetInputF(reflectionNode, "color", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
             }
             else
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(reflectionNode, "color", specularColor.r, specularColor.g, specularColor.b, 1);
+                Rpr.MaterialNodeSetInputF(reflectionNode, "color", specularColor.r, specularColor.g, specularColor.b, 1);
             }
 
-            if (ns != IntPtr.Zero)
+            if (normalNode != IntPtr.Zero)
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(reflectionNode, "normal", ns);
+                Rpr.MaterialNodeSetInputN(reflectionNode, "normal", normalNode);
             }
 
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(reflectionNode, "reflection");
+            Rpr.ObjectSetName(reflectionNode, "reflection");
 
             // final material node
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out ret);
+            Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out ret);
             _shaders.Add(ret);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(ret, "color0", diffuseNode);
+            Rpr.MaterialNodeSetInputN(ret, "color0", diffuseNode);
             if (isGlassy && isGlass)
             {
-                IntPtr transpNode2;
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out transpNode2);
+                IntPtr glassTransparentNode;
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out glassTransparentNode);
 
-                IntPtr blendSD2;
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out blendSD2);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blendSD2, "color0", transpNode2);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blendSD2, "color1", reflectionNode);
+                IntPtr glassReflectionBlend;
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out glassReflectionBlend);
+                Rpr.MaterialNodeSetInputN(glassReflectionBlend, "color0", glassTransparentNode);
+                Rpr.MaterialNodeSetInputN(glassReflectionBlend, "color1", reflectionNode);
                 // Reflection is scaled so 0.02 or more gives full reflection over transparency;
                 // for example 0.01 gives 0.5, and 0 leaves only the transparent node.
-                var transAmount = (float)FireRender.Types.Maths.Maths.Clamp(matData.Reflection / 0.02f, 0, 1);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(blendSD2, "weight", transAmount, 0, 0, 0);
-                _shaders.Add(transpNode2);
-                _shaders.Add(blendSD2);
+                var transAmount = Maths.Clamp(matData.Reflection / 0.02f, 0, 1);
+                Rpr.MaterialNodeSetInputF(glassReflectionBlend, "weight", transAmount, 0, 0, 0);
+                _shaders.Add(glassTransparentNode);
+                _shaders.Add(glassReflectionBlend);
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(ret, "color1", blendSD2);
+                Rpr.MaterialNodeSetInputN(ret, "color1", glassReflectionBlend);
             }
             else
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(ret, "color1", reflectionNode);
+                Rpr.MaterialNodeSetInputN(ret, "color1", reflectionNode);
             }
 
             // For metals whose specular exceeds reflection, the reflection value is replaced; this
@@ -679,73 +680,73 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 matData = MaterialData.SetReflectionSpecular(matData);
             }
 
-            if (matData.Reflection > 0.00001f)
+            if (matData.Reflection > Compare.Tolerance)
             {
                 IntPtr fresnelNode = IntPtr.Zero;
 
                 // Glass with a real IOR uses the IOR Fresnel; everything else uses Schlick with
                 // the reflection value as base reflectance.
-                if ((matData.Transparency > 0.00001f && matData.IndexOfRefraction >= 1) && isGlass)
+                if ((matData.Transparency > Compare.Tolerance && matData.IndexOfRefraction >= 1) && isGlass)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.FRESNEL, out fresnelNode);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(fresnelNode, "ior", matData.IndexOfRefraction, matData.IndexOfRefraction, matData.IndexOfRefraction, 1);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.FRESNEL, out fresnelNode);
+                    Rpr.MaterialNodeSetInputF(fresnelNode, "ior", matData.IndexOfRefraction, matData.IndexOfRefraction, matData.IndexOfRefraction, 1);
                 }
                 else
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.FRESNEL_SCHLICK, out fresnelNode);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(fresnelNode, "reflectance", matData.Reflection, matData.Reflection, matData.Reflection, 1);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.FRESNEL_SCHLICK, out fresnelNode);
+                    Rpr.MaterialNodeSetInputF(fresnelNode, "reflectance", matData.Reflection, matData.Reflection, matData.Reflection, 1);
                 }
 
                 _shaders.Add(fresnelNode);
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(ret, "weight", fresnelNode);
+                Rpr.MaterialNodeSetInputN(ret, "weight", fresnelNode);
             }
             else
             {
                 // A zero weight keeps the blend on color0, so the material is purely the diffuse
                 // or glass part.
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(ret, "weight", 0, 0, 0, 1);
+                Rpr.MaterialNodeSetInputF(ret, "weight", 0, 0, 0, 1);
             }
 
-            if (matData.Emission > 0.00001f)
+            if (matData.Emission > Compare.Tolerance)
             {
                 IntPtr emissiveNode = IntPtr.Zero;
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.EMISSIVE, out emissiveNode);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.EMISSIVE, out emissiveNode);
                 _shaders.Add(emissiveNode);
 
                 IntPtr emissiveColorNode = IntPtr.Zero;
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.ARITHMETIC, out emissiveColorNode);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.ARITHMETIC, out emissiveColorNode);
                 _shaders.Add(emissiveColorNode);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputU(emissiveColorNode, "op", (uint)MaterialNodeOp.MUL);
+                Rpr.MaterialNodeSetInputU(emissiveColorNode, "op", (uint)MaterialNodeOp.MUL);
 
                 if (colorTexArith != IntPtr.Zero)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(emissiveColorNode, "color1", colorTexArith);
+                    Rpr.MaterialNodeSetInputN(emissiveColorNode, "color1", colorTexArith);
                 }
                 else
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(emissiveColorNode, "color1", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
+                    Rpr.MaterialNodeSetInputF(emissiveColorNode, "color1", diffuseColor.r, diffuseColor.g, diffuseColor.b, 1);
                 }
 
                 // The emission strength is scaled by the global multiplier in force at creation;
                 // later changes reach this node through _emissiveShaders.
                 float emi = matData.Emission * _emissiveMultiplier;
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(emissiveColorNode, "color0", emi, emi, emi, 1);
+                Rpr.MaterialNodeSetInputF(emissiveColorNode, "color0", emi, emi, emi, 1);
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(emissiveNode, "color", emissiveColorNode);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(emissiveNode, "emission");
+                Rpr.MaterialNodeSetInputN(emissiveNode, "color", emissiveColorNode);
+                Rpr.ObjectSetName(emissiveNode, "emission");
 
                 IntPtr blendEmissive = IntPtr.Zero;
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out blendEmissive);
+                Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out blendEmissive);
                 _shaders.Add(blendEmissive);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blendEmissive, "color1", emissiveNode);
+                Rpr.MaterialNodeSetInputN(blendEmissive, "color1", emissiveNode);
                 // The emission blend wraps the finished surface, so only its weight decides how
                 // much glow replaces it.
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blendEmissive, "color0", ret);
+                Rpr.MaterialNodeSetInputN(blendEmissive, "color0", ret);
                 ret = blendEmissive;
 
                 // Stores the arithmetic node, not the emissive node, because its color0 is what
@@ -757,7 +758,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             {
                 // Cut-out plastics need a texture or bump map to drive the cut-out; without
                 // either, the material stays solid.
-                if (colorTex != IntPtr.Zero || ns != IntPtr.Zero)
+                if (colorTex != IntPtr.Zero || normalNode != IntPtr.Zero)
                 {
                     var weightNode = IntPtr.Zero;
                     if (colorTex != IntPtr.Zero)
@@ -766,13 +767,13 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                         // decides where the surface is opaque.
                         weightNode = colorTex;
                     }
-                    else if (ns != IntPtr.Zero)
+                    else if (normalNode != IntPtr.Zero)
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.ARITHMETIC, out weightNode);
+                        Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.ARITHMETIC, out weightNode);
                         // Without a colour texture, the bump or normal node's W component acts as
                         // the cut-out weight.
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputU(weightNode, "op", (uint)MaterialNodeOp.SELECT_W);
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(weightNode, "color0", ns);
+                        Rpr.MaterialNodeSetInputU(weightNode, "op", (uint)MaterialNodeOp.SELECT_W);
+                        Rpr.MaterialNodeSetInputN(weightNode, "color0", normalNode);
                         _shaders.Add(weightNode);
                     }
 
@@ -782,26 +783,26 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                     }
 
                     IntPtr transpNode = IntPtr.Zero;
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out transpNode);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(transpNode, "color", 1, 1, 1, 1);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.TRANSPARENT, out transpNode);
+                    Rpr.MaterialNodeSetInputF(transpNode, "color", 1, 1, 1, 1);
                     _shaders.Add(transpNode);
 
                     IntPtr blend = IntPtr.Zero;
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out blend);
+                    Rpr.MaterialSystemCreateNode(_matsys, MaterialNodeType.BLEND, out blend);
                     _shaders.Add(blend);
                     // Chain link swaps the blend inputs, so its texture weight selects holes where
                     // plastics select surface.
                     if (isChainLink)
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blend, "color1", transpNode);
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blend, "color0", ret);
+                        Rpr.MaterialNodeSetInputN(blend, "color1", transpNode);
+                        Rpr.MaterialNodeSetInputN(blend, "color0", ret);
                     }
                     else
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blend, "color0", transpNode);
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blend, "color1", ret);
+                        Rpr.MaterialNodeSetInputN(blend, "color0", transpNode);
+                        Rpr.MaterialNodeSetInputN(blend, "color1", ret);
                     }
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(blend, "weight", weightNode);
+                    Rpr.MaterialNodeSetInputN(blend, "weight", weightNode);
                     ret = blend;
                 }
             }
@@ -815,12 +816,11 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
 
             var matName = matData.ShaderName;
             var matNameCount = 1;
-            int count;
             if (MatCounters.ContainsKey(matName))
             {
                 // Post-increment, so the second use of a name yields "_2"; the first use keeps the
                 // default "_1".
-                count = MatCounters[matName]++;
+                MatCounters[matName]++;
                 matNameCount = MatCounters[matName];
             }
             else
@@ -833,7 +833,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             // that becomes the render node name and the prefix of decal descriptions.
             info.Description = matName + "::::SW:" +
                 matData.Diffuse.ToString() + ":" +
-                (diffuseColor).ToString() + ":" +
+                diffuseColor.ToString() + ":" +
                 matData.Specular.ToString() + ":" +
                 matData.ReflectiveRoughness.ToString() + ":" +
                 matData.BlurryReflection.ToString() + ":" +
@@ -846,7 +846,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
 
             // The name goes on the mesh's final decal-chain shader, which equals the base shader
             // when no decals apply.
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(sequence.Shader, info.Description);
+            Rpr.ObjectSetName(sequence.Shader, info.Description);
             CacheShader(info);
         }
 
@@ -991,7 +991,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 return input;
             }
 
-            var wrapMode = (ImageWrapType)(data.Repeat ? (int)ImageWrapType.REPEAT : (int)ImageWrapType.CLAMP_ZERO);
+            var wrapMode = data.Repeat ? ImageWrapType.REPEAT : ImageWrapType.CLAMP_ZERO;
             var colorRead = _images.GetImage(colorImage, wrapMode);
             // An image still loading also skips the decal; a later update pass picks it up once
             // loaded.
@@ -1008,16 +1008,16 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             shaders.Initialize(_matsys, _shaders); // Initialize shaders if not initialized
 
             // Setup local textures
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputImageData(shaders.ColorTexture, "data", colorRead.Ptr);
+            Rpr.MaterialNodeSetInputImageData(shaders.ColorTexture, "data", colorRead.Ptr);
             if (hasMask)
             {
                 // A non-repeating inverted mask clamps to one instead of zero, to pair with the
                 // inverted mask.
-                var maskWrapMode = (ImageWrapType)(data.Repeat ? (int)ImageWrapType.REPEAT : (data.InvertMask ? (int)ImageWrapType.CLAMP_ONE : (int)ImageWrapType.CLAMP_ZERO));
+                var maskWrapMode = data.Repeat ? ImageWrapType.REPEAT : (data.InvertMask ? ImageWrapType.CLAMP_ONE : ImageWrapType.CLAMP_ZERO);
                 var maskRead = _images.GetImage(maskImage, maskWrapMode);
                 if (maskRead != null && maskRead.IsLoaded)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputImageData(shaders.MaskTexture, "data", maskRead.Ptr);
+                    Rpr.MaterialNodeSetInputImageData(shaders.MaskTexture, "data", maskRead.Ptr);
                 }
                 else
                 {
@@ -1031,7 +1031,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 var bumpRead = _images.GetImage(bumpImage, ImageWrapType.REPEAT);
                 if (bumpRead != null && bumpRead.IsLoaded)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputImageData(shaders.BumpTexture, "data", bumpRead.Ptr);
+                    Rpr.MaterialNodeSetInputImageData(shaders.BumpTexture, "data", bumpRead.Ptr);
                 }
                 else
                 {
@@ -1045,10 +1045,10 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             // Projection depth is depth times base size, with a floor of 0.000001 so the threshold
             // never reaches zero; for example depth 0.1 and base size 0.5 give 0.05.
             var threshold = (float)Math.Max(data.Depth * data.BaseSize, 0.000001);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.UvProject, "origin", position.X, position.Y, position.Z, 1);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.UvProject, "zaxis", normal.X, normal.Y, normal.Z, 0);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.UvProject, "xaxis", tangent.X, tangent.Y, tangent.Z, 0);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.UvProject, "threshold", threshold, threshold, threshold, 1);
+            Rpr.MaterialNodeSetInputF(shaders.UvProject, "origin", position.X, position.Y, position.Z, 1);
+            Rpr.MaterialNodeSetInputF(shaders.UvProject, "zaxis", normal.X, normal.Y, normal.Z, 0);
+            Rpr.MaterialNodeSetInputF(shaders.UvProject, "xaxis", tangent.X, tangent.Y, tangent.Z, 0);
+            Rpr.MaterialNodeSetInputF(shaders.UvProject, "threshold", threshold, threshold, threshold, 1);
 
             // Width times scale is the decal size in UV units; a zero size yields an infinite
             // scale.
@@ -1075,12 +1075,12 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             // example scale 0.5 and offset 0 give 0.25, mapping the range −0.5..0.5 onto 0..1.
             var offX = scaleX * -0.5f + 0.5f - (mapping.Offset.X * scaleX);
             var offY = scaleY * -0.5f + 0.5f - (mapping.Offset.Y * scaleY);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.UvScale, "color0", scaleX, scaleY, 1, 1);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.UvOffset, "color0", offX, offY, 0, 0);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.Opacity, "color0", opacity, opacity, opacity, 1);
+            Rpr.MaterialNodeSetInputF(shaders.UvScale, "color0", scaleX, scaleY, 1, 1);
+            Rpr.MaterialNodeSetInputF(shaders.UvOffset, "color0", offX, offY, 0, 0);
+            Rpr.MaterialNodeSetInputF(shaders.Opacity, "color0", opacity, opacity, opacity, 1);
 
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.Reflection, "roughness", roughness, roughness, roughness, 1);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.Fresnel, "reflectance", reflection, reflection, reflection, 1);
+            Rpr.MaterialNodeSetInputF(shaders.Reflection, "roughness", roughness, roughness, roughness, 1);
+            Rpr.MaterialNodeSetInputF(shaders.Fresnel, "reflectance", reflection, reflection, reflection, 1);
 
             // The mask's alpha or colour, optionally inverted, replaces the colour alpha as the
             // decal coverage for both opacity and colour masking.
@@ -1090,57 +1090,57 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 {
                     if (data.InvertMask)
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.InvertMaskAlpha);
+                        Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.InvertMaskAlpha);
                     }
                     else
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.MaskAlpha);
+                        Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.MaskAlpha);
                     }
                 }
                 else
                 {
                     if (data.InvertMask)
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.InvertMask);
+                        Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.InvertMask);
                     }
                     else
                     {
-                        FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.MaskColor);
+                        Rpr.MaterialNodeSetInputN(shaders.CombinedAlpha, "color1", shaders.MaskColor);
                     }
                 }
 
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Opacity, "color1", shaders.CombinedAlpha);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.MaskedColor, "color1", shaders.CombinedAlpha);
+                Rpr.MaterialNodeSetInputN(shaders.Opacity, "color1", shaders.CombinedAlpha);
+                Rpr.MaterialNodeSetInputN(shaders.MaskedColor, "color1", shaders.CombinedAlpha);
             }
             else
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Opacity, "color1", shaders.ColorAlpha);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.MaskedColor, "color1", shaders.ColorAlpha);
+                Rpr.MaterialNodeSetInputN(shaders.Opacity, "color1", shaders.ColorAlpha);
+                Rpr.MaterialNodeSetInputN(shaders.MaskedColor, "color1", shaders.ColorAlpha);
             }
 
             if (hasBump)
             {
                 if (data.BumpIsNormal)
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Normal, "color", shaders.BumpTexture);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.Normal, "bumpscale", bumpScale, bumpScale, bumpScale, bumpScale);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Diffuse, "normal", shaders.Normal);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Reflection, "normal", shaders.Normal);
+                    Rpr.MaterialNodeSetInputN(shaders.Normal, "color", shaders.BumpTexture);
+                    Rpr.MaterialNodeSetInputF(shaders.Normal, "bumpscale", bumpScale, bumpScale, bumpScale, bumpScale);
+                    Rpr.MaterialNodeSetInputN(shaders.Diffuse, "normal", shaders.Normal);
+                    Rpr.MaterialNodeSetInputN(shaders.Reflection, "normal", shaders.Normal);
                 }
                 else
                 {
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Bump, "color", shaders.BumpTexture);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shaders.Bump, "bumpscale", bumpScale, bumpScale, bumpScale, bumpScale);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Diffuse, "normal", shaders.Bump);
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Reflection, "normal", shaders.Bump);
+                    Rpr.MaterialNodeSetInputN(shaders.Bump, "color", shaders.BumpTexture);
+                    Rpr.MaterialNodeSetInputF(shaders.Bump, "bumpscale", bumpScale, bumpScale, bumpScale, bumpScale);
+                    Rpr.MaterialNodeSetInputN(shaders.Diffuse, "normal", shaders.Bump);
+                    Rpr.MaterialNodeSetInputN(shaders.Reflection, "normal", shaders.Bump);
                 }
             }
             else
             {
                 // Links are cleared without a bump map, so a previously assigned bump does not
                 // linger after its image is removed.
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Diffuse, "normal", IntPtr.Zero);
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.Reflection, "normal", IntPtr.Zero);
+                Rpr.MaterialNodeSetInputN(shaders.Diffuse, "normal", IntPtr.Zero);
+                Rpr.MaterialNodeSetInputN(shaders.Reflection, "normal", IntPtr.Zero);
             }
 
             // The normal components of the material need updating as well
@@ -1159,15 +1159,15 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             {
                 reflectInput = shaders.Diffuse;
             }
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.BlendReflection, "color0", reflectInput);
+            Rpr.MaterialNodeSetInputN(shaders.BlendReflection, "color0", reflectInput);
 
             // Reflection part of shader
             var reflectOutput = reflection > 0 ? shaders.BlendReflection : reflectInput;
 
             // The blend between uv project / uvmap / input
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.BlendFinal, "color0", input);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.BlendFinal, "color1", reflectOutput);
-            FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputN(shaders.BlendFinal, "weight", shaders.Opacity);
+            Rpr.MaterialNodeSetInputN(shaders.BlendFinal, "color0", input);
+            Rpr.MaterialNodeSetInputN(shaders.BlendFinal, "color1", reflectOutput);
+            Rpr.MaterialNodeSetInputN(shaders.BlendFinal, "weight", shaders.Opacity);
 
             // Update description
             shaders.Description.Name = data.Name;
@@ -1238,7 +1238,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 if (desc.Decals.Count > 0)
                 {
                     newName = info.Description + ":" + desc.ToJson();
-                    FireRender.LANLETRA.RenderEngine.Core.Rpr.ObjectSetName(seq.Shader, newName);
+                    Rpr.ObjectSetName(seq.Shader, newName);
                 }
             }
         }
@@ -1259,17 +1259,17 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             // argument.
             if (shader == IntPtr.Zero)
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialSystemCreateNode(_matsys, type, out shader);
+                Rpr.MaterialSystemCreateNode(_matsys, type, out shader);
                 _shaders.Add(shader);
             }
 
             if (multiplier.HasValue)
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shader, paramName, color.r * multiplier.Value, color.g * multiplier.Value, color.b * multiplier.Value, 1);
+                Rpr.MaterialNodeSetInputF(shader, paramName, color.r * multiplier.Value, color.g * multiplier.Value, color.b * multiplier.Value, 1);
             }
             else
             {
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(shader, paramName, color.r, color.g, color.b, 1);
+                Rpr.MaterialNodeSetInputF(shader, paramName, color.r, color.g, color.b, 1);
             }
 
             return shader;
@@ -1285,7 +1285,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             _emissiveShaders.Clear();
             _emissiveDecalShaders.Clear();
             _meshGroups.Clear();
-            MaterialWorker.ShaderCache.Clear();
+            ShaderCache.Clear();
         }
 
         /// <summary>
@@ -1307,7 +1307,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
                 // changed.
                 hasEmissive |= info.Data.Emission > 0;
                 float emi = info.Data.Emission * _emissiveMultiplier;
-                FireRender.LANLETRA.RenderEngine.Core.Rpr.MaterialNodeSetInputF(info.Shader, "color0", emi, emi, emi, 1);
+                Rpr.MaterialNodeSetInputF(info.Shader, "color0", emi, emi, emi, 1);
             }
             foreach (var shader in _emissiveDecalShaders.Values)
             {
@@ -1323,7 +1323,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// </summary>
         public static void UpdateDecalDescriptions()
         {
-            foreach (var info in MaterialWorker.ShaderCache.Values)
+            foreach (var info in ShaderCache.Values)
             {
                 UpdateDecalDescriptions(info);
             }
@@ -1334,7 +1334,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// </summary>
         public static void UpdateDecalTransforms(string groupId)
         {
-            foreach (var info in MaterialWorker.ShaderCache.Values)
+            foreach (var info in ShaderCache.Values)
             {
                 if (info.MeshGroups.TryGetValue(groupId, out MeshGroup group))
                 {

@@ -94,7 +94,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
             _resetInteractiveTimer = new System.Windows.Threading.DispatcherTimer();
             // The tick clears the pending interactive flag and schedules another Apply, so the
             // renderer leaves the preview mode once edits stop.
-            _resetInteractiveTimer.Tick += (b, c) => ResetInteractiveMode();
+            _resetInteractiveTimer.Tick += (sender, e) => ResetInteractiveMode();
             // ResetInteractiveDelay is read only here; changing it later has no effect on the
             // timer.
             _resetInteractiveTimer.Interval = TimeSpan.FromMilliseconds(ResetInteractiveDelay);

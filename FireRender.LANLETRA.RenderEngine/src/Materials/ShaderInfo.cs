@@ -15,7 +15,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         public Dictionary<string, MeshGroup> MeshGroups { get; } = new Dictionary<string, MeshGroup>();
         public Dictionary<string, DecalSequence> DecalSequences = new Dictionary<string, DecalSequence>();
 
-        // key = mesh id
+        // allMeshGroups: key = mesh
         public MeshGroup AddMesh(RprShape mesh, string groupId, Dictionary<RprShape, MeshGroup> allMeshGroups)
         {
             // Remove the mesh from whatever group it's in

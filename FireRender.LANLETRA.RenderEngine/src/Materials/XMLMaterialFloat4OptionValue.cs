@@ -29,7 +29,7 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
 
             // "0.3" becomes {0.3, 0.3, 0.3, 1}, three values get alpha 1, and two values are
             // rejected.
-            if (valueStrings.Length == 1) // single value is spreaded across all 4 components
+            if (valueStrings.Length == 1) // single value is spread across the 3 colour components
             {
                 Value[2] = Value[1] = Value[0];
                 Value[3] = 1;

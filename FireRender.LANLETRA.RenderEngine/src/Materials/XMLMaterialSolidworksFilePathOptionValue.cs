@@ -16,19 +16,19 @@ namespace FireRender.LANLETRA.RenderEngine.Materials
         /// <summary>
         /// With a null or empty path, Value stays null and no search runs.
         /// </summary>
-        public XMLMaterialSolidworksFilePathOptionValue(string materialName, string path, string swMaterialLocation, XmlShaderOption option)
+        public XMLMaterialSolidworksFilePathOptionValue(string shaderName, string path, string swMaterialLocation, XmlShaderOption option)
         {
             _swMaterialLocation = swMaterialLocation;
             _shaderOption = option;
 
             if (!string.IsNullOrEmpty(path))
             {
-                Value = LocateShaderImageFile(materialName, path);
+                Value = LocateShaderImageFile(shaderName, path);
             }
         }
 
-        public XMLMaterialSolidworksFilePathOptionValue(string materialName, string defaultValue, string overrideValue, string swMaterialLocation, XmlShaderOption option) :
-            this(materialName, overrideValue ?? defaultValue, swMaterialLocation, option) { }
+        public XMLMaterialSolidworksFilePathOptionValue(string shaderName, string defaultValue, string overrideValue, string swMaterialLocation, XmlShaderOption option) :
+            this(shaderName, overrideValue ?? defaultValue, swMaterialLocation, option) { }
 
         /// <summary>
         /// Search order is the SOLIDWORKS texture folder first, then the raw path, then the library

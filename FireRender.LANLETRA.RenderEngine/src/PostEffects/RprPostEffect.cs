@@ -3,17 +3,17 @@ using System;
 using FireRender.LANLETRA.RenderEngine.Core;
 using FireRender.Types.Data;
 
-using Type = FireRender.LANLETRA.RenderEngine.Core.Rpr.PostEffectType;
+using PostEffectType = FireRender.LANLETRA.RenderEngine.Core.Rpr.PostEffectType;
 
 namespace FireRender.LANLETRA.RenderEngine.PostEffects
 {
     public abstract class RprPostEffect : RprObject
     {
-        private Type _type;
+        private PostEffectType _type;
 
         protected RprContext Context { get; private set; }
 
-        public RprPostEffect(RprContext context, Type type)
+        public RprPostEffect(RprContext context, PostEffectType type)
         {
             this.Context = context;
             this._type = type;

@@ -29,7 +29,7 @@ namespace FireRender.LANLETRA.RenderEngine.Settings
             get
             {
                 // Height zero gives infinity or NaN; 1920x1080 gives about 1.778.
-                return (float)(this.Width) / (float)this.Height;
+                return (float)this.Width / this.Height;
             }
         }
 

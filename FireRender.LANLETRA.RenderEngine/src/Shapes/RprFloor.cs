@@ -214,9 +214,6 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 		{
 			var materialSystem = Renderer.Systems.Materials.MaterialSystem;
 
-			var meshCount = meshData.Count;
-			var createdMeshes = 0;
-
 			foreach (var data in meshData)
 			{
 				RprShape shape = null;
@@ -230,7 +227,6 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 					continue;
 
 				_shapes.Add(shape);
-				createdMeshes++;
 			}
 		}
 

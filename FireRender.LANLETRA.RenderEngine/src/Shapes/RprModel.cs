@@ -303,19 +303,19 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 			// Prepare vertices
 			var normals = tri.normals?.Floats;
 			var uvs = tri.texcoords?.Floats;
-			var vertices = tri?.vertices?.Floats;
+			var vertices = tri.vertices?.Floats;
 
 			if (vertices == null)
 				return;
 
 			// A one-element placeholder gives the fixed statement something to pin when there are
 			// no UVs; null is passed to the mesh call instead.
-			var dummyUvs = (float[]) null;
+			float[] dummyUvs = null;
 			if (uvs == null)
 				uvs = dummyUvs = new[] { 0.0f };
 
 			var triCount = (int) tri.trianglesInIndexBuffer;
-			var numFaceVertices = Enumerable.ToArray(Enumerable.Repeat(3, triCount));
+			var numFaceVertices = Enumerable.Repeat(3, triCount).ToArray();
 
 			// All three streams start at the first strip's vertex offset; a mesh without normals
 			// passes null for them, as for UVs.
@@ -355,8 +355,8 @@ namespace FireRender.LANLETRA.RenderEngine.Shapes
 			var triCount = vertexCount / 3;
 			var normals = data.Normals;
 			var uv = data.UV;
-			var vertexIndices = Enumerable.ToArray(Enumerable.Range(0, (int) vertexCount));
-			var numFaceVertices = Enumerable.ToArray(Enumerable.Repeat(3, (int) triCount));
+			var vertexIndices = Enumerable.Range(0, (int) vertexCount).ToArray();
+			var numFaceVertices = Enumerable.Repeat(3, (int) triCount).ToArray();
 
 			unsafe
 			{
