@@ -10,7 +10,7 @@ namespace FireRender.Types.Common
         {
             // Uses raw ticks over the timer frequency, so the result is in seconds, e.g. 2,500,000
             // ticks at 10,000,000 per second gives 0.25.
-            return Math.Round((double)stopwatch.ElapsedTicks / (double)Stopwatch.Frequency, decimals);
+            return Math.Round((double)stopwatch.ElapsedTicks / Stopwatch.Frequency, decimals);
         }
     }
 }

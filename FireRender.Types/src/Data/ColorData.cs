@@ -44,7 +44,7 @@ namespace FireRender.Types.Data
         {
             // A struct constructor must assign every field before calling property setters. That
             // is why the placeholder 1f is set before R, G, B and A overwrite it.
-            this.r = (this.g = (this.b = (this.a = 1f)));
+            r = g = b = a = 1f;
             R = _R;
             G = _G;
             B = _B;
@@ -69,7 +69,7 @@ namespace FireRender.Types.Data
         {
             // With three elements alpha stays 1, unlike the four-int constructor, whose default
             // alpha is 0.
-            this.r = (this.g = (this.b = (this.a = 1f)));
+            r = g = b = a = 1f;
             R = array[0];
             G = array[1];
             B = array[2];

@@ -31,20 +31,20 @@ namespace FireRender.Types.Data
 
             // Builds a surface "up" vector from the normal's yaw and pitch, then spins it about
             // the normal by the decal angle in degrees.
-            float xAngle = (float)(Maths.Maths.ToDegrees(Math.Acos(Normal.Y)) - 90);
-            Vector3 YSafe = (Matrix.RotationByYGenerate((float)Maths.Maths.ToDegrees(Math.Atan2(Normal.X, Normal.Z))) * Matrix.RotationByXGenerate(xAngle)).TransformVector(Vector3.YAxis);
+            float xAngle = Maths.Maths.ToDegrees(Math.Acos(Normal.Y)) - 90;
+            Vector3 surfaceUp = (Matrix.RotationByYGenerate(Maths.Maths.ToDegrees(Math.Atan2(Normal.X, Normal.Z))) * Matrix.RotationByXGenerate(xAngle)).TransformVector(Vector3.YAxis);
             float angle = (float)decal.Angle;
-            Vector3 rotatedY = Matrix.RotationAxisAngle(Normal, angle).TransformVector(YSafe);
+            Vector3 rotatedY = Matrix.RotationAxisAngle(Normal, angle).TransformVector(surfaceUp);
 
             Tangent = Vector3.Cross(Normal, rotatedY);
 
             // untransform
-            Matrix orginalInverse = originalTransform.Inverse();
+            Matrix originalInverse = originalTransform.Inverse();
             // Moves the placement back into body space using the transform held when the decal was
             // placed, then out again with the current one.
-            Position = orginalInverse.TransformPoint(Position);
-            Normal = orginalInverse.TransformVector(Normal);
-            Tangent = orginalInverse.TransformVector(Tangent);
+            Position = originalInverse.TransformPoint(Position);
+            Normal = originalInverse.TransformVector(Normal);
+            Tangent = originalInverse.TransformVector(Tangent);
 
             // retransform
             Position = currentTransform.TransformPoint(Position);

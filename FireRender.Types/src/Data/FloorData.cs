@@ -35,13 +35,13 @@ namespace FireRender.Types.Data
 		}
 
 		/// <summary>
-		/// Casting to object compares references and avoids recursing into this operator; two nulls
+		/// "is null" compares references and avoids recursing into this operator; two nulls
 		/// are equal.
 		/// </summary>
 		public static bool operator==(FloorData first, FloorData second)
 		{
-			if((object) first == null)
-				return (object) second == null;
+			if(first is null)
+				return second is null;
 			return first.Equals(second);
 		}
 

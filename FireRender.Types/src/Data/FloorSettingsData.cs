@@ -13,9 +13,9 @@ namespace FireRender.Types.Data
 
         public FloorSettingsData()
         {
-            ShadowIntensity = 0.5f;
-            ReflectionIntensity = 1f;
-            Roughness = 0f;
+            ShadowIntensity = 0.5;
+            ReflectionIntensity = 1.0;
+            Roughness = 0.0;
         }
 
         public FloorSettingsData(FloorSettingsData other)

@@ -32,13 +32,13 @@ namespace FireRender.Types.Data
 		}
 
 		/// <summary>
-		/// Casting to object compares references and avoids recursing into this operator; two nulls
+		/// "is null" compares references and avoids recursing into this operator; two nulls
 		/// are equal.
 		/// </summary>
 		public static bool operator==(LightData first, LightData second)
 		{
-			if((object) first == null)
-				return (object) second == null;
+			if(first is null)
+				return second is null;
 			return first.Equals(second);
 		}
 
@@ -61,7 +61,7 @@ namespace FireRender.Types.Data
 				return true;
 
 			//check remaining properties
-			return Type == other.Type && Color.NearlyEquals(Color, other.Color) && Vector3.NearlyEquals(Position, other.Position, epsilon: 0.00001f) && Vector3.NearlyEquals(Direction, other.Direction, epsilon: 0.00001f) && Compare.IsEqual(Angle, other.Angle, 0.00001f) && Compare.IsEqual(Intensity, other.Intensity, 0.00001f);
+			return Type == other.Type && Color.NearlyEquals(Color, other.Color) && Vector3.NearlyEquals(Position, other.Position, epsilon: Compare.Tolerance) && Vector3.NearlyEquals(Direction, other.Direction, epsilon: Compare.Tolerance) && Compare.IsEqual(Angle, other.Angle, Compare.Tolerance) && Compare.IsEqual(Intensity, other.Intensity, Compare.Tolerance);
 		}
 
 		public override int GetHashCode()

@@ -129,9 +129,9 @@ namespace FireRender.Types.Data
             LimitCount = DefaultPassLimit;
         }
 
-        public PassLimitData(uint plimitcount)
+        public PassLimitData(uint limitCount)
         {
-            LimitCount = plimitcount;
+            LimitCount = limitCount;
         }
 
         public PassLimitData(PassLimitData other)
@@ -164,9 +164,9 @@ namespace FireRender.Types.Data
             TimeSpan = System.TimeSpan.FromSeconds(DefaultTimeLimitSeconds);
         }
 
-        public TimeLimitData(System.TimeSpan ptimespan)
+        public TimeLimitData(System.TimeSpan timeSpan)
         {
-            TimeSpan = ptimespan;
+            TimeSpan = timeSpan;
         }
 
         public TimeLimitData(TimeLimitData other)
@@ -209,11 +209,11 @@ namespace FireRender.Types.Data
             ImageFormatInfo = supportedImageFormats.DefaultFormat;
         }
 
-        public AutoSaveData(bool enabled, uint minutecycle, string autosavepath, ImageFormatInfo format)
+        public AutoSaveData(bool enabled, uint minuteCycle, string autoSavePath, ImageFormatInfo format)
         {
             Enabled = enabled;
-            MinuteCycle = minutecycle;
-            AutoSavePath = autosavepath;
+            MinuteCycle = minuteCycle;
+            AutoSavePath = autoSavePath;
             ImageFormatInfo = format;
         }
 
@@ -241,26 +241,26 @@ namespace FireRender.Types.Data
             // Every failure is reported as a FormatException, so callers need to catch only one
             // type.
             if (newPath == null || newPath == string.Empty)
-                throw (new System.FormatException("No file or path specified."));
+                throw new System.FormatException("No file or path specified.");
 
             // Try to retrieve information on the file
             try
             {
                 // Constructing the FileInfo is enough to make the framework reject malformed
                 // paths; the object itself is not used.
-                System.IO.FileInfo testFileInfo = new System.IO.FileInfo(newPath);
+                new System.IO.FileInfo(newPath);
             }
             catch (System.ArgumentException)
             {
-                throw (new System.FormatException(string.Format("Path '{0}' contains one or more invalid characters.", newPath)));
+                throw new System.FormatException(string.Format("Path '{0}' contains one or more invalid characters.", newPath));
             }
             catch (System.IO.PathTooLongException)
             {
-                throw (new System.FormatException(string.Format("Path '{0}' is too long.", newPath)));
+                throw new System.FormatException(string.Format("Path '{0}' is too long.", newPath));
             }
             catch (System.NotSupportedException)
             {
-                throw (new System.FormatException(string.Format("Path '{0}' is not supported.", newPath)));
+                throw new System.FormatException(string.Format("Path '{0}' is not supported.", newPath));
             }
 
             // Try to parse just the file name
@@ -270,16 +270,15 @@ namespace FireRender.Types.Data
                 // A path ending in a directory separator passes the checks above but has no file
                 // name, so it is rejected here.
                 if (fileName == null || fileName == string.Empty)
-                    throw (new System.FormatException(string.Format("Path '{0}' contains no file name.", newPath)));
+                    throw new System.FormatException(string.Format("Path '{0}' contains no file name.", newPath));
             }
             catch (System.ArgumentException)
             {
-                throw (new System.FormatException(string.Format("Path '{0}' contains one or more invalid characters.", newPath)));
+                throw new System.FormatException(string.Format("Path '{0}' contains one or more invalid characters.", newPath));
             }
             catch (System.FormatException e)
             {
-                // Rethrown so the outer ArgumentException handler does not swallow the
-                // no-file-name error.
+                // The no-file-name error from the check above is passed on.
                 throw e; // Rethrow the previous format exception
             }
         }

@@ -13,11 +13,10 @@ namespace FireRender.Types.Data
             return TryParseEnum(key.GetValue(valueName, defaultValue.ToString()), defaultValue);
         }
 
-        public static T TryParseEnum<T>(object read, T defaultValue) where T : struct
+        public static T TryParseEnum<T>(object value, T defaultValue) where T : struct
         {
-            T enumValue = defaultValue;
             // A stored value that is not a member name or a number falls back to the default.
-            if (Enum.TryParse(read.ToString(), out enumValue))
+            if (Enum.TryParse(value.ToString(), out T enumValue))
             {
                 return enumValue;
             }

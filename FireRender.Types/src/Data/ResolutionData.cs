@@ -36,7 +36,7 @@ namespace FireRender.Types.Data
         {
             // Mixes in each dimension as (47 * 53 ^ Width) * 53 ^ Height. The multiply wraps on
             // overflow.
-            int hash = unchecked(47 * 53);
+            int hash = 47 * 53;
             hash ^= Width.GetHashCode();
             hash *= 53;
             hash ^= Height.GetHashCode();

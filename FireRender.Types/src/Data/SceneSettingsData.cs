@@ -98,8 +98,7 @@ namespace FireRender.Types.Data
         /// <param name="path">The location of the output JSON file.</param>
         public void ExportShareableSettings(string path)
         {
-            string text = JsonConvert.SerializeObject(new ShareableSceneSettingsData(this), Formatting.Indented);
-            File.WriteAllText(path, text);
+            File.WriteAllText(path, JsonConvert.SerializeObject(new ShareableSceneSettingsData(this), Formatting.Indented));
         }
 
         /// <summary>
@@ -159,24 +158,24 @@ namespace FireRender.Types.Data
             {
                 case AssetLocation.ModelDirectory:
                     {
-                        return System.IO.Path.Combine(SceneSettingsData.ModelDirectory, path);
+                        return Path.Combine(SceneSettingsData.ModelDirectory, path);
                     }
                 case AssetLocation.SolidworksDirectory:
                     {
-                        return System.IO.Path.Combine(SceneSettingsData.SolidworksDirectory, path);
+                        return Path.Combine(SceneSettingsData.SolidworksDirectory, path);
                     }
                 default:
                 // Unknown locations are handled like Absolute: rooted paths are kept and relative
                 // ones go under the model directory.
                 case AssetLocation.Absolute:
                     {
-                        if (System.IO.Path.IsPathRooted(path))
+                        if (Path.IsPathRooted(path))
                         {
                             return path;
                         }
                         else
                         {
-                            return System.IO.Path.Combine(SceneSettingsData.ModelDirectory, path);
+                            return Path.Combine(SceneSettingsData.ModelDirectory, path);
                         }
                     }
             }
@@ -209,7 +208,7 @@ namespace FireRender.Types.Data
 
             // If we're here, it is outside the model and solidworks directories, so we can't create a relative path
             // Check whether it is already a relative path
-            if (System.IO.Path.IsPathRooted(path))
+            if (Path.IsPathRooted(path))
             {
                 // Rooted paths outside both directories are stored unchanged.
                 return new AssetData(AssetLocation.Absolute, path);
@@ -228,7 +227,7 @@ namespace FireRender.Types.Data
         /// <param name="path">A path which is relative to \DATA folder, long as a result</param>
         public static void FixSolidWorksRelativePath(ref string path)
         {
-            if (System.IO.Path.IsPathRooted(path))
+            if (Path.IsPathRooted(path))
                 return;
             // For example, "tex\\a.png" becomes SolidworksDirectory + "\\Data\\tex\\a.png"; rooted
             // paths are left untouched.

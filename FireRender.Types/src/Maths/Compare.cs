@@ -11,22 +11,22 @@ namespace FireRender.Types.Maths
         /// Calculates if the two float numbers are equal given a certain specified tolerance.
         /// The tolerance is absolute.
         /// </summary>
-        public static bool IsEqual(double val1, double val2, double tol = 0.000009999999747378752)
+        public static bool IsEqual(double val1, double val2, double tol = Tolerance)
         {
             // The comparison is strict, so a difference exactly equal to the tolerance is not
             // equal.
             return Math.Abs(val1 - val2) < tol;
         }
 
-        public static bool IsEqual(float val1, float val2, float tol = 0.00001f)
+        public static bool IsEqual(float val1, float val2, float tol = Tolerance)
         {
             return Math.Abs(val1 - val2) < tol;
         }
 
-        public static bool IsZero(double val1, double tol = 0.000009999999747378752)
+        public static bool IsZero(double val1, double tol = Tolerance)
         {
             // Values strictly inside the tolerance count as zero, including negative ones.
-            return Math.Abs(val1 - 0) < tol;
+            return Math.Abs(val1) < tol;
         }
     }
 }
