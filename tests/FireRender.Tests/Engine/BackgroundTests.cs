@@ -13,7 +13,7 @@ using Drawing = System.Drawing;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 10: background (none, colour, gradient, image, white furnace), environment image or
+    /// Background (none, colour, gradient, image, white furnace), environment image or
     /// colour, sky with its sun light and the environment multiplier.
     /// </summary>
     public sealed class BackgroundTests : IDisposable
@@ -79,7 +79,7 @@ namespace FireRender.Tests.Engine
 
                 // A dynamic sky turns with the sun instead of its rotation.
                 Background(harness, new BackgroundData { EnvType = EnvironmentType.DynamicSky, EnvImage = _image, EnvRotation = 90 });
-                var sun = (float)-Maths.ToDegrees(RprHelper.getSunAzimuth());
+                var sun = -Maths.ToDegrees(RprHelper.getSunAzimuth());
                 Assert.Equal((float[])Matrix.RotationByYGenerate(sun), EnvironmentTransform(trace), new EngineProbe.Near());
 
                 // Without a file the environment is a colour light, which the engine makes black.

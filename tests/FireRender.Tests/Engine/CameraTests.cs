@@ -7,7 +7,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 6: view and orbit camera activation, a moving camera renders in interactive mode,
+    /// View and orbit camera activation, a moving camera renders in interactive mode,
     /// RprCameraChanged.
     /// </summary>
     public class CameraTests

@@ -10,7 +10,7 @@ using static FireRender.Tests.Engine.EngineProbe;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 14: tracing, the shader cache path, PrintParameterInfo and the ray cast epsilon.
+    /// Tracing, the shader cache path, PrintParameterInfo and the ray cast epsilon.
     /// </summary>
     public class ContextTests
     {

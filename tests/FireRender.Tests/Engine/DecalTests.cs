@@ -10,7 +10,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 9: scene and child decals build decal chains on the faces they target, a group
+    /// Scene and child decals build decal chains on the faces they target, a group
     /// transform moves them, and ExportScene names the chains with their JSON descriptions.
     /// </summary>
     public class DecalTests : IDisposable

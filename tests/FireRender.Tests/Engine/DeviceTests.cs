@@ -10,7 +10,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 13: render devices read from the renderer's GPU slots, the creation flag of the saved
+    /// Render devices read from the renderer's GPU slots, the creation flag of the saved
     /// choice and the fallback to the CPU. The device list is kept once per process, so each probe
     /// sets its GPU names and clears RprDevices' cached list and flags first.
     /// </summary>

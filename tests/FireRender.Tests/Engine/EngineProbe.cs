@@ -39,9 +39,9 @@ namespace FireRender.Tests.Engine
         public static Color Pixel(RendererHarness harness, Rpr.Aov aov)
         {
             var color = default(Color);
-            harness.Systems.FrameBuffers.Acquire(a =>
+            harness.Systems.FrameBuffers.Acquire(access =>
             {
-                using (var data = a.GetAovData128(aov))
+                using (var data = access.GetAovData128(aov))
                 {
                     color = data.GetColor(0, 0);
                 }
@@ -61,9 +61,9 @@ namespace FireRender.Tests.Engine
         public static (int, int, int) ColorSize(RendererHarness harness)
         {
             var size = (0, 0, 0);
-            harness.Systems.FrameBuffers.Acquire(a =>
+            harness.Systems.FrameBuffers.Acquire(access =>
             {
-                var data = a.GetAovData128(Rpr.Aov.COLOR);
+                var data = access.GetAovData128(Rpr.Aov.COLOR);
                 size = (data.Width, data.Height, data.Pixels?.Length ?? 0);
             });
             return size;

@@ -5,7 +5,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 12: RprContext.ExportScene writes its file through the native exporter.
+    /// RprContext.ExportScene writes its file through the native exporter.
     /// </summary>
     public class ExportTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 11: EnvironmentChanged builds the shadow and reflection planes, floor settings update
+    /// EnvironmentChanged builds the shadow and reflection planes, floor settings update
     /// them, and they hide while the camera is below the floor.
     /// </summary>
     public class FloorTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 4: AOV and composite frame buffers, the output composite, Acquire and the
+    /// AOV and composite frame buffers, the output composite, Acquire and the
     /// RprFrameBufferData128 readers.
     /// </summary>
     public class FrameBufferTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 15: RprImages.GetImage from a file and from a colour, and ImageReader's invert, mirror
+    /// RprImages.GetImage from a file and from a colour, and ImageReader's invert, mirror
     /// and brightness on the images it loads. Small PNG files are written to a temp folder.
     /// </summary>
     public class ImageTests : IDisposable

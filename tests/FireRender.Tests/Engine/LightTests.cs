@@ -10,7 +10,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 5: LightsChanged builds directional, point and spot lights; view-independent lights
+    /// LightsChanged builds directional, point and spot lights; view-independent lights
     /// follow the view camera.
     /// </summary>
     public class LightTests

@@ -13,7 +13,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 8: procedural materials from material data, XML template materials, the emissive
+    /// Procedural materials from material data, XML template materials, the emissive
     /// multiplier and the shader cache.
     /// </summary>
     public class MaterialTests : IDisposable

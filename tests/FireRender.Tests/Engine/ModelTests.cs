@@ -8,7 +8,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 7: RprModel.AddMeshData with triangle lists and strips, DeleteShapeGroup and
+    /// RprModel.AddMeshData with triangle lists and strips, DeleteShapeGroup and
     /// ModelChanges (visibility, material, transform).
     /// </summary>
     public class ModelTests

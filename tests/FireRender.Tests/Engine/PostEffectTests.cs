@@ -11,7 +11,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 3: post effects attached and detached as the post-process data says, and output levels
+    /// Post effects attached and detached as the post-process data says, and output levels
     /// applied to the pixels read back.
     /// </summary>
     public class PostEffectTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 1: the render loop driven by start, stop, pause and completion criteria.
+    /// The render loop driven by start, stop, pause and completion criteria.
     /// </summary>
     public class RenderLoopTests
     {

@@ -8,7 +8,7 @@ using static FireRender.Tests.Engine.EngineProbe;
 namespace FireRender.Tests.Engine
 {
     /// <summary>
-    /// Job 2: render settings. Quality gives the samples and ray depth, which interactive mode caps;
+    /// Render settings. Quality gives the samples and ray depth, which interactive mode caps;
     /// resolution and aspect give the frame-buffer size, which interactive mode scales; texture
     /// compression.
     /// </summary>

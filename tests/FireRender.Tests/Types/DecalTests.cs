@@ -7,7 +7,7 @@ using Xunit;
 namespace FireRender.Tests.Types
 {
     /// <summary>
-    /// Job 3: decals applied to bodies and faces, followed as bodies move and are re-identified.
+    /// Decals applied to bodies and faces, followed as bodies move and are re-identified.
     /// </summary>
     public class DecalTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace FireRender.Tests.Types
 {
     /// <summary>
-    /// Job 5: messages reach every subscribed handler of their type, on the publishing thread.
+    /// Messages reach every subscribed handler of their type, on the publishing thread.
     /// </summary>
     public class EventTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace FireRender.Tests.Types
 {
     /// <summary>
-    /// Job 4: save formats chosen from file names, and autosave paths checked before use.
+    /// Save formats chosen from file names, and autosave paths checked before use.
     /// </summary>
     public class ImageFormatTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace FireRender.Tests.Types
 {
     /// <summary>
-    /// Job 2: scene settings copies, shareable export and import, and asset paths.
+    /// Scene settings copies, shareable export and import, and asset paths.
     /// </summary>
     public class SceneSettingsTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace FireRender.Tests.Types
 {
     /// <summary>
-    /// Job 1: user settings kept in the registry (file-backed under Mono). Each test removes the
+    /// User settings kept in the registry (file-backed under Mono). Each test removes the
     /// key it leaves behind.
     /// </summary>
     public class SettingsTests : System.IDisposable
